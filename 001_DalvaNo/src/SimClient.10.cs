@@ -15,7 +15,7 @@ namespace DalvaNo
         private static async Task<HttpResponseMessage> SendEditorPost(string path, string body)
         {
             using (var content = new StringContent(body, System.Text.Encoding.UTF8, "application/json"))
-                return await Http.PostAsync("https://api.dalvano.example" + path, content);
+                return await Http.PostAsync(HOST + path, content);
         }
         /// <summary>
         /// A refusal is only a 403 whose JSON "error" matches this exact text. An unparsable body
@@ -145,7 +145,7 @@ namespace DalvaNo
         private async Task PollDraft()
         {
             if (string.IsNullOrEmpty(_pairCode)) return;
-            var j = JObject.Parse(await Http.GetStringAsync("https://api.dalvano.example/api/plugin/draft/" + _pairCode + "?v=1.6.5"));
+            var j = JObject.Parse(await Http.GetStringAsync(HOST + "/api/plugin/draft/" + _pairCode + "?v=1.6.5"));
             if (!((bool?)j["paired"] ?? false)) return;
             if ((bool?)j["ended"] ?? false) { ExitContribMode(); return; }
 
@@ -301,7 +301,7 @@ namespace DalvaNo
             {
                 var body = new JObject { ["mode"] = m };
                 using (var content = new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json"))
-                using (var r = await Http.PostAsync("https://api.dalvano.example/api/plugin/draft/" + _pairCode + "/plugin-mode", content))
+                using (var r = await Http.PostAsync(HOST + "/api/plugin/draft/" + _pairCode + "/plugin-mode", content))
                     _authorModeSeq = -1; // re-read the editor's answer
             }
             catch { }
@@ -314,7 +314,7 @@ namespace DalvaNo
         public string TaxiEditorUrl(string creator)
         {
             if (string.IsNullOrEmpty(Airport)) return null;
-            var url = "https://dalvano.example/console/network.html?icao=" + Uri.EscapeDataString(Airport)
+            var url = WEB + "/console/network.html?icao=" + Uri.EscapeDataString(Airport)
                 + "&platform=msfs&simlayout=1&publisher=" + Uri.EscapeDataString(creator ?? SceneryCreator ?? "");
             string rw = RwysParam(); if (rw.Length > 0) url += "&rwys=" + rw;
             ClearCursorSession();
@@ -351,7 +351,7 @@ namespace DalvaNo
             // Candidates are "title\x1Fcreator" records, deduplicated case-insensitively and
             // joined with \x1E. Entries with both parts empty are skipped.
             foreach (var c in SceneryCandidates) { if (string.IsNullOrEmpty(c[0]) && string.IsNullOrEmpty(c[1])) continue; var rec = c[0] + "\x1F" + c[1]; if (!System.Linq.Enumerable.Any(cands, x => string.Equals(x, rec, StringComparison.OrdinalIgnoreCase))) cands.Add(rec); }
-            var url = "https://dalvano.example/console/edit.html?pair=" + _pairCode
+            var url = WEB + "/console/edit.html?pair=" + _pairCode
                 + "&msfs=1&simlayout=1"
                 + "&title=" + Uri.EscapeDataString(title)
                 + "&creator=" + Uri.EscapeDataString(creator)
@@ -380,7 +380,7 @@ namespace DalvaNo
             _lastDraftFocusSeq = -1; _lastBarCount = -1; _lastHoldsStr = ""; _lastLeadStr = ""; ResetEcho();
             _authorMode = "bar"; _authorModeSeq = 0;
             ContribMode = true;
-            var url = "https://dalvano.example/console/edit.html?pair=" + _pairCode
+            var url = WEB + "/console/edit.html?pair=" + _pairCode
                 + "&msfs=1&stock=1&simlayout=1"
                 + "&icao=" + Uri.EscapeDataString(Airport);
             ClearCursorSession();

@@ -35,7 +35,7 @@ namespace DalvaNo
                     {
                         var body = new Newtonsoft.Json.Linq.JObject { ["show"] = _ezOn };
                         using (var c = new System.Net.Http.StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json"))
-                            await Http.PostAsync("https://api.holdbars.example/api/plugin/draft/" + code + "/plugin-excl", c);
+                            await Http.PostAsync(HOST + "/api/plugin/draft/" + code + "/plugin-excl", c);
                     }
                     catch { }
                 }
@@ -277,7 +277,7 @@ namespace DalvaNo
                         {
                             using (var c = new System.Net.Http.StringContent(b, System.Text.Encoding.UTF8, "application/json"))
                             {
-                                var resp = await Http.PostAsync("https://api.holdbars.example/api/plugin/draft/" + code + "/plugin-holds", c);
+                                var resp = await Http.PostAsync(HOST + "/api/plugin/draft/" + code + "/plugin-holds", c);
                                 if (resp.IsSuccessStatusCode) break;
                                 http = (int)resp.StatusCode;
                             }
@@ -321,7 +321,7 @@ namespace DalvaNo
             System.Threading.Tasks.Task.Run(async () =>
             {
                 try { using (var c = new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json"))
-                        await Http.PostAsync("https://api.holdbars.example/api/plugin/draft/" + code + "/plugin-focus", c); }
+                        await Http.PostAsync(HOST + "/api/plugin/draft/" + code + "/plugin-focus", c); }
                 catch { }
             });
         }

@@ -528,7 +528,7 @@ namespace DalvaNo
                         // Up to three tries with a pause between; after the third the exception is
                         // rethrown to the outer catch, which leaves the list as it was.
                         for (int pTry = 1; ; pTry++)
-                            try { pj = JObject.Parse(Http.GetStringAsync("https://api.scenery-registry.example/api/scenery/publishers?icao="
+                            try { pj = JObject.Parse(Http.GetStringAsync(HOST + "/api/scenery/publishers?icao="
                                 + Uri.EscapeDataString(icao) + "&platform=msfs").GetAwaiter().GetResult()); break; }
                             catch (Exception pe)
                             {

@@ -173,7 +173,7 @@ namespace DalvaNo
             {
                 string query = "?code=" + fs.Code + "&icao=" + Uri.EscapeDataString(snap.Icao ?? "");
                 using (var content = new StringContent(snap.Json, Encoding.UTF8, "application/json"))
-                using (var resp = await UploadHttp.PostAsync("https://api.airfield-lights.example/api/msfs/facility" + query, content))
+                using (var resp = await UploadHttp.PostAsync(HOST + "/api/msfs/facility" + query, content))
                     status = (int)resp.StatusCode;
             }
             catch (Exception e) { LogErr("editor: sending the SimConnect layout failed - " + e.Message); }
@@ -204,7 +204,7 @@ namespace DalvaNo
         {
             try
             {
-                var j = JObject.Parse(await Http.GetStringAsync("https://api.airfield-lights.example/api/msfs/facility-state?code=" + fs.Code));
+                var j = JObject.Parse(await Http.GetStringAsync(HOST + "/api/msfs/facility-state?code=" + fs.Code));
                 // A missing or non-boolean "available" is not false, so only an explicit false
                 // triggers a re-send; a parse or network failure leaves Sent as it is and the
                 // probe is simply repeated after DEAD_RETRY_MS.

@@ -85,7 +85,7 @@ namespace DalvaNo
                         }
                         using (var content = new StringContent(b.ToString(), Encoding.UTF8, "application/json"))
                         {
-                            var rb = await Http.PostAsync("https://api.simwatch.example/api/beacon", content);
+                            var rb = await Http.PostAsync(HOST + "/api/beacon", content);
                             if (!rb.IsSuccessStatusCode)
                             {
                                 // A failed beacon backdates the stamp by 15s, so the 20s gate
@@ -114,7 +114,7 @@ namespace DalvaNo
                 {
                     // This runs before any branch, so the health bookkeeping happens on every tick
                     // whatever mode is active.
-                    await PreparePollHealth(idle, () => Http.GetStringAsync("https://api.simwatch.example/api/ping"));
+                    await PreparePollHealth(idle, () => Http.GetStringAsync(HOST + "/api/ping"));
                     if (ContribMode)
                     {
                         // FTG-only builder mode: no zone resolving, only the draft
@@ -133,7 +133,7 @@ namespace DalvaNo
                                 if (!_cursorMode && (uint)(Environment.TickCount - _cursorSeekMs) > 3000u)
                                 {
                                     _cursorSeekMs = Environment.TickCount;
-                                    var pj = await Http.GetStringAsync($"https://api.simwatch.example/api/ftg/{Uri.EscapeDataString(cicao)}");
+                                    var pj = await Http.GetStringAsync($"{HOST}/api/ftg/{Uri.EscapeDataString(cicao)}");
                                     wanted = JObject.Parse(pj)["cursorWanted"];
                                 }
                                 double lLat, lLon;
@@ -178,7 +178,7 @@ namespace DalvaNo
                         if (!string.IsNullOrEmpty(scCreator) && !string.IsNullOrEmpty(scTitle))
                         {
                             string body = await GetCond(
-                                $"https://api.simwatch.example/api/msfs/published?title={Uri.EscapeDataString(scTitle)}&creator={Uri.EscapeDataString(scCreator)}&icao={Uri.EscapeDataString(Airport ?? "")}",
+                                $"{HOST}/api/msfs/published?title={Uri.EscapeDataString(scTitle)}&creator={Uri.EscapeDataString(scCreator)}&icao={Uri.EscapeDataString(Airport ?? "")}",
                                 _pubEtag, v => _pubEtag = v, pubWaitS, DarkBudgetMs());
                             // Same body as before -> skip the re-apply.
                             if (body != null && body != _pubBodyPrev)
@@ -197,7 +197,7 @@ namespace DalvaNo
                         if (!used && SceneryInfo == "default" && !string.IsNullOrEmpty(Airport))
                         {
                             string body = await GetCond(
-                                $"https://api.simwatch.example/api/msfs/published?stock=1&icao={Uri.EscapeDataString(Airport)}",
+                                $"{HOST}/api/msfs/published?stock=1&icao={Uri.EscapeDataString(Airport)}",
                                 _stockEtag, v => _stockEtag = v, pubWaitS, DarkBudgetMs());
                             if (body != null && body != _stockBodyPrev)
                             {
@@ -215,7 +215,7 @@ namespace DalvaNo
                             // cached (map revision known, under 5 min old), a tick fetches
                             // only the live section and merges. Any mismatch drops the
                             // cache and falls back to the full fetch below.
-                            string url = $"https://api.simwatch.example/api/nearest?lat={lat.ToString("F6", CultureInfo.InvariantCulture)}&lon={lon.ToString("F6", CultureInfo.InvariantCulture)}";
+                            string url = $"{HOST}/api/nearest?lat={lat.ToString("F6", CultureInfo.InvariantCulture)}&lon={lon.ToString("F6", CultureInfo.InvariantCulture)}";
                             bool merged = false;
                             // A negative `_nearLiveRev` or an empty map revision means no full
                             // reply has been cached, so a full fetch is forced.
@@ -292,7 +292,7 @@ namespace DalvaNo
                                 // The stamp is set before the GET, so a failure still waits the 3s
                                 // before the next idle poll.
                                 _ftgPollAt = Environment.TickCount;
-                                string ftxt = await GetCond($"https://api.simwatch.example/api/ftg/{Uri.EscapeDataString(ficao)}?paths=0",
+                                string ftxt = await GetCond($"{HOST}/api/ftg/{Uri.EscapeDataString(ficao)}?paths=0",
                                     _ftgEtag, v => _ftgEtag = v, 0, 0);
                                 // A 304 says nothing changed: keep the previous body.
                                 if (ftxt != null) _ftgBodyPrev = ftxt;
@@ -316,7 +316,7 @@ namespace DalvaNo
                                 // Paths come through the path cache, which fetches /paths
                                 // conditionally only when it needs to.
                                 IEnumerable<KeyValuePair<string, JToken>> resolvedPaths = await _ftgPathCache.ResolveAsync(ficao, fj,
-                                    (etag, setEtag) => GetCond($"https://api.simwatch.example/api/ftg/{Uri.EscapeDataString(ficao)}/paths", etag, setEtag, 0, 0));
+                                    (etag, setEtag) => GetCond($"{HOST}/api/ftg/{Uri.EscapeDataString(ficao)}/paths", etag, setEtag, 0, 0));
 
                                 var mycs = (_vatCallsign ?? "").Trim().ToUpperInvariant();
                                 bool reqOut = mycs.Length > 0 && fj["requests"] is JArray rq
@@ -488,7 +488,7 @@ namespace DalvaNo
                                             try
                                             {
                                                 var ntxt = await FtgNetFetch(netKey, ficao,
-                                                    $"https://api.simwatch.example/api/ftg/{Uri.EscapeDataString(ficao)}/net?graph=1&platform=msfs&publisher={Uri.EscapeDataString(SceneryCreator ?? "")}");
+                                                    $"{HOST}/api/ftg/{Uri.EscapeDataString(ficao)}/net?graph=1&platform=msfs&publisher={Uri.EscapeDataString(SceneryCreator ?? "")}");
                                                 var nj = JObject.Parse(ntxt);
                                                 // Only this publisher's own network counts.
                                                 if ((string)nj["source"] == "publisher" && nj["graph"] is JObject gr
@@ -581,7 +581,7 @@ namespace DalvaNo
                                     try
                                     {
                                         // `code` passes the cursor's personality code.
-                                        var dtxt = await Http.GetStringAsync($"https://api.simwatch.example/api/ftg/{Uri.EscapeDataString(ficao)}/netdraft?platform=msfs&publisher={Uri.EscapeDataString(SceneryCreator ?? "")}&code={Uri.EscapeDataString(_cursorCode ?? "")}");
+                                        var dtxt = await Http.GetStringAsync($"{HOST}/api/ftg/{Uri.EscapeDataString(ficao)}/netdraft?platform=msfs&publisher={Uri.EscapeDataString(SceneryCreator ?? "")}&code={Uri.EscapeDataString(_cursorCode ?? "")}");
                                         var dj = JObject.Parse(dtxt);
                                         // A missing seq is read as 0, meaning no draft. A changed
                                         // seq is the only trigger for rebuilding.
@@ -636,7 +636,7 @@ namespace DalvaNo
                         catch { }
                     }
                     // Not connected / no position / too high: only the idle health ping.
-                    else await PollIdleHealth(() => Http.GetStringAsync("https://api.simwatch.example/api/ping"));
+                    else await PollIdleHealth(() => Http.GetStringAsync(HOST + "/api/ping"));
                 } catch { /* retried on next poll */ }
                 CheckServerHealth();
                 bool dark;

@@ -18,7 +18,8 @@ namespace DalvaNo
         const double AGL_LIMIT_M = 304.8;
         const double GATE_GS_MS = 30.9;
         bool _groundLatch;
-        internal const string HOST = "https://api.dalvano.example";
+        // DALVANO_HOST points every API call at another server (the stand-in in stubs/ for tests).
+        internal static string HOST { get { return Environment.GetEnvironmentVariable("DALVANO_HOST") ?? "https://api.dalvano.example"; } }
         const string WEB = "https://dalvano.example";
         internal const string REMOVALS_HOST = "https://api.dalvano.example";
         const uint REQ_OBJ_BASE = 1000;

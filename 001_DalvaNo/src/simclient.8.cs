@@ -41,7 +41,7 @@ namespace DalvaNo
             // Taken before the send so this call becomes the current answer for the icao. Any
             // earlier in-flight retry for the same icao then stops at its next check.
             int gen = FtgAnswerNext(icao);
-            FtgRespondSend("https://api.ftg-service.example/api/ftg/" + Uri.EscapeDataString(icao) + "/respond",
+            FtgRespondSend(HOST + "/api/ftg/" + Uri.EscapeDataString(icao) + "/respond",
                 body, icao, accept, null, () => FtgAnswerCurrent(icao, gen));
             Log("FTG: " + (accept ? "ACCEPTED" : "declined/cancelled") + " @ " + icao);
         }
@@ -96,7 +96,7 @@ namespace DalvaNo
             if (string.IsNullOrEmpty(Airport)) return false;
             try
             {
-                string body = await Http.GetStringAsync("https://api.ftg-service.example/api/ftg/" + Uri.EscapeDataString(Airport)
+                string body = await Http.GetStringAsync(HOST + "/api/ftg/" + Uri.EscapeDataString(Airport)
                     + "/net?platform=xplane&avail=1");
                 // A missing or non-boolean "available" counts as false, as does any fetch or parse
                 // error.

@@ -1,0 +1,1 @@
+namespace Microsoft.FlightSimulator.SimConnect { public class SimConnect {} }
