@@ -295,6 +295,9 @@ namespace DalvaNo
                 _controllers = controllers ?? ""; _unmanaged = unmanaged; _haveUnmanagedKey = haveUnmanagedKey;
                 _haveIhpBars = bars.Any(b => b.Type != "bar");
             }
+            // The service's vertical offset is taken when it changes; the Alignment slider writes
+            // the same raw value through SetOffY.
+            if (JNum(d["offset"], out double offv) && offv != _srvOffY) { _srvOffY = offv; SetOffY(offv); }
 
             int count = 0;
             // Ids ending in "__rev" are not counted, so the logged total only counts the others.
