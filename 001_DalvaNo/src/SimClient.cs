@@ -23,22 +23,61 @@ namespace DalvaNo
         const string WEB = "https://dalvano.example";
         internal const string REMOVALS_HOST = "https://api.dalvano.example";
         const uint REQ_OBJ_BASE = 1000;
-        static readonly string[] F_AIRPORT;
-        static readonly string[] F_RUNWAY;
-        static readonly string[] F_RUNWAY_2024;
-        static readonly string[] F_PAVEMENT;
-        static readonly string[] F_APPROACH_LIGHTS;
-        static readonly string[] F_VASI;
-        static readonly string[] F_TAXI_POINT;
-        static readonly string[] F_TAXI_PARKING;
-        static readonly string[] F_TAXI_PATH;
-        static readonly string[] F_TAXI_NAME;
-        static readonly string[] F_START;
-        static readonly string[] F_FREQUENCY;
-        static readonly string[] F_HELIPAD;
-        static readonly string[] F_JETWAY;
-        static readonly string[] F_VDGS;
-        static readonly string[] F_AIRLINE;
+        static readonly string[] F_AIRPORT =
+        {
+            "ICAO", "REGION", "LATITUDE", "LONGITUDE", "ALTITUDE", "MAGVAR", "TOWER_LATITUDE", "TOWER_LONGITUDE",
+            "TOWER_ALTITUDE", "NAME"
+        };
+        static readonly string[] F_RUNWAY =
+        {
+            "LATITUDE", "LONGITUDE", "ALTITUDE", "HEADING", "LENGTH", "WIDTH", "PATTERN_ALTITUDE", "SLOPE",
+            "TRUE_SLOPE", "SURFACE", "PRIMARY_ILS_ICAO", "PRIMARY_ILS_REGION", "PRIMARY_ILS_TYPE", "PRIMARY_NUMBER",
+            "PRIMARY_DESIGNATOR", "SECONDARY_ILS_ICAO", "SECONDARY_ILS_REGION", "SECONDARY_ILS_TYPE",
+            "SECONDARY_NUMBER", "SECONDARY_DESIGNATOR"
+        };
+        static readonly string[] F_RUNWAY_2024 =
+        {
+            "LATITUDE", "LONGITUDE", "ALTITUDE", "HEADING", "LENGTH", "WIDTH", "PATTERN_ALTITUDE", "SLOPE",
+            "TRUE_SLOPE", "SURFACE", "PRIMARY_ILS_ICAO", "PRIMARY_ILS_REGION", "PRIMARY_ILS_TYPE", "PRIMARY_NUMBER",
+            "PRIMARY_DESIGNATOR", "SECONDARY_ILS_ICAO", "SECONDARY_ILS_REGION", "SECONDARY_ILS_TYPE",
+            "SECONDARY_NUMBER", "SECONDARY_DESIGNATOR", "EDGE_LIGHTS", "CENTER_LIGHTS", "PRIMARY_CLOSED",
+            "SECONDARY_CLOSED", "PRIMARY_TAKEOFF", "PRIMARY_LANDING", "SECONDARY_TAKEOFF", "SECONDARY_LANDING"
+        };
+        static readonly string[] F_PAVEMENT = { "LENGTH", "WIDTH", "ENABLE" };
+        static readonly string[] F_APPROACH_LIGHTS =
+        {
+            "SYSTEM", "STROBE_COUNT", "HAS_END_LIGHTS", "HAS_REIL_LIGHTS", "HAS_TOUCHDOWN_LIGHTS", "ON_GROUND",
+            "ENABLE", "OFFSET", "SPACING", "SLOPE"
+        };
+        static readonly string[] F_VASI = { "TYPE", "BIAS_X", "BIAS_Z", "SPACING", "ANGLE" };
+        static readonly string[] F_TAXI_POINT = { "TYPE", "ORIENTATION", "BIAS_X", "BIAS_Z" };
+        static readonly string[] F_TAXI_PARKING =
+        {
+            "TYPE", "TAXI_POINT_TYPE", "NAME", "SUFFIX", "NUMBER", "ORIENTATION", "HEADING", "RADIUS", "BIAS_X",
+            "BIAS_Z"
+        };
+        static readonly string[] F_TAXI_PATH =
+        {
+            "TYPE", "WIDTH", "LEFT_HALF_WIDTH", "RIGHT_HALF_WIDTH", "WEIGHT", "RUNWAY_NUMBER", "RUNWAY_DESIGNATOR",
+            "LEFT_EDGE", "LEFT_EDGE_LIGHTED", "RIGHT_EDGE", "RIGHT_EDGE_LIGHTED", "CENTER_LINE",
+            "CENTER_LINE_LIGHTED", "START", "END", "NAME_INDEX"
+        };
+        static readonly string[] F_TAXI_NAME = { "NAME" };
+        static readonly string[] F_START =
+        {
+            "LATITUDE", "LONGITUDE", "ALTITUDE", "HEADING", "NUMBER", "DESIGNATOR", "TYPE"
+        };
+        static readonly string[] F_FREQUENCY = { "TYPE", "FREQUENCY", "NAME" };
+        static readonly string[] F_HELIPAD =
+        {
+            "LATITUDE", "LONGITUDE", "ALTITUDE", "HEADING", "LENGTH", "WIDTH", "SURFACE", "TYPE"
+        };
+        static readonly string[] F_JETWAY = { "PARKING_GATE", "PARKING_SUFFIX", "PARKING_SPOT" };
+        static readonly string[] F_VDGS =
+        {
+            "LATITUDE", "LONGITUDE", "ALTITUDE", "PARKING_NUMBER", "PARKING_GATE", "PARKING_SUFFIX", "PARKING_INDEX"
+        };
+        static readonly string[] F_AIRLINE = { "NAME" };
         SimConnect _sc;
         readonly IntPtr _hwnd;
         bool _running;
