@@ -111,6 +111,24 @@ namespace DalvaNo
         string _controllers = "";
         double _srvOffY;
 
+        // ---------- airport facility data (RequestFacility clears, OnFacilityData fills) ----------
+        readonly List<FacRunway> _runways = new List<FacRunway>();
+        readonly List<RwyMore> _rwyMore = new List<RwyMore>();
+        readonly Dictionary<uint, int> _facRwyUid = new Dictionary<uint, int>();
+        readonly Dictionary<uint, int> _facParkUid = new Dictionary<uint, int>();
+        readonly List<FacTaxiPoint> _txPoints = new List<FacTaxiPoint>();
+        readonly List<FacTaxiParking> _txParkings = new List<FacTaxiParking>();
+        readonly List<List<string>> _txAirlines = new List<List<string>>();
+        readonly List<FacTaxiPath> _txPaths = new List<FacTaxiPath>();
+        readonly List<FacTaxiName> _txNames = new List<FacTaxiName>();
+        readonly List<FacStart> _facStarts = new List<FacStart>();
+        readonly List<FacFrequency> _facFreqs = new List<FacFrequency>();
+        readonly List<FacHelipad> _facHelipads = new List<FacHelipad>();
+        readonly List<FacJetway> _facJetways = new List<FacJetway>();
+        readonly List<FacVdgs> _facVdgs = new List<FacVdgs>();
+        string _facIcaoDone = "";
+        string _facLegacyTried;
+
         // ---------- HTTP gates and health ----------
         readonly IdleProbeSchedule _idleProbes = new IdleProbeSchedule();
         int _lastBeacon;
