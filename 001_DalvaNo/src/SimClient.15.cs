@@ -62,6 +62,22 @@ var cands = new List<FtgCand>(_placements.Count - baseCount); for (int i = baseC
 _placements.RemoveRange(baseCount, _placements.Count - baseCount); 
 _ftgCand = cands; _ftgCandCs = pcs; _ftgCandPaths = paths; _ftgCandTokens = ptok; _ftgIdActive = idLaid; _ftgWinApplied = -1; _clampWarn.Clear(); SyncFtgWin(); 
 LogDbg(string.Format("ftg: {0} route(s) -> {1} segments + {2} fillet(s), {3} green lights [{4}]", paths.Count, used, corners.Count, lights, origin) + (lights >= budget ? " (CAPPED)" : ""));
+ // Facility bias (east = biasX, north = biasZ, metres) from the airport reference, flat-earth like GeoOffset.
+ (double lat, double lon) se(double bx, double bz) { return (_facAp.lat + bz / M_PER_DEG_LAT, _facAp.lon + bx / (M_PER_DEG_LAT * cosr)); }
+ // FtgChain plus the unit (east, north) direction of the path segment the chainage falls on.
+ double fj(double[][] pp, double la, double lo, out double d, out double ue, out double un) { double ch = FtgChain(pp, la, lo, out d), acc = 0.0, sx = M_PER_DEG_LAT * Math.Cos(la * Math.PI / 180.0); ue = 0.0; un = 1.0; for (int i = 0; i + 1 < pp.Length; i++) { double ex = (pp[i + 1][1] - pp[i][1]) * sx, ny = (pp[i + 1][0] - pp[i][0]) * M_PER_DEG_LAT, m2 = ex * ex + ny * ny; if (m2 < 1e-9) continue; double len = Math.Sqrt(m2); ue = ex / len; un = ny / len; acc += len; if (acc >= ch) break; } return ch; }
+ // A segment is laid only when both ends and its midpoint lie within FTG_STRAIGHT_M (15 m, the
+ // straight pitch, well inside the 35 m span radius) of one cleared route; otherwise the whole
+ // network would light up.
+ void sh(double la1, double lo1, double la2, double lo2) { foreach (var pp in paths) { fj(pp, la1, lo1, out double d1, out _, out _); fj(pp, la2, lo2, out double d2, out _, out _); fj(pp, (la1 + la2) * 0.5, (lo1 + lo2) * 0.5, out double dm, out _, out _); if (Math.Max(dm, Math.Max(d1, d2)) <= FTG_STRAIGHT_M) { laid.Add(new double[] { la1, lo1, la2, lo2 }); return; } } }
+ // The route itself from chainage a to b, vertex by vertex. An end that abuts laid cover is pulled
+ // back half a pitch (FTG_CURVE_M) so the fill never doubles the light at the joint.
+ void sj(double[][] pp, double[] cum, double a, double b, bool aCov, bool bCov) { if (aCov) a += FTG_CURVE_M; if (bCov) b -= FTG_CURVE_M; if (b <= a) return; var pl = pp.ToList(); var q = PointAtArcLength(pl, cum, a); for (int i = 0; i < pp.Length; i++) { if (cum[i] <= a || cum[i] >= b) continue; laid.Add(new double[] { q.lat, q.lon, pp[i][0], pp[i][1] }); q = (pp[i][0], pp[i][1]); } var e = PointAtArcLength(pl, cum, b); laid.Add(new double[] { q.lat, q.lon, e.lat, e.lon }); }
+ // A light past a route's end (ahead of the terminus, within FTG_STRAIGHT_M either side of its
+ // outward line) is skipped unless it sits on a route, i.e. within half a pitch (FTG_CURVE_M) of one.
+ bool sl(double la, double lo) { foreach (var tm in terms) { double ex = (lo - tm[1]) * M_PER_DEG_LAT * cosr, ny = (la - tm[0]) * M_PER_DEG_LAT; if (ex * tm[2] + ny * tm[3] <= 0.0 || Math.Abs(ex * tm[3] - ny * tm[2]) > FTG_STRAIGHT_M) continue; foreach (var pp in paths) { fj(pp, la, lo, out double d, out _, out _); if (d <= FTG_CURVE_M) return false; } return true; } return false; }
+ // Fillet points take the same test as the straight lights.
+ bool sg(double la, double lo) { return sl(la, lo); }
  }
  
 
@@ -99,7 +115,10 @@ double[] windCap = null; var paths = _ftgCandPaths; if (paths != null && paths.C
 // A candidate turns on when any of its spans falls inside that path's window, with 2 m slack on
 // both ends unless a hold-bar cap sets the upper bound exactly. A path that has no window at all
 // forces the light on. Windows shorter than 0.5 m are ignored.
-foreach (var c in _ftgCand) { bool hard = selfConsistent && c.Spans.Count == 0 && !_ftgIdActive; foreach (var sp in c.Spans) { int pi = (int)sp[0]; if (!sn(pi)) continue; double[] winv = null; if (pcs != null && pi < pcs.Count && wins != null) wins.TryGetValue(pcs[pi], out winv); if (winv == null) { hard = true; break; } bool hasWC = windCap != null && pi < windCap.Length && windCap[pi] < 1e17; double hi = hasWC ? windCap[pi] : winv[1]; if (hi - winv[0] < 0.5) continue; if (sp[1] >= winv[0] - 2.0 && sp[1] <= hi + (hasWC ? 0.0 : 2.0)) { hard = true; break; } } if (hard && c.Pl == null) { c.Pl = new Placement { Id = "ftg", Link = "ftg", IsFtg = true, IsUni = true, Lat = c.Lat, Lon = c.Lon, Hdg = c.Hdg }; c.Pl2 = new Placement { Id = "ftg", Link = "ftg", IsFtg = true, IsUni = true, Lat = c.Lat, Lon = c.Lon, Hdg = (c.Hdg + 180.0) % 360.0 }; _placements.Add(c.Pl); _placements.Add(c.Pl2); b += 2; } else if (!hard && c.Pl != null) { var p1 = c.Pl, p2 = c.Pl2; c.Pl = null; c.Pl2 = null; QueueRemove(p1); _placements.Remove(p1); r++; if (p2 != null) { QueueRemove(p2); _placements.Remove(p2); r++; } } } if (b + r > 0) LogDbg($"ftg bubble: +{b}/-{r} lights");
+foreach (var c in _ftgCand) { bool hard = selfConsistent && c.Spans.Count == 0 && !_ftgIdActive; foreach (var sp in c.Spans) { int pi = (int)sp[0]; if (!sn(pi)) continue; double[] winv = null; if (pcs != null && pi < pcs.Count && wins != null) wins.TryGetValue(pcs[pi], out winv); if (winv == null) { hard = true; break; } bool hasWC = windCap != null && pi < windCap.Length && windCap[pi] < 1e17; double hi = hasWC ? windCap[pi] : winv[1]; if (hi - winv[0] < 0.5) continue; if (sp[1] >= winv[0] - 2.0 && sp[1] <= hi + (hasWC ? 0.0 : 2.0)) { hard = true; break; } } if (hard && c.Pl == null) { c.Pl = new Placement { Id = "ftg", Link = "ftg", IsFtg = true, IsUni = true, Lat = c.Lat, Lon = c.Lon, Hdg = c.Hdg }; c.Pl2 = new Placement { Id = "ftg", Link = "ftg", IsFtg = true, IsUni = true, Lat = c.Lat, Lon = c.Lon, Hdg = (c.Hdg + 180.0) % 360.0 }; _placements.Add(c.Pl); _placements.Add(c.Pl2); b += 2; } else if (!hard && c.Pl != null) { Placement p1 = c.Pl, p2 = c.Pl2; c.Pl = null; c.Pl2 = null; QueueRemove(p1); _placements.Remove(p1); r++; if (p2 != null) { QueueRemove(p2); _placements.Remove(p2); r++; } } } if (b + r > 0) LogDbg($"ftg bubble: +{b}/-{r} lights");
+ // Path i counts only when it was built from the revision token the server now expects for its
+ // callsign; without expected tokens (paths embedded in the reply) every path counts.
+ bool sn(int i) { return expected == null || (pcs != null && i < pcs.Count && _ftgCandTokens != null && i < _ftgCandTokens.Count && expected.TryGetValue(pcs[i], out var tok) && tok == _ftgCandTokens[i]); }
  }
  
 

@@ -24,6 +24,20 @@ namespace DalvaNo
             string S(string v) => (v ?? "").Trim();
             string desig(int d) => d == 1 ? "L" : d == 2 ? "R" : d == 3 ? "C" : "";
             JArray LatLon(double lat, double lon) => new JArray(Math.Round(lat, 7), Math.Round(lon, 7));
+            JArray et((double lat, double lon) p) => LatLon(p.lat, p.lon);
+            // Newtonsoft writes NaN and infinity as bare tokens, which is not JSON, so a
+            // non-finite value goes out as null.
+            JToken ew(double v, int digits) => double.IsNaN(v) || double.IsInfinity(v) ? JValue.CreateNull() : new JValue(Math.Round(v, digits));
+            // A slot the sim never filled is still the default struct and goes out as null.
+            JToken fa(FacPavement p) => p.Equals(default(FacPavement)) ? null
+                : new JObject { ["length"] = ew(p.length, 1), ["width"] = ew(p.width, 1), ["enable"] = p.enable };
+            JToken fb(FacApproachLights a) => a.Equals(default(FacApproachLights)) ? null
+                : new JObject { ["system"] = a.system, ["strobes"] = a.strobeCount, ["end"] = a.hasEndLights,
+                    ["reil"] = a.hasReilLights, ["tdz"] = a.hasTouchdownLights, ["onGround"] = a.onGround, ["enable"] = a.enable,
+                    ["offset"] = ew(a.offset, 1), ["spacing"] = ew(a.spacing, 1), ["slope"] = ew(a.slope, 2) };
+            JToken fc(FacVasi v) => v.Equals(default(FacVasi)) ? null
+                : new JObject { ["type"] = v.type, ["biasX"] = ew(v.biasX, 1), ["biasZ"] = ew(v.biasZ, 1),
+                    ["spacing"] = ew(v.spacing, 1), ["angle"] = ew(v.angle, 2) };
             try
             {
                 // Nothing is written until the facility data for a finished airport with at least

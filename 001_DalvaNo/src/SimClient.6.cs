@@ -371,6 +371,40 @@ namespace DalvaNo
             string aIndB = LitTitle("AmberB", 8, EffFtgBright);
             string gSpill = LitTitle("GreenB", SPILL_FTG, EffFtgBright);
             bool bidiDead = BidiDead;
+            // Whether a lead light shows. The server's lead plan holds -1 for a switched line,
+            // which follows its status like a bar (or a test / manual toggle), and N >= 0 for a
+            // static line, whose first N lights stay on whatever the status. Without a plan key
+            // every line is switched. An excluded line never shows; the cut (live) and the cap
+            // (plan) drop every light from index N on.
+            bool leadVis(Placement p)
+            {
+                if (leadExcl.Contains(p.Id)) return false;
+                if (leadCut.TryGetValue(p.Id, out int cut) && p.NodeIdx >= cut) return false;
+                if (leadMax.TryGetValue(p.Id, out int maxN) && p.NodeIdx >= maxN) return false;
+                int plan;
+                if (!haveLp || !leadPlan.TryGetValue(p.Id, out plan)) plan = -1;
+                bool sw = (gateOn && st.TryGetValue(p.Id, out bool on) && on) || TestAll || _manual.Contains(p.Id);
+                return sw || (plan >= 0 && p.NodeIdx < plan);
+            }
+            // Fixture bodies and inbound lead lights show while their bar is actively managed
+            // (gate on, server live, a controller online, the bar not listed unmanaged); otherwise
+            // only as a put-back of what the removals took out, under the same dark rule and ring
+            // as ApplyFtgPutback (PutbackRadiusM, 3000 = unlimited).
+            bool gateEwShow(Placement p)
+            {
+                if (ContribMode || TestAll) return true;
+                string bar = p.IsLead ? p.Rwy : p.Id;
+                if (gateOn && !srvStale && !noCtrl && !(haveUnmg && unmanaged.Contains(bar))) return true;
+                return removalsActive && !pbDark && (ringM == 0 || !rHave || Haversine(rLat, rLon, p.Lat, p.Lon) <= ringM);
+            }
+            // An inbound uni light carries the two-way bulb for itself and its outbound twin only
+            // when both show and the carrier can be created now; a dead two-way title turns
+            // carrying off.
+            bool leadAdmit(Placement p)
+            {
+                return !bidiDead && p.IsUni && p.Twin != null && leadVis(p) && leadVis(p.Twin)
+                    && gateEwShow(p) && GateOpenFor(p);
+            }
             int createdThis = 0, removedThis = 0, fogCreated = 0, fogRemoved = 0, fogCap = (ContribMode || TestAll) ? 96 : (SpawnRate == "fast" ? 96 : (SpawnRate == "smooth" ? 12 : REPROBE_CHUNK));
             // Pass 0 handles everything except lead and ftg lights, in placement order. Pass 1
             // handles only lead and ftg lights, in the distance order from GreenOrder.
