@@ -23,9 +23,7 @@ namespace DalvaNo.Stubs
         public string Path { get; internal set; }
         // Raw query without '?', "" when none.
         public string Query { get; internal set; }
-        public string PathAndQuery { get { return Query.Length > 0 ? Path + "?" + Query : Path; } }
         public string IfNoneMatch { get; internal set; }
-        public Dictionary<string, string> Headers { get; internal set; }
         public string Body { get; internal set; }
         // The reply the stand-in gave.
         public int Status { get; internal set; }
@@ -151,13 +149,11 @@ namespace DalvaNo.Stubs
                 var rq = ctx.Request;
                 string body;
                 using (var sr = new StreamReader(rq.InputStream, Encoding.UTF8)) body = sr.ReadToEnd();
-                var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (string k in rq.Headers.AllKeys) headers[k] = rq.Headers[k];
                 string raw = rq.RawUrl ?? "/";
                 int q = raw.IndexOf('?');
                 var rec = new StubRequest { Method = rq.HttpMethod.ToUpperInvariant(),
                     Path = q < 0 ? raw : raw.Substring(0, q), Query = q < 0 ? "" : raw.Substring(q + 1),
-                    IfNoneMatch = rq.Headers["If-None-Match"], Headers = headers, Body = body };
+                    IfNoneMatch = rq.Headers["If-None-Match"], Body = body };
 
                 Route route;
                 lock (_gate) route = Match(rec);

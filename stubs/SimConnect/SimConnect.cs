@@ -1,10 +1,9 @@
 // Stand-in for the MSFS SDK's managed SimConnect library (Microsoft.FlightSimulator.SimConnect.dll).
 // It does the simulator's part only as far as DalvaNo needs it: calls are booked, the sim's answers
 // wait in a queue until ReceiveMessage delivers them through the OnRecv* events, in order. The sim
-// itself answers an AICreateSimulatedObject with the new object's id (or, for a title it does not
-// have, with CREATE_OBJECT_FAILED) and reports objects it removes as "ObjectRemoved"; everything
-// else it would send (open, aircraft data, facility records, events, exceptions, quit) is queued
-// by the test through the Queue* methods. No flight model, no renderer.
+// itself answers an AICreateSimulatedObject with the new object's id and reports objects it removes
+// as "ObjectRemoved"; everything else it would send (open, aircraft data, facility records, quit) is
+// queued by the test through the Queue* methods. No flight model, no renderer.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -36,39 +35,21 @@ namespace Microsoft.FlightSimulator.SimConnect
             public SIMCONNECT_PERIOD Period;
             public SIMCONNECT_DATA_REQUEST_FLAG Flags;
         }
-        public class DataSet
-        {
-            public uint DefineId, ObjectId;
-            public object Data;
-        }
         public class FacilityRequest
         {
             public uint DefineId, RequestId;
             public string Icao, Region;
         }
-        public class ClientEvent
-        {
-            public uint ObjectId;
-            public string EventName;
-            public uint Data;
-        }
 
         // What the client did, for a test to read.
         public readonly Dictionary<uint, SimObject> Objects = new Dictionary<uint, SimObject>();
-        public readonly List<SimObject> Created = new List<SimObject>();
-        public readonly List<uint> Removed = new List<uint>();
         public readonly List<DataRequest> Requests = new List<DataRequest>();
-        public readonly List<DataSet> Sets = new List<DataSet>();
         public readonly List<FacilityRequest> FacilityRequests = new List<FacilityRequest>();
         public readonly List<string> FacilityDefinition = new List<string>();
-        public readonly List<ClientEvent> Transmitted = new List<ClientEvent>();
-        // Titles the sim does not have: creating one fails.
-        public readonly HashSet<string> UnknownTitles = new HashSet<string>();
         public bool Disposed;
 
         readonly Queue<Action> _queue = new Queue<Action>();
         readonly Dictionary<string, uint> _systemEvents = new Dictionary<string, uint>();
-        readonly Dictionary<uint, string> _clientEvents = new Dictionary<uint, string>();
         uint _packet;
         uint _nextObjectId = 1;
         uint _nextUid = 1;
@@ -127,18 +108,9 @@ namespace Microsoft.FlightSimulator.SimConnect
             _systemEvents[SystemEventName] = Id(EventID);
         }
 
-        public void MapClientEventToSimEvent(Enum EventID, string EventName)
-        {
-            Sent();
-            _clientEvents[Id(EventID)] = EventName;
-        }
+        public void MapClientEventToSimEvent(Enum EventID, string EventName) { Sent(); }
 
-        public void TransmitClientEvent(uint ObjectID, Enum EventID, uint dwData, Enum GroupID, SIMCONNECT_EVENT_FLAG Flags)
-        {
-            Sent();
-            _clientEvents.TryGetValue(Id(EventID), out string name);
-            Transmitted.Add(new ClientEvent { ObjectId = ObjectID, EventName = name, Data = dwData });
-        }
+        public void TransmitClientEvent(uint ObjectID, Enum EventID, uint dwData, Enum GroupID, SIMCONNECT_EVENT_FLAG Flags) { Sent(); }
 
         public void AddToDataDefinition(Enum DefineID, string DatumName, string UnitsName, SIMCONNECT_DATATYPE DatumType, float fEpsilon, uint DatumID) { Sent(); }
 
@@ -150,23 +122,13 @@ namespace Microsoft.FlightSimulator.SimConnect
             Requests.Add(new DataRequest { RequestId = Id(RequestID), DefineId = Id(DefineID), ObjectId = ObjectID, Period = Period, Flags = Flags });
         }
 
-        public void SetDataOnSimObject(Enum DefineID, uint ObjectID, SIMCONNECT_DATA_SET_FLAG Flags, object pDataSet)
-        {
-            Sent();
-            Sets.Add(new DataSet { DefineId = Id(DefineID), ObjectId = ObjectID, Data = pDataSet });
-        }
+        public void SetDataOnSimObject(Enum DefineID, uint ObjectID, SIMCONNECT_DATA_SET_FLAG Flags, object pDataSet) { Sent(); }
 
         public void AICreateSimulatedObject(string szContainerTitle, SIMCONNECT_DATA_INITPOSITION InitPos, Enum RequestID)
         {
             uint send = Sent();
-            if (UnknownTitles.Contains(szContainerTitle))
-            {
-                QueueException((uint)SIMCONNECT_EXCEPTION.CREATE_OBJECT_FAILED, send, 1);
-                return;
-            }
             var o = new SimObject { ObjectId = _nextObjectId++, Title = szContainerTitle, Init = InitPos, RequestId = Id(RequestID), SendId = send };
             Objects[o.ObjectId] = o;
-            Created.Add(o);
             var m = new SIMCONNECT_RECV_ASSIGNED_OBJECT_ID { dwRequestID = o.RequestId, dwObjectID = o.ObjectId };
             Queue(() => OnRecvAssignedObjectId?.Invoke(this, m));
         }
@@ -174,7 +136,6 @@ namespace Microsoft.FlightSimulator.SimConnect
         public void AIRemoveObject(uint ObjectID, Enum RequestID)
         {
             Sent();
-            Removed.Add(ObjectID);
             if (Objects.Remove(ObjectID)) QueueObjectRemoved(ObjectID);
         }
 
@@ -205,26 +166,6 @@ namespace Microsoft.FlightSimulator.SimConnect
         {
             var m = new SIMCONNECT_RECV();
             Queue(() => OnRecvQuit?.Invoke(this, m));
-        }
-
-        public void QueueException(uint exception, uint sendId, uint index)
-        {
-            var m = new SIMCONNECT_RECV_EXCEPTION { dwException = exception, dwSendID = sendId, dwIndex = index };
-            Queue(() => OnRecvException?.Invoke(this, m));
-        }
-
-        // A system event the client subscribed to by name ("Sim", ...); unsubscribed ones are not sent.
-        public void QueueEvent(string systemEventName, uint data)
-        {
-            if (!_systemEvents.TryGetValue(systemEventName, out uint id)) return;
-            var m = new SIMCONNECT_RECV_EVENT { uEventID = id, dwData = data };
-            Queue(() => OnRecvEvent?.Invoke(this, m));
-        }
-
-        // The sim takes an object away by itself.
-        public void RemoveObjectBySim(uint objectId)
-        {
-            if (Objects.Remove(objectId)) QueueObjectRemoved(objectId);
         }
 
         void QueueObjectRemoved(uint objectId)
