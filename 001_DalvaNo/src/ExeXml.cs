@@ -9,6 +9,9 @@ namespace DalvaNo {
     internal static class ExeXml {
         const string EntryName = "DalvaNo MSFS";
 
+        // .NET has code page 1252 (the launch list's declared encoding) only once this provider is registered.
+        static ExeXml() { System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance); }
+
         // Microsoft Store package folder names (pre-2024 / 2024).
         static readonly string[] StorePkgs = {
             "Microsoft.FlightSimulator_8wekyb3d8bbwe",

@@ -155,7 +155,7 @@ namespace DalvaNo.Tests
         }
 
         // Job 9: the entry is added to the exe.xml of every MSFS config folder (a new file, or an
-        // existing one keeping its other add-ons) and removed again; a file that is not a launch
+        // existing Windows-1252 one keeping its other add-ons) and removed again; a file that is not a launch
         // list is left alone.
         [Fact]
         public void StartWithSimEntryAddedAndRemoved()
@@ -163,7 +163,7 @@ namespace DalvaNo.Tests
             string d2020 = Path.Combine(TestEnv.AppData, "Microsoft Flight Simulator");
             string d2024 = Path.Combine(TestEnv.AppData, "Microsoft Flight Simulator 2024");
             string x2020 = Path.Combine(d2020, "exe.xml"), x2024 = Path.Combine(d2024, "exe.xml");
-            string other = "<?xml version=\"1.0\"?><SimBase.Document Type=\"Launch\" version=\"1,0\"><Launch.Addon>"
+            string other = "<?xml version=\"1.0\" encoding=\"Windows-1252\"?><SimBase.Document Type=\"Launch\" version=\"1,0\"><Launch.Addon>"
                 + "<Name>Other</Name><Path>C:\\other.exe</Path></Launch.Addon></SimBase.Document>";
             IEnumerable<string> Names(string f)
             {
