@@ -211,6 +211,7 @@ public partial class SimClient
         SyncFtgWin();
         ApplyFtgDraft();
         DarkTick();
+        ComputeAutoLevel();
         ApplyFtgPutback();
         // camera fallback: once connected >20 s with no camera signal and position is
         // flowing, treat the flight as running; wait 2 s after an OUT signal first

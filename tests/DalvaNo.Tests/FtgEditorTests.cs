@@ -252,6 +252,12 @@ namespace DalvaNo.Tests
                 Assert.Equal(30, c.EffBright);   // no light sample yet: time of day still decides
                 h.Sim.QueueSimObjectData((uint)REQ.LightTest, new LightData { autoBright = 0.5, ambient = 0.5 });
                 h.Until(() => onlyGlow("DalvaNo Glow 50"), "glow at the sensor's 50");
+                // A change inside the settle time is held, then taken by a later Pump with no new sample.
+                h.Sim.QueueSimObjectData((uint)REQ.LightTest, new LightData { autoBright = 0.9, ambient = 0.9 });
+                h.Until(() => c.AutoBright == 0.9, "second sample in");
+                Assert.Equal(50, c.EffBright);
+                SimHarness.SetField(c, "_autoLastChangeMs", Environment.TickCount - 11000);
+                h.Until(() => onlyGlow("DalvaNo Glow"), "held level taken once settled");
             }
         }
     }
