@@ -498,7 +498,12 @@ namespace DalvaNo
                     if (_sceneryIndex.Count > 0) _sceneryEverLoaded = true;
                     // 2.28 CANDIDATES: every active package mapping this ICAO, in detection order
                     // (first = the winner). The owner picks the one they fly; adopted via AdoptCandidateTitle
-                    if (_sceneryIndex.TryGetValue(icao, out var cands) && cands.Count > 0)
+                    // A package found only by a .bgl file name (rank 0) counts when its scenery declares this airport.
+                    double refLat, refLon;
+                    lock (_posLock) { refLat = _aptRefValid ? _aptRefLat : double.NaN; refLon = _aptRefValid ? _aptRefLon : double.NaN; }
+                    List<string[]> cands = _sceneryIndex.TryGetValue(icao, out var all)
+                        ? all.Where(c => c[5] != "0" || BglScan.Defines(c[7], icao, refLat, refLon)).ToList() : null;
+                    if (cands != null && cands.Count > 0)
                     {
                         SceneryCandidates = new List<string[]>(cands);
                         var first = cands[0];

@@ -36,7 +36,7 @@ namespace DalvaNo
                     string major_ = !string.IsNullOrWhiteSpace(title) ? title : folder;
                     // Only Community packages get the slower .bgl scan; Official and Marketplace
                     // packages are indexed by title and folder alone.
-                    bool deep = pkg.IndexOf("\\Community", StringComparison.OrdinalIgnoreCase) >= 0;
+                    bool deep = pkg.IndexOf(System.IO.Path.DirectorySeparatorChar + "Community", StringComparison.OrdinalIgnoreCase) >= 0;
                     foreach (var (icao, mark) in IcaosForPackage(pkg, deep, title))
                         foreach (string k in AliasIcao(icao) != icao ? new[] { icao, AliasIcao(icao) } : new[] { icao })
                         {
