@@ -86,6 +86,10 @@ namespace DalvaNo
             SyncPublishers();
             TestAllToggle.IsChecked = _c.TestAll;
             ContribToggle.IsChecked = _c.ContribMode;
+            // The contribution controls act only in contribution mode; the editor can switch REL authoring too.
+            NextNodeBtn.IsEnabled = RelAuthorToggle.IsEnabled = RailsToggle.IsEnabled = _c.ContribMode;
+            RelAuthorToggle.IsChecked = _c.RelAuthoring;
+            RailsToggle.IsChecked = _c.ShowExclusionRails;
             EndTaxiBtn.IsEnabled = _c.TaxiSession;
             SetKeys(_c.ContribMode || _c.TaxiSession);
             _settings.HideOthersFtgSub.Text = _c.FtgOwnOnlyAt.Length > 0 ? "Own route only at " + _c.FtgOwnOnlyAt + " (vACC rule)" : "";
@@ -187,6 +191,9 @@ namespace DalvaNo
         private void Settings_Click(object s, RoutedEventArgs e) { _settings.Open(this); }
         private void TaxiMap_Click(object s, RoutedEventArgs e) { Browse(_c.TaxiEditorUrl(null)); }
         private void EndTaxi_Click(object s, RoutedEventArgs e) { _c.EndTaxiSession(); EndTaxiBtn.IsEnabled = false; }
+        private void NextNode_Click(object s, RoutedEventArgs e) { _c.CycleSelNode(); }
+        private void RelAuthor_Click(object s, RoutedEventArgs e) { _c.SetAuthorMode(RelAuthorToggle.IsChecked == true); }
+        private void Rails_Click(object s, RoutedEventArgs e) { _c.SetExclusionRails(RailsToggle.IsChecked == true); }
 
         private void Contrib_Click(object s, RoutedEventArgs e)
         {
@@ -260,6 +267,8 @@ namespace DalvaNo
             if (ExeXml.DetectedCount() == 0) { s.ExeXmlToggle.IsEnabled = false; s.ExeXmlHint.Text = "No MSFS config folder found"; }
             s.ExeXmlToggle.Click += (o, e) => { ExeXml.Set(s.ExeXmlToggle.IsChecked == true); s.ExeXmlToggle.IsChecked = ExeXml.Enabled(); };
             Flag(s.StartMinToggle, _c.StartMinimized, _c.SetStartMinimized);
+            Flag(s.SuppressSceneryToggle, _c.SuppressScenery, _c.SetSuppressScenery);
+            Flag(s.DetailedLogToggle, _c.LogLevelSetting == 0, b => _c.SetLogLevel(b ? 0 : 1));
             Bits(s.LightSpillToggle, s.LightSpillPopup, SimClient.SPILL_DEFAULT, () => _c.LightSpillMask, _c.SetLightSpillMask,
                 new[] { s.SpillBarChk, s.SpillThlChk, s.SpillRelChk, s.SpillLeadChk, s.SpillFtgChk },
                 new[] { SimClient.SPILL_BAR, SimClient.SPILL_THL, SimClient.SPILL_REL, SimClient.SPILL_LEAD, SimClient.SPILL_FTG });
