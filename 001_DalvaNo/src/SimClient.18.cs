@@ -32,9 +32,6 @@ namespace DalvaNo
                 _autoCal = pts.ToArray();
                 if (!_autoCalOk) Log("auto brightness: calibration in (" + pts.Count + " points)");
                 _autoCalOk = true;
-                // Light samples only come on change, so the level is worked out now rather than at
-                // the next sample.
-                ComputeAutoLevel();
             }
             catch (Exception e) { LogDbg("auto brightness: calibration fetch failed: " + e.Message); }
         }

@@ -43,21 +43,6 @@ namespace DalvaNo.Tests
             }.ToString());
         }
 
-        // A scenery/<ident>.bgl in a package holding one airport record of the given size with that ident.
-        static void Bgl(string pkg, string ident, int size)
-        {
-            byte[] b = new byte[92 + size];
-            void u32(int o, uint v) { BitConverter.GetBytes(v).CopyTo(b, o); }
-            uint val = 0;
-            foreach (char ch in ident) val = val * 38 + (uint)(char.IsDigit(ch) ? 2 + ch - '0' : 12 + ch - 'A');
-            u32(0, 0x19920201); u32(20, 1);                            // header, one section
-            u32(56, 3); u32(64, 1); u32(68, 76);                       // airport section, one subsection at 76
-            u32(80, 1); u32(84, 92); u32(88, (uint)size);             // one record at 92
-            b[92] = 0x56; u32(94, (uint)size); u32(132, val << 5);     // airport record, ident at +40
-            Directory.CreateDirectory(Path.Combine(pkg, "scenery"));
-            File.WriteAllBytes(Path.Combine(pkg, "scenery", ident + ".bgl"), b);
-        }
-
         // Job 4: the server names the airport, the client finds the active custom packages that
         // cover it (a manifest titled with the ICAO ranks above a folder named for it, a .bgl named
         // for it counts only when it declares the airport, an aircraft package does not count) and
@@ -70,9 +55,9 @@ namespace DalvaNo.Tests
             Package(root, Path.Combine("Community2024", "acme-heathrow"), "AIRPORT", "EGLL", "Acme Sim");
             Package(root, Path.Combine("Community", "plane"), "AIRCRAFT", "EGLL", "PlaneCo");
             Package(root, Path.Combine("Community", "regional"), "SCENERY", "UK Airfields", "PackCo");
-            Bgl(Path.Combine(root, "Community", "regional"), "EGLL", 64);
+            PartsTests.WriteBgl(Path.Combine(root, "Community", "regional"), "EGLL", new[] { PartsTests.Named("EGLL", 64) });
             Package(root, Path.Combine("Community", "heathrow-x"), "SCENERY", "Heathrow X", "BglCo");
-            Bgl(Path.Combine(root, "Community", "heathrow-x"), "EGLL", 4096);
+            PartsTests.WriteBgl(Path.Combine(root, "Community", "heathrow-x"), "EGLL", new[] { PartsTests.Named("EGLL") });
             SimClient.RootsHook = () => new List<(string, bool, bool)> { (root, false, true) };
             SimHarness.Serve("{\"icao\":\"EGLL\",\"holds\":[],\"status\":{}}");
             TestEnv.Server.Set("GET", "/api/scenery/publishers", "{\"publishers\":[\"Other\",\"ACME SIM\"]}");

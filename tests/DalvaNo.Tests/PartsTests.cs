@@ -254,9 +254,9 @@ namespace DalvaNo.Tests
         // ---- BGL ----
 
         // One airport record for the BGL writer: type 0x56 (named) or 0x113 (no ident), its size.
-        struct Apt { public ushort Type; public int Size; public string Icao; public double Lat, Lon; }
+        internal struct Apt { public ushort Type; public int Size; public string Icao; public double Lat, Lon; }
 
-        static Apt Named(string icao, int size = BglScan.DEFINE_MIN_BYTES) { return new Apt { Type = 0x56, Size = size, Icao = icao, Lat = 51.47, Lon = -0.45 }; }
+        internal static Apt Named(string icao, int size = BglScan.DEFINE_MIN_BYTES) { return new Apt { Type = 0x56, Size = size, Icao = icao, Lat = 51.47, Lon = -0.45 }; }
 
         static void Put32(byte[] b, int o, uint v) { BitConverter.GetBytes(v).CopyTo(b, o); }
 
@@ -270,7 +270,7 @@ namespace DalvaNo.Tests
 
         // The smallest BGL BglScan reads: the 56-byte header (magic, one section), one airport
         // section (type 3) with one 16-byte subsection entry, and the records back to back.
-        static string WriteBgl(string pkg, string name, Apt[] aps, uint magic = 0x19920201)
+        internal static string WriteBgl(string pkg, string name, Apt[] aps, uint magic = 0x19920201)
         {
             int recBytes = aps.Sum(a => a.Size);
             byte[] b = new byte[92 + recBytes];
