@@ -150,7 +150,7 @@ namespace DalvaNo
                 var id = (string)th["id"]; var thr = th["thr"];
                 if (!string.IsNullOrEmpty(id) && thr != null && thr.Type != JTokenType.Null)
                     thl.Add(new SrvThl { Id = id, Lat = (double)thr["lat"], Lon = (double)thr["lon"],
-                                          Hdg = th["hdg"] != null ? (double)th["hdg"] : 0 });
+                                          Hdg = (double?)th["hdg"] ?? 0 });
             }
 
             var thlLen = new Dictionary<string, int>();

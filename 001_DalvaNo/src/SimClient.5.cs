@@ -322,8 +322,8 @@ namespace DalvaNo
                 {
                     var lt = L.Lights[i];
                     // Normalizes any heading, negative included, into [0, 360): -30 gives ((-30 %
-                    // 360) + 540) % 360 = 330, and 400 gives 40.
-                    double hdg = ((lt.Item4 ? lt.Item3 : L.Face) % 360 + 540) % 360;
+                    // 360) + 360) % 360 = 330, and 400 gives 40.
+                    double hdg = ((lt.Item4 ? lt.Item3 : L.Face) % 360 + 360) % 360;
                     _placements.Add(new Placement { Id = L.Id, Rwy = L.Bar, Link = L.Out ? "leadout" : "lead",
                         IsLead = true, IsGlow = true, IsAmber = L.AmberAlt && i % 2 == 1,
                         IsLeadOut = L.Out, IsUni = L.Uni, NodeIdx = i, Lat = lt.Item1, Lon = lt.Item2, Hdg = hdg });

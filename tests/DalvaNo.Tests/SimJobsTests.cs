@@ -182,9 +182,13 @@ namespace DalvaNo.Tests
                 Assert.NotEmpty(Live(h, "Ihp", 51.468, -0.45));
                 // Lead plan: L1 capped at its first two lights, L2 static for its first light.
                 Assert.Equal(new[] { 51.4698, 51.4699 }, Live(h, "Green", 51.4698, -0.45).Select(o => Math.Round(o.Init.Latitude, 4)).OrderBy(x => x));
+                // Lead lights face their line's face (0 here).
+                Assert.All(Live(h, "Green"), o => Assert.Equal(0, o.Init.Heading, 3));
                 Assert.Equal(51.4699, Assert.Single(Live(h, "Green", 51.4698, -0.448)).Init.Latitude, 6);
 
-                TestEnv.Server.Set("GET", "/api/nearest", With(Near, "status", @"{""A1"":false,""THL-09L"":true,""REL-1"":true,""L1"":true}"));
+                // A THL heading sent as null is taken as 0 and does not stop the rest of the update.
+                TestEnv.Server.Set("GET", "/api/nearest", With(With(Near, "status", @"{""A1"":false,""THL-09L"":true,""REL-1"":true,""L1"":true}"),
+                    "thl", @"[{""id"":""THL-09L"",""thr"":{""lat"":51.4775,""lon"":-0.485},""hdg"":null}]"));
                 h.Until(() => Live(h, "Glow", 51.47, -0.449925).Count == 0, "A1 glow removed");
                 Assert.Equal(a1.Count, Live(h, "StopBar", 51.47, -0.449925).Count);
                 Assert.NotEmpty(Live(h, "RelGlow"));
