@@ -97,8 +97,9 @@ namespace DalvaNo
                         {
                             var act = System.Text.RegularExpressions.Regex.Match(a, @"active=""([^""]+)""");
                             var pri = System.Text.RegularExpressions.Regex.Match(a, @"priority=""(-?\d+)""");
-                            // an active value naming deactivated, disabled or notfound switches the entry off; anything else loads
-                            bool on = !act.Success || (act.Groups[1].Value.IndexOf("deact", StringComparison.OrdinalIgnoreCase) < 0
+                            // an active value of false, or naming deactivated, disabled or notfound, switches the entry off; anything else loads
+                            bool on = !act.Success || (!act.Groups[1].Value.Equals("false", StringComparison.OrdinalIgnoreCase)
+                                && act.Groups[1].Value.IndexOf("deact", StringComparison.OrdinalIgnoreCase) < 0
                                 && act.Groups[1].Value.IndexOf("disabl", StringComparison.OrdinalIgnoreCase) < 0
                                 && act.Groups[1].Value.IndexOf("notfound", StringComparison.OrdinalIgnoreCase) < 0);
                             // A missing or non-numeric priority becomes 0, the same priority as a

@@ -45,8 +45,8 @@ namespace DalvaNo.Tests
 
         // Job 4: the server names the airport, the client finds the active custom packages that
         // cover it (a manifest titled with the ICAO ranks above a folder named for it, a .bgl named
-        // for it counts only when it declares the airport, an aircraft package does not count) and
-        // takes the publisher the server knows for its creator.
+        // for it counts only when it declares the airport, an aircraft package and one switched off
+        // in Content.xml do not count) and takes the publisher the server knows for its creator.
         [Fact]
         public void DetectsSceneryPackageAndPublisher()
         {
@@ -58,6 +58,10 @@ namespace DalvaNo.Tests
             PartsTests.WriteBgl(Path.Combine(root, "Community", "regional"), "EGLL", new[] { PartsTests.Named("EGLL", 64) });
             Package(root, Path.Combine("Community", "heathrow-x"), "SCENERY", "Heathrow X", "BglCo");
             PartsTests.WriteBgl(Path.Combine(root, "Community", "heathrow-x"), "EGLL", new[] { PartsTests.Named("EGLL") });
+            Package(root, Path.Combine("Community", "egll-old"), "AIRPORT", "EGLL", "OldCo");
+            string content = Path.Combine(TestEnv.AppData, "Microsoft Flight Simulator 2024", "Content.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(content));
+            File.WriteAllText(content, "<Content>\n  <Package name=\"egll-old\" active=\"false\"/>\n</Content>");
             SimClient.RootsHook = () => new List<(string, bool, bool)> { (root, false, true) };
             SimHarness.Serve("{\"icao\":\"EGLL\",\"holds\":[],\"status\":{}}");
             TestEnv.Server.Set("GET", "/api/scenery/publishers", "{\"publishers\":[\"Other\",\"ACME SIM\"]}");
@@ -79,6 +83,7 @@ namespace DalvaNo.Tests
                 SimClient.RootsHook = null;
                 TestEnv.Server.Set("GET", "/api/scenery/publishers", "{\"publishers\":[]}");
                 Directory.Delete(root, true);
+                File.Delete(content);
             }
         }
 
