@@ -98,7 +98,7 @@ private void PublishFtgWindows(Dictionary<string, double[]> windows, Dictionary<
 private void SyncFtgWin() { int seq; Dictionary<string, double[]> wins; Dictionary<string, bool> status; Dictionary<string, string> bars, expected; lock (_srvLock){seq=_ftgWinSeq;wins=_ftgWins;expected=_ftgExpectedPathTokens;status=new Dictionary<string,bool>(_status);bars=new Dictionary<string,string>(_ftgHoldBars);}
  // The signature mixes each hold bar with its status, so a bar toggling forces a resync even when
  // the sequence is the same.
- int winSig = 0; foreach (var hb in bars) { status.TryGetValue(hb.Value, out bool hbr); winSig = winSig + hb.Key.GetHashCode() * SPILL_ALL + (hbr ? 1 : 2); } if (seq == _ftgWinApplied && winSig == _ftgWinStatSig) return;
+ int winSig = 0; foreach (var hb in bars) { status.TryGetValue(hb.Value, out bool hbr); winSig = (winSig * SPILL_ALL + hb.Key.GetHashCode()) * SPILL_ALL + (hbr ? 1 : 2); } if (seq == _ftgWinApplied && winSig == _ftgWinStatSig) return;
  _ftgWinApplied = seq; _ftgWinStatSig = winSig;
  
 if (_ftgCand.Count == 0) return; var pcs = _ftgCandCs; 

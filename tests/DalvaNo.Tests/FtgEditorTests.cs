@@ -115,6 +115,28 @@ namespace DalvaNo.Tests
             }
         }
 
+        // Job 7 hold bars: a route ends at its hold bar while that bar is lit; when one route's bar
+        // goes dark as another route's bar lights, the greens run on past the dark bar.
+        [Fact]
+        public void FollowTheGreens_RouteEndsAtItsLitHoldBar()
+        {
+            // A1 crosses BAW1's route 60 m east, B1 DLH2's route 90 m east; A1 lit or B1 lit.
+            JObject Node(double east, double north) { double[] p = P(east, north); return new JObject { ["lat"] = p[0], ["lon"] = p[1] }; }
+            JObject Bar(string id, double east, double north) { return new JObject { ["id"] = id, ["nodes"] = new JArray(Node(east, north - 10), Node(east, north + 10)) }; }
+            string Near(bool a1) { return new JObject { ["icao"] = "EGLL", ["holds"] = new JArray(Bar("A1", 60, 0), Bar("B1", 90, -40)), ["status"] = new JObject { ["A1"] = a1, ["B1"] = !a1 } }.ToString(); }
+            Srv.Set("GET", "/api/ftg/EGLL", "{\"active\":[\"BAW1\"],\"paths\":" + ROUTES
+                + ",\"windows\":{\"BAW1\":[0,200],\"DLH2\":[0,200]},\"holdBars\":{\"BAW1\":\"A1\",\"DLH2\":\"B1\"}}");
+            using (SimHarness h = Start(Near(true)))
+            {
+                h.Until(() => Live(h, "DalvaNo Green").Count > 0, "greens up to A1");
+                h.PumpUntil(() => false, 600);
+                Assert.InRange(Live(h, "DalvaNo Green").Max(East), 50.0, 62.0);
+
+                Srv.Set("GET", "/api/nearest", Near(false));
+                h.Until(() => Live(h, "DalvaNo Green").Max(East) > 115, "greens past the dark A1");
+            }
+        }
+
         // Job 7 respond errors: a 4xx verdict is final (one POST); a 5xx is sent again.
         [Fact]
         public void FtgRespond_VerdictFinal_ServerErrorRetried()
