@@ -71,7 +71,7 @@ namespace DalvaNo {
             // All detected configs must have it
             var dirs = SimConfigDirs();
             // False when no config folder is found, and also when any single detected exe.xml
-            // lacks the entry.
+            // lacks the entry or has it disabled.
             return dirs.Count > 0 && dirs.TrueForAll(d => HasEntry(Path.Combine(d, "exe.xml")));
         }
 
@@ -88,7 +88,9 @@ namespace DalvaNo {
             try {
                 if (!File.Exists(file)) return false;
                 var doc = LoadDoc(file);
-                return doc != null && FindOurAddon(doc) != null;
+                // An entry whose Disabled child says True is there but not launched.
+                var a = doc == null ? null : FindOurAddon(doc);
+                return a != null && !string.Equals(ChildText(a, "Disabled"), "True", StringComparison.OrdinalIgnoreCase);
             } catch { return false; }
         }
 

@@ -302,7 +302,7 @@ namespace DalvaNo
                 var body = new JObject { ["mode"] = m };
                 using (var content = new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json"))
                 using (var r = await Http.PostAsync(HOST + "/api/plugin/draft/" + _pairCode + "/plugin-mode", content))
-                    _authorModeSeq = -1; // re-read the editor's answer
+                    if (r.IsSuccessStatusCode) _authorModeSeq = -1; // re-read the editor's answer
             }
             catch { }
         }

@@ -35,14 +35,14 @@ namespace DalvaNo
                 var curSig = HoldsSig(holds);
                 lock (_sigLock)
                 {
-                    // An edit armed 10000 ms ago or more with no matching echo is given up: if the
-                    // server's signature is not the last one we armed, only the bars we armed are
-                    // handed back to the server's copy.
-                    if (_ownSigs.Count > 0 && (uint)(Environment.TickCount - _selfArmAt) >= 10000u)
+                    // An edit armed 10000 ms ago or more whose echo is not the server's signature is
+                    // given up: only the bars we armed are handed back to the server's copy. A late
+                    // echo of the last armed edit is still confirmed below.
+                    if (_ownSigs.Count > 0 && (uint)(Environment.TickCount - _selfArmAt) >= 10000u
+                        && curSig != _ownSigs[_ownSigs.Count - 1])
                     {
                         // NO ECHO inside the window: the server's current holds win
-                        if (curSig != _ownSigs[_ownSigs.Count - 1])
-                            serverWon = new List<string>(_armedBars); // drafts snap back: only those bars
+                        serverWon = new List<string>(_armedBars); // drafts snap back: only those bars
                         _ownSigs.Clear(); _armedBars.Clear(); selfCancel = true;
                     }
                     // With no pending own edits, the current server signature simply becomes the

@@ -66,7 +66,7 @@ public partial class SimClient
         // title yet, no detection busy, under 20 tries and at least 4 s apart.
         if (!string.IsNullOrEmpty(icao) && icao != _facIcaoDone) { Airport = icao; RequestFacility(icao); }
         else if (!string.IsNullOrEmpty(_facIcaoDone) && string.IsNullOrEmpty(SceneryTitle) && !_scyBusy && !_sceneryEverLoaded && _scyTries < 20
-                 && unchecked((uint)(Environment.TickCount - _scyRetryAt)) > 4000)
+                 && unchecked(Environment.TickCount - _scyRetryAt) > 4000)
         {
             _scyTries++;
             _scyRetryAt = Environment.TickCount;

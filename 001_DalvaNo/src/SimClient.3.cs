@@ -172,7 +172,7 @@ namespace DalvaNo
             // Capped at 12 so the counter cannot grow without bound across repeated removals.
             if (pl.RemovedN < 12) pl.RemovedN++;
             _remBatch++;
-            if (_remLogMs == 0) _remLogMs = Environment.TickCount | 1;       // anchor set FIRST - RemovedFlushTick reads it
+            _remLogMs = Environment.TickCount | 1;       // anchor moves with every removal - RemovedFlushTick reads it
             // Eight or more removals in one batch while the flight is running are taken as the sim
             // ending the flight.
             if (_remBatch >= 8 && _simRunning)

@@ -320,7 +320,7 @@ namespace DalvaNo
             {
                 // This only trims entries whose request id is more than 600 behind the current
                 // sequence, so pending send-to-request links from recent ticks survive the trim.
-                foreach (var ev in _bySend.Where(kv => kv.Key + 600 < _reqSeq).Select(kv => kv.Key).ToList())
+                foreach (var ev in _bySend.Where(kv => kv.Value + 600 < _reqSeq).Select(kv => kv.Key).ToList())
                     _bySend.Remove(ev);
             }
             bool gateOn = _vatConnected || ContribMode || _forceConn;

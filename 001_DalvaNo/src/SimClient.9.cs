@@ -465,7 +465,7 @@ namespace DalvaNo
                                 }
                                 // Clearing the key outside the lock makes the check below see a
                                 // mismatch and refetch.
-                                if (pathsChanged) _ftgNetKey = null;
+                                if (pathsChanged) { _ftgNetGen++; _ftgNetKey = null; }
                                 // The published network (segments + lane ids) is fetched in the
                                 // background and lands under the shared lock in one block; a
                                 // failed fetch leaves the previous snapshot untouched.
@@ -477,6 +477,7 @@ namespace DalvaNo
                                     netKey, Environment.TickCount, pathsChanged || ftgDecidableNow))
                                 {
                                     _ftgNetBusy = true;
+                                    int netGen = _ftgNetGen;
                                     _ = Task.Run(async () =>
                                     {
                                         try
@@ -561,8 +562,9 @@ namespace DalvaNo
                                             _ftgNetPubKey = netKey;
                                             // All four network fields are swapped together under
                                             // the lock, so the renderer never sees segments from
-                                            // one fetch with lanes from another.
-                                            lock (_srvLock) { _ftgNetKey = netKey; _ftgPubSegs = segs; _ftgPbSegs = pbSegs; _ftgPubById = byId; }
+                                            // one fetch with lanes from another. Paths that changed
+                                            // during the fetch leave the key unset, so it runs again.
+                                            lock (_srvLock) { _ftgNetKey = netGen == _ftgNetGen ? netKey : null; _ftgPubSegs = segs; _ftgPbSegs = pbSegs; _ftgPubById = byId; }
                                             _ftgRelayReq = true;
                                         }
                                         finally { _ftgNetBusy = false; }

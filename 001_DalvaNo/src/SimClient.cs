@@ -124,6 +124,7 @@ namespace DalvaNo
         public bool FtgFlareOnce;
         bool _ftgIdActive;
         string _ftgNetKey;
+        int _ftgNetGen;                           // bumped on every path change that clears _ftgNetKey
         volatile bool _ftgNetPub;
         volatile string _ftgNetPubKey;
         volatile bool _ftgNetBusy;                // a fetch is in flight (no stacking)

@@ -75,7 +75,7 @@ namespace DalvaNo
                 {
                     // 409 after one of our own attempts = the answer already landed (lost response),
                     // nothing to report.
-                    if (attempt > 0) return true;
+                    if (attempt > 0 && status == 409) return true;
                     // 409 on a FRESH accept = the request expired while we were
                     // dialling; the UI said "accepted" but nothing happened. Say so.
                     if (accept)
