@@ -9,6 +9,7 @@ namespace DalvaNo.VPilotBridge {
         bool _connected;
         string _callsign = "";
         Timer _beat;
+        readonly object _writeLock = new object();
         public string Name { get { return "DalvaNo Bridge"; } }
         static string StatusPath {
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -34,8 +35,10 @@ namespace DalvaNo.VPilotBridge {
             _connected = false; _callsign = ""; Write();
         }
         void Write() {
-            // Any write failure is swallowed; the next heartbeat retries.
-            try {
+            // One write at a time, each reading the state as it is then, so a heartbeat on the
+            // timer's thread cannot land a stale state after a disconnect. Any write failure is
+            // swallowed; the next heartbeat retries.
+            lock (_writeLock) try {
                 Directory.CreateDirectory(Path.GetDirectoryName(StatusPath));
                 long ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 // Backslashes and double quotes are removed so the hand-built JSON string stays
