@@ -43,7 +43,7 @@ namespace DalvaNo.Tests
             }.ToString());
         }
 
-        // Job 4: the server names the airport, the client finds the active custom packages that
+        // The server names the airport, the client finds the active custom packages that
         // cover it (a manifest titled with the ICAO ranks above a folder named for it, a .bgl named
         // for it counts only when it declares the airport, an aircraft package and one switched off
         // in Content.xml do not count) and takes the publisher the server knows for its creator.
@@ -115,7 +115,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 8: what the settings window sets is saved and a new client starts with it.
+        // What the settings window sets is saved and a new client starts with it.
         [Fact]
         public void SettingsPersistAcrossClients()
         {
@@ -164,7 +164,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 9: the entry is added to the exe.xml of every MSFS config folder (a new file, or an
+        // The entry is added to the exe.xml of every MSFS config folder (a new file, or an
         // existing Windows-1252 one keeping its other add-ons) and removed again; a file that is not a launch
         // list is left alone.
         [Fact]
@@ -215,7 +215,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 15: the log view gets the lines since its version, the whole ring when it is
+        // The log view gets the lines since its version, the whole ring when it is
         // behind (or new), and detailed lines only at level 0.
         [Fact]
         public void LogLinesSinceVersionAndLevel()
@@ -259,7 +259,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 16, the app's side: vpilot.json counts only when it says connected with a fresh
+        // On the app's side, vpilot.json counts only when it says connected with a fresh
         // heartbeat; stale, disconnected or missing is not connected; a half-written file is "unknown".
         [Fact]
         public void VatsimStatusFromVPilotFile()

@@ -10,8 +10,8 @@ using Xunit;
 
 namespace DalvaNo.Tests
 {
-    // Jobs 7 (follow-the-greens), 10 (contribution mode), 11 (taxi-network mapping) and 12
-    // (brightness), each driven through SimClient with the stand-in sim and server.
+    // Follow-the-greens, contribution mode, taxi-network mapping and
+    // brightness, each driven through SimClient with the stand-in sim and server.
     public class FtgEditorTests : IDisposable
     {
         static StubServer Srv { get { return TestEnv.Server; } }
@@ -63,7 +63,7 @@ namespace DalvaNo.Tests
             + "{\"n1\":\"2\",\"n2\":\"S\"},{\"n1\":\"F1\",\"n2\":\"F2\"}]}}";
         static readonly string ROUTES = "{\"BAW1\":" + Path(P(0, 0), P(130, 0)) + ",\"DLH2\":" + Path(P(0, -40), P(130, -40)) + "}";
 
-        // Job 7: ATC's request -> prompt -> accept posted; then the cleared route -> greens on it only.
+        // ATC's request -> prompt -> accept posted; then the cleared route -> greens on it only.
         [Fact]
         public void FollowTheGreens_RequestAcceptedThenGreensAlongOwnRoute()
         {
@@ -97,7 +97,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 7 rules: others' routes shown when HideOthersFtg is off, hidden again by the server's
+        // Others' routes are shown when HideOthersFtg is off, hidden again by the server's
         // own-route rule (ownOnly) during an active session.
         [Fact]
         public void FollowTheGreens_OthersRoutesFollowToggleAndOwnOnlyRule()
@@ -115,7 +115,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 7 hold bars: a route ends at its hold bar while that bar is lit; when one route's bar
+        // Hold bars: a route ends at its hold bar while that bar is lit; when one route's bar
         // goes dark as another route's bar lights, the greens run on past the dark bar.
         [Fact]
         public void FollowTheGreens_RouteEndsAtItsLitHoldBar()
@@ -137,7 +137,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 7 respond errors: a 4xx verdict is final (one POST); a 5xx is sent again.
+        // Respond errors: a 4xx verdict is final (one POST); a 5xx is sent again.
         [Fact]
         public void FtgRespond_VerdictFinal_ServerErrorRetried()
         {
@@ -162,7 +162,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 10: editor URL with a pair code; the draft -> node markers; a nudge -> plugin-holds POST.
+        // Editor URL with a pair code; the draft -> node markers; a nudge -> plugin-holds POST.
         [Fact]
         public void Contribution_DraftBecomesMarkers_NudgePushesMovedNode()
         {
@@ -197,7 +197,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 11: a taxi-map session pairs its cursor, the recorded trace reaches /api/ftg/trace and
+        // A taxi-map session pairs its cursor, the recorded trace reaches /api/ftg/trace and
         // the sim's facility layout reaches /api/msfs/facility.
         [Fact]
         public void TaxiMapping_TraceAndFacilityReachServer()
@@ -251,7 +251,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 12: glow titles by time of day without auto, then by the sim's light sensor through
+        // Glow titles by time of day without auto, then by the sim's light sensor through
         // the server's calibration.
         [Fact]
         public void Brightness_TimeOfDayThenLightSensor()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DalvaNo.Tests
 {
-    // The pure parts the jobs rest on: ladder and strip geometry, server-health timing, the FTG
+    // The pure parts the features rest on: ladder and strip geometry, server-health timing, the FTG
     // path cache and the BGL airport reader.
     public class PartsTests
     {
@@ -19,7 +19,7 @@ namespace DalvaNo.Tests
 
         static double North(IhpLayout.Pt p) { return p.Lat * M; }
 
-        // Job 17: the IHPs sit 1.5 m apart at the chosen centre, and the ladder's bars spread
+        // The IHPs sit 1.5 m apart at the chosen centre, and the ladder's bars spread
         // evenly from them out to both runway ends.
         [Fact]
         public void IhpLadderOnAKnownRunway()
@@ -69,7 +69,7 @@ namespace DalvaNo.Tests
             Assert.Empty(IhpLayout.Stations(new List<(double, double)> { (0, 0), (0, 0) }, null, 0.5));
         }
 
-        // Job 17: one strip per segment of a hold, centred on it, along its heading, 3 m wide;
+        // One strip per segment of a hold, centred on it, along its heading, 3 m wide;
         // the per-segment excl deltas grow the ends and sides (clamped to -3..12) and move the centre.
         [Fact]
         public void ExclusionStripsOnAKnownHold()

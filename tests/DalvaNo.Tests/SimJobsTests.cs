@@ -7,7 +7,7 @@ using Xunit;
 
 namespace DalvaNo.Tests
 {
-    // Jobs 2, 3, 5, 6 and 13: the client against the stand-in sim and server, as the main window
+    // The client against the stand-in sim and server, as the main window
     // drives it.
     public class SimJobsTests
     {
@@ -55,7 +55,7 @@ namespace DalvaNo.Tests
             return o.ToString();
         }
 
-        // Job 2: the client opens the sim by itself, follows the user aircraft, drops the link
+        // The client opens the sim by itself, follows the user aircraft, drops the link
         // when the sim quits, opens nothing while the sim process is gone, and reconnects once it
         // is back.
         [Fact]
@@ -90,7 +90,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 3: the sim's facility records for the airport the server names become the taxi-network
+        // The sim's facility records for the airport the server names become the taxi-network
         // snapshot; a new airport starts from empty lists.
         [Fact]
         public void FacilityRecordsBecomeTaxiNetSnapshot()
@@ -155,7 +155,7 @@ namespace DalvaNo.Tests
         // The snapshot the upload sends (no public path reads it outside an editor session).
         static FacSnap Snap(SimHarness h) { return SimHarness.GetField<FacSnap>(h.Client, "_facSnap"); }
 
-        // Job 5: the server's live state becomes objects in the sim with the right titles and
+        // The server's live state becomes objects in the sim with the right titles and
         // places; lead lights follow the lead plan; a bar switched off loses its glow.
         [Fact]
         public void ServerStateBecomesSimObjects()
@@ -195,7 +195,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 6: the status list rows and their lit state; a manual toggle, test all and all off
+        // The status list rows and their lit state; a manual toggle, test all and all off
         // drive the glows; an IHP bar is never toggled by hand.
         [Fact]
         public void BarListToggleTestAllAllOff()
@@ -232,7 +232,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 13: climbing above 1000 ft AGL takes the server-switched lights out (bar, THL, REL
+        // Climbing above 1000 ft AGL takes the server-switched lights out (bar, THL, REL
         // and IHP glows, switched lead lights).
         [Fact]
         public void LightsOutWhenAirborne()
@@ -247,7 +247,7 @@ namespace DalvaNo.Tests
             }
         }
 
-        // Job 13: a server that stops answering takes the lights out after the loss time; its
+        // A server that stops answering takes the lights out after the loss time; its
         // first answer after that brings them back.
         [Fact]
         public void LightsOutWhenServerLostAndBackWhenItAnswers()
