@@ -23,7 +23,7 @@ namespace DalvaNo {
         }
 
         static void LogFatal(string src, Exception ex) {
-            // 0.39.3: catch-path tracing so a swallowed failure is diagnosable, never new UI.
+            // Catch-path tracing so a swallowed failure is diagnosable, never new UI.
             try { File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalvaNo-MSFS.log"),
                 DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") + " [FATAL] " + src + ": " + (ex != null ? ex.ToString() : "unknown") + Environment.NewLine); } catch {}
         }

@@ -29,12 +29,12 @@ namespace DalvaNo {
         // folders, and per-user LocalCache folders under X:\WpSystem.
         static List<string> SimConfigDirs() {
             var dirs = new List<string>();
-            Action<string> tryAdd = z => {
+            Action<string> tryAdd = dir => {
                 // Folders without UserCfg.opt are ignored, and a path seen twice
                 // (case-insensitively) is added once.
-                try { if (!string.IsNullOrEmpty(z) && Directory.Exists(z)
-                        && File.Exists(Path.Combine(z, "UserCfg.opt"))
-                        && !dirs.Exists(d => string.Equals(d, z, StringComparison.OrdinalIgnoreCase))) dirs.Add(z); }
+                try { if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir)
+                        && File.Exists(Path.Combine(dir, "UserCfg.opt"))
+                        && !dirs.Exists(d => string.Equals(d, dir, StringComparison.OrdinalIgnoreCase))) dirs.Add(dir); }
                 catch {} };
 
             string roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -56,11 +56,11 @@ namespace DalvaNo {
                 if (!fixedDrive) continue;
                 string wpRoot = Path.Combine(drive.Name, "WpSystem");                 // X:\WpSystem
                 if (!Directory.Exists(wpRoot)) continue;
-                string[] news;
-                try { news = Directory.GetDirectories(wpRoot); } catch { continue; }
-                foreach (string nw in news)
+                string[] userDirs;
+                try { userDirs = Directory.GetDirectories(wpRoot); } catch { continue; }
+                foreach (string userDir in userDirs)
                     foreach (string pkg in StorePkgs)
-                        tryAdd(Path.Combine(nw, "AppData", "Local", "Packages", pkg, "LocalCache"));
+                        tryAdd(Path.Combine(userDir, "AppData", "Local", "Packages", pkg, "LocalCache"));
             }
             return dirs;
         }

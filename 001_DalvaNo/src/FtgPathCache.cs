@@ -28,8 +28,8 @@ namespace DalvaNo {
             // Embedded paths need no cache, so null separates this case from an empty token set.
             if (live["paths"] is JObject) return null;
             var tokens = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            var live2 = live["pathRev"] as JObject;
-            if (live2 != null) foreach (var pr in live2)
+            var pathRev = live["pathRev"] as JObject;
+            if (pathRev != null) foreach (var pr in pathRev)
                 if (pr.Value.Type == JTokenType.String && !string.IsNullOrEmpty((string)pr.Value))
                     tokens[pr.Key] = Epoch(live) + ":" + (string)pr.Value;
             return tokens;
@@ -51,12 +51,12 @@ namespace DalvaNo {
             if (wanted == null || have == null) yield break;
             var snapshot = cached["paths"] as JObject;
             if (snapshot == null) yield break;
-            foreach (var rev in snapshot) {
-                if (live["pathRev"] is JObject && (wanted[rev.Key] == null || wanted[rev.Key].Type != JTokenType.String))
+            foreach (var path in snapshot) {
+                if (live["pathRev"] is JObject && (wanted[path.Key] == null || wanted[path.Key].Type != JTokenType.String))
                     continue;
-                if (live["pathRev"] is JObject && have[rev.Key] != null && have[rev.Key].Type == JTokenType.String
-                    && !string.IsNullOrEmpty((string)wanted[rev.Key]) && (string)wanted[rev.Key] == (string)have[rev.Key])
-                    yield return rev;
+                if (live["pathRev"] is JObject && have[path.Key] != null && have[path.Key].Type == JTokenType.String
+                    && !string.IsNullOrEmpty((string)wanted[path.Key]) && (string)wanted[path.Key] == (string)have[path.Key])
+                    yield return path;
             }
         }
 

@@ -14,7 +14,7 @@ namespace DalvaNo
         /// Approximate metres per degree of latitude; longitude degrees are scaled by the cosine of
         /// the first node's latitude.
         /// </summary>
-        private const double M = 111320;
+        private const double M_PER_DEG_LAT = 111320;
 
         private sealed class Frame
         {
@@ -48,13 +48,13 @@ namespace DalvaNo
             int numNodes = nodes.Count;
             double lat0 = nodes[0].Item1;
             double lon0 = nodes[0].Item2;
-            double k = Math.Cos(lat0 * Math.PI / 180) * M;
+            double k = Math.Cos(lat0 * Math.PI / 180) * M_PER_DEG_LAT;
 
             Frame f = new Frame { Lat0 = lat0, Lon0 = lon0, K = k, X = new double[numNodes], Y = new double[numNodes], Seg = new double[numNodes - 1] };
 
             for (int i = 0; i < numNodes; i++)
             {
-                f.X[i] = (nodes[i].Item1 - lat0) * M;
+                f.X[i] = (nodes[i].Item1 - lat0) * M_PER_DEG_LAT;
                 f.Y[i] = (nodes[i].Item2 - lon0) * k;
             }
 
@@ -108,7 +108,7 @@ namespace DalvaNo
             double frac = F.Seg[segi] != 0 ? Math.Min(1, t / F.Seg[segi]) : 0;
             double dx = F.X[segi] + (F.X[segi + 1] - F.X[segi]) * frac;
             double dy = F.Y[segi] + (F.Y[segi + 1] - F.Y[segi]) * frac;
-            return new Pt { Lat = F.Lat0 + dx / M, Lon = F.Lon0 + dy / F.K, Seg = segi };
+            return new Pt { Lat = F.Lat0 + dx / M_PER_DEG_LAT, Lon = F.Lon0 + dy / F.K, Seg = segi };
         }
 
         /// <summary>A straight line of IHPs along the centreline at the given spacing (COUNT and SPACING_M when not positive), centred at the fractional centre and clamped to the runway so none runs off the end.</summary>

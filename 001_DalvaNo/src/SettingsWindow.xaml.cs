@@ -6,7 +6,7 @@ namespace DalvaNo
 {
     public partial class SettingsWindow : Window
     {
-        private static Brush B(byte r, byte g, byte b)
+        private static Brush FrozenBrush(byte r, byte g, byte b)
         {
             SolidColorBrush brush = new SolidColorBrush(Color.FromRgb(r, g, b));
             // The brushes are frozen because they are shared statics across windows, and a frozen
@@ -15,10 +15,10 @@ namespace DalvaNo
             return brush;
         }
 
-        private static readonly Brush White = B(230, 235, 242);
-        private static readonly Brush Grey = B(122, 134, 153);
-        private static readonly Brush TabOn = B(41, 53, 75);
-        private static readonly Brush TabOff = B(20, 26, 38);
+        private static readonly Brush White = FrozenBrush(230, 235, 242);
+        private static readonly Brush Grey = FrozenBrush(122, 134, 153);
+        private static readonly Brush TabOn = FrozenBrush(41, 53, 75);
+        private static readonly Brush TabOff = FrozenBrush(20, 26, 38);
 
         public SettingsWindow()
         {
