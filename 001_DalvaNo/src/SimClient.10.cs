@@ -75,11 +75,11 @@ namespace DalvaNo
                 }
                 try
                 {
-                    var A = new JArray();
+                    var points = new JArray();
                     // Points with four or more values keep their first four. Shorter points are
                     // sent as lat/lon only.
-                    foreach (var p in segments[segmentIndex]) A.Add(p.Length >= 4 ? new JArray(p[0], p[1], p[2], p[3]) : new JArray(p[0], p[1]));
-                    var cbody = new JObject { ["callsign"] = mycs, ["icao"] = ficao, ["code"] = code, ["platform"] = "msfs", ["publisher"] = publisher, ["pts"] = A };
+                    foreach (var p in segments[segmentIndex]) points.Add(p.Length >= 4 ? new JArray(p[0], p[1], p[2], p[3]) : new JArray(p[0], p[1]));
+                    var cbody = new JObject { ["callsign"] = mycs, ["icao"] = ficao, ["code"] = code, ["platform"] = "msfs", ["publisher"] = publisher, ["pts"] = points };
                     using (var r = await send("/api/ftg/trace", cbody.ToString()))
                     {
                         string body = await r.Content.ReadAsStringAsync();
@@ -145,7 +145,7 @@ namespace DalvaNo
         private async Task PollDraft()
         {
             if (string.IsNullOrEmpty(_pairCode)) return;
-            var j = JObject.Parse(await Http.GetStringAsync(HOST + "/api/plugin/draft/" + _pairCode + "?v=1.6.5"));
+            var j = JObject.Parse(await Http.GetStringAsync(HOST + "/api/plugin/draft/" + _pairCode + "?v=" + APP_VERSION));
             if (!((bool?)j["paired"] ?? false)) return;
             if ((bool?)j["ended"] ?? false) { ExitContribMode(); return; }
 
@@ -409,7 +409,7 @@ namespace DalvaNo
                 // connection or a failure is ignored.
                 _sc?.TransmitClientEvent(SimConnect.SIMCONNECT_OBJECT_ID_USER, EVT.FreezeAlt, 0,
                     (GRP)SimConnect.SIMCONNECT_GROUP_PRIORITY_HIGHEST,
-                    (Microsoft.FlightSimulator.SimConnect.SIMCONNECT_EVENT_FLAG)SPILL_FTG);
+                    SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
             } catch { }
             // Server-side bar state is replaced with empty collections rather than null, so
             // readers under the lock can enumerate it without checking.
@@ -485,10 +485,10 @@ namespace DalvaNo
             double fa = BarFaceForNode(hold, nodes, _selNodeIdx);
             if (double.IsNaN(fa)) return;
             double ar = fa * Math.PI / 180.0;
-            double sh = Math.Cos(ar), eh = Math.Sin(ar);
+            double cosFace = Math.Cos(ar), sinFace = Math.Sin(ar);
             // Rotates the (across, along) offset by the face. At face 0, across moves north and
             // along moves east. At face 90, along moves south and across moves east.
-            double northM = across * sh - along * eh, eastM = across * eh + along * sh;
+            double northM = across * cosFace - along * sinFace, eastM = across * sinFace + along * cosFace;
             var node = (JObject)nodes[_selNodeIdx];
             double plat = (double)node["lat"], plon = (double)node["lon"];
             double mdlon = M_PER_DEG_LAT * Math.Cos(plat * Math.PI / 180.0);

@@ -91,18 +91,18 @@ namespace DalvaNo
                 var nodes = NodesOf(h);
                 // Fewer than two usable nodes gives no lights, and the stored ihpLights key is
                 // then dropped rather than left stale.
-                var lights = nodes != null && nodes.Count >= 2 ? IhpLayout.Positions(nodes, 3, 1.5, CentreOf(h))
+                var lights = nodes != null && nodes.Count >= 2 ? IhpLayout.Positions(nodes, IhpLayout.COUNT, IhpLayout.SPACING_M, CentreOf(h))
                     : new List<IhpLayout.Pt>();
                 if (lights.Count == 0) { h.Remove("ihpLights"); return; }
                 var m = new Newtonsoft.Json.Linq.JArray();
                 // Coordinates are rounded to 7 decimals, with midpoints rounded away from zero,
                 // before they are stored.
-                foreach (var p in lights) m.Add(new Newtonsoft.Json.Linq.JArray(R7c(p.Lat), R7c(p.Lon)));
+                foreach (var p in lights) m.Add(new Newtonsoft.Json.Linq.JArray(Round7(p.Lat), Round7(p.Lon)));
                 h["ihpLights"] = m;
                 return;
             }
         }
-        static double R7c(double v) { return Math.Round(v, 7, MidpointRounding.AwayFromZero); }
+        static double Round7(double v) { return Math.Round(v, 7, MidpointRounding.AwayFromZero); }
         static bool IsAmberCapable(Newtonsoft.Json.Linq.JObject h)
         {
             var t = h["type"];
@@ -205,7 +205,7 @@ namespace DalvaNo
             List<SrvLead> curLeads; lock (_srvLock) curLeads = _srvLead;
             if (curLeads != null)
             {
-                var rl = curLeads.Where(L => L != null && L.Bar == barId).ToList();
+                var rl = curLeads.Where(lead => lead != null && lead.Bar == barId).ToList();
                 if (rl.Count > 0) BuildLead(rl);
             }
             if (_ezInd.Count > 0) _ezKey = null;   // placements changed: exclusion rectangle re-anchors
@@ -270,7 +270,7 @@ namespace DalvaNo
                     }
                     int t0 = Environment.TickCount;
                     int kind = -1, http = 0; string err = null; bool newer = false;
-                    for (int t = 1; t <= 3; t++)
+                    for (int t = 1; t <= PUSH_TRIES; t++)
                     {
                         kind = -1; http = 0; err = null;
                         try
@@ -288,9 +288,9 @@ namespace DalvaNo
                         // Retries only transient failures, at most 3 attempts and within about 5
                         // seconds. The unsigned cast keeps the elapsed time correct when TickCount
                         // wraps.
-                        if (kind != 0 || t == 3 || (uint)(Environment.TickCount - t0) >= 5000u) break;
+                        if (kind != 0 || t == PUSH_TRIES || (uint)(Environment.TickCount - t0) >= PUSH_BUDGET_MS) break;
                         // The back-off grows with each attempt: 300 ms, then 600 ms.
-                        await System.Threading.Tasks.Task.Delay(300 * t);
+                        await System.Threading.Tasks.Task.Delay(PUSH_BACKOFF_MS * t);
                         lock (_pushLock) newer = _pushNextBody != null;
                         // A newer body supersedes this one, so retrying it would only post stale
                         // data.
@@ -328,9 +328,9 @@ namespace DalvaNo
         static string NewPairCode()
         {
             // random nonce from a cryptographic generator, hex-encoded
-            var b = new byte[SPILL_FTG];
+            var b = new byte[16];
             using (var r = System.Security.Cryptography.RandomNumberGenerator.Create()) r.GetBytes(b);
-            var sb = new System.Text.StringBuilder(REPROBE_CHUNK);
+            var sb = new System.Text.StringBuilder(32);
             foreach (var x in b) sb.Append(x.ToString("x2"));
             return sb.ToString();
         }
@@ -348,24 +348,24 @@ namespace DalvaNo
                 }
                 return;
             }
-            double a, o, h, g; bool have;
-            lock (_posLock) { a = _lat; o = _lon; h = _hdg; g = _groundFt; have = _havePos; }
+            double lat, lon, h, g; bool have;
+            lock (_posLock) { lat = _lat; lon = _lon; h = _hdg; g = _groundFt; have = _havePos; }
             if (!have) return;
             if (_trcInd.Count == 0)
                 for (int k = 0; k <= 5; k++)
                 {
-                    var t = new Placement { Id = "trcind", Link = "trcind", IsNode = true, Lat = a, Lon = o, Hdg = 0 };
+                    var t = new Placement { Id = "trcind", Link = "trcind", IsNode = true, Lat = lat, Lon = lon, Hdg = 0 };
                     _placements.Add(t); _trcInd.Add(t);
                 }
             int live = 0;
             foreach (var t in _trcInd) if (t.ObjId != 0) live++;
             // Objects are re-teleported only after movement beyond the thresholds or a change in
             // how many objects are live, so newly created objects also get placed.
-            bool nudge = (_trcRefLive != live) || Math.Abs(a - _trcRefLat) > 1e-7 || Math.Abs(o - _trcRefLon) > 1e-7
-                         || Math.Abs(h - _trcRefHdg) > CENTRE_STEP_M || Math.Abs(g - _trcRefGnd) > 0.05;
+            bool nudge = (_trcRefLive != live) || Math.Abs(lat - _trcRefLat) > 1e-7 || Math.Abs(lon - _trcRefLon) > 1e-7
+                         || Math.Abs(h - _trcRefHdg) > 0.25 || Math.Abs(g - _trcRefGnd) > 0.05;
             for (int k = 0; k < _trcInd.Count; k++)
             {
-                var p = GeoOffset(a, o, h, k, 0.0);
+                var p = GeoOffset(lat, lon, h, k, 0.0);
                 var t = _trcInd[k]; t.Lat = p.Item1; t.Lon = p.Item2;
                 if (nudge && t.ObjId != 0 && _sc != null)
                 {
@@ -373,7 +373,7 @@ namespace DalvaNo
                     try { _sc.SetDataOnSimObject(DEF.Teleport, t.ObjId, SIMCONNECT_DATA_SET_FLAG.DEFAULT, td); } catch { }
                 }
             }
-            if (nudge) { _trcRefLat = a; _trcRefLon = o; _trcRefHdg = h; _trcRefGnd = g; _trcRefLive = live; }
+            if (nudge) { _trcRefLat = lat; _trcRefLon = lon; _trcRefHdg = h; _trcRefGnd = g; _trcRefLive = live; }
         }
 
         void PairBeaconTick()
@@ -388,7 +388,7 @@ namespace DalvaNo
             }
             if (!want) return;
             double lat, lon, h, g; bool have;
-            void Mk(Placement pl) { pl.Lat = lat; pl.Lon = lon; _placements.Add(pl); _colInd.Add(pl); }
+            void AddBeacon(Placement pl) { pl.Lat = lat; pl.Lon = lon; _placements.Add(pl); _colInd.Add(pl); }
             lock (_posLock) { lat = _lat; lon = _lon; h = _hdg; g = _groundFt; have = _havePos; }
             if (!have) return;
             if (_colInd.Count > 0 && _colGreen != _taxiSession)   // taxi whitelist flipped: rebuild the colour
@@ -404,32 +404,32 @@ namespace DalvaNo
                 for (int o = -20; o <= 20; o++)
                 {
                     if (o == 0) continue;
-                    if (_taxiSession) Mk(new Placement { Id = "paircol", Link = "paircol", IsFtg = true, NodeIdx = -1, AlongFt = o * 5 });
-                    Mk(new Placement { Id = "paircol", Link = "paircol", IsNode = true, NodeIdx = -1, AlongFt = o * 5 });
+                    if (_taxiSession) AddBeacon(new Placement { Id = "paircol", Link = "paircol", IsFtg = true, NodeIdx = -1, AlongFt = o * 5 });
+                    AddBeacon(new Placement { Id = "paircol", Link = "paircol", IsNode = true, NodeIdx = -1, AlongFt = o * 5 });
                 }
-                Mk(new Placement { Id = "paircol", Link = "paircol", IsNode = true, NodeIdx = -2, AlongFt = 0 });
-                foreach (int s in new int[] { -100, FTG_DAY_DEF })
+                AddBeacon(new Placement { Id = "paircol", Link = "paircol", IsNode = true, NodeIdx = -2, AlongFt = 0 });
+                foreach (int s in new int[] { -100, 100 })
                     for (int t = 3; t <= 12; t += 3)
-                        Mk(new Placement { Id = "paircol", Link = "paircol", IsNode = true, NodeIdx = t, AlongFt = s });
+                        AddBeacon(new Placement { Id = "paircol", Link = "paircol", IsNode = true, NodeIdx = t, AlongFt = s });
             }
             int alive = 0;
             foreach (var c in _colInd) if (c.ObjId != 0) alive++;
-            bool ch = (_colRefLive != alive) || Math.Abs(lat - _colRefLat) > 1e-7 || Math.Abs(lon - _colRefLon) > 1e-7
-                      || Math.Abs(h - _colRefHdg) > CENTRE_STEP_M || Math.Abs(g - _colRefGnd) > 0.05;
+            bool changed = (_colRefLive != alive) || Math.Abs(lat - _colRefLat) > 1e-7 || Math.Abs(lon - _colRefLon) > 1e-7
+                      || Math.Abs(h - _colRefHdg) > 0.25 || Math.Abs(g - _colRefGnd) > 0.05;
             foreach (var c in _colInd)
             {
                 var p = GeoOffset(lat, lon, h, c.AlongFt, 0);
                 c.Lat = p.Item1; c.Lon = p.Item2;
-                if (ch && c.ObjId != 0 && _sc != null)
+                if (changed && c.ObjId != 0 && _sc != null)
                 {
                     // For the NodeIdx 3..12 columns, the index is used as a height offset divided
                     // by FT above ground; other beacons sit at ground level.
-                    double yaw = c.IsNode && c.NodeIdx > 0 ? c.NodeIdx : 0;
-                    var td = new TeleportData { lat = p.Item1, lon = p.Item2, alt = g + yaw / FT, hdg = h };
+                    double heightM = c.IsNode && c.NodeIdx > 0 ? c.NodeIdx : 0;
+                    var td = new TeleportData { lat = p.Item1, lon = p.Item2, alt = g + heightM / FT, hdg = h };
                     try { _sc.SetDataOnSimObject(DEF.Teleport, c.ObjId, SIMCONNECT_DATA_SET_FLAG.DEFAULT, td); } catch { }
                 }
             }
-            if (ch) { _colRefLat = lat; _colRefLon = lon; _colRefHdg = h; _colRefGnd = g; _colRefLive = alive; }
+            if (changed) { _colRefLat = lat; _colRefLon = lon; _colRefHdg = h; _colRefGnd = g; _colRefLive = alive; }
         }
 
         void ExclusionZoneTick()
@@ -460,12 +460,12 @@ namespace DalvaNo
         // centre marker for the selected amber-capable bar, rebuilt whenever its nodes or centre change
         void CentreMarkerTick()
         {
-            string key = null; List<(double, double)> nodes = null; double? commit = null;
+            string key = null; List<(double, double)> nodes = null; double? ihpCentre = null;
             Newtonsoft.Json.Linq.JObject hold = null;
             if (ContribMode && !RelAuthoring && _draftHolds != null && !string.IsNullOrEmpty(_selBarId)
                 && (hold = FindBaseHold(_draftHolds, _selBarId)) != null && IsAmberCapable(hold)
                 && ((nodes = NodesOf(hold)) != null)) {
-                commit = CentreOf(hold);
+                ihpCentre = CentreOf(hold);
                 // The key includes the serialised nodes and centre, so any edit to either changes
                 // the key and moves the marker. \x1f is used as a field separator.
                 key = _selBarId + "\x1f" + hold["nodes"]?.ToString(Newtonsoft.Json.Formatting.None)
@@ -476,7 +476,7 @@ namespace DalvaNo
             if (key == null || key == _ihpMarkKey) return;
             _ihpMarkKey = key;
             IhpLayout.Pt pt; double centre;
-            if (!IhpLayout.CentrePoint(nodes, commit, out pt, out centre)) return;
+            if (!IhpLayout.CentrePoint(nodes, ihpCentre, out pt, out centre)) return;
             double face = BarFaceForNode(hold, hold["nodes"] as Newtonsoft.Json.Linq.JArray, pt.Seg);
             // The marker's heading is the bar's face turned 180 degrees and normalised to 0..360,
             // or 0 when the face is unknown.

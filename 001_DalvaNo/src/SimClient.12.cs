@@ -82,7 +82,7 @@ namespace DalvaNo
                 var marks = RectMarkers(rc, rc.Seg == 0, rc.Seg == lastSeg[rc.Id]);
                 // The budget is checked per whole rectangle: a rectangle is never drawn half, and
                 // everything from it onward counts as dropped. Rails mode raises the cap to 300.
-                if (placed + marks.Count > (_ezRails ? 300 : EZ_MAX_OBJ)) { dropped = rects.Count - z; break; }
+                if (placed + marks.Count > (_ezRails ? EZ_MAX_OBJ_RAILS : EZ_MAX_OBJ)) { dropped = rects.Count - z; break; }
                 foreach (var mk in marks)
                 {
                     var g = GeoOffset(rc.Lat, rc.Lon, rc.Heading, mk.along, mk.across);
@@ -105,7 +105,7 @@ namespace DalvaNo
             // Counts reflect only what was placed, e.g. 5 rectangles with 2 dropped shows "3
             // rectangles".
             _ezInfo = (rects.Count - dropped) + (rects.Count - dropped == 1 ? " rectangle · " : " rectangles · ") + placed + " markers"
-                + (dropped > 0 ? " (" + dropped + " past the " + (_ezRails ? 300 : EZ_MAX_OBJ) + "-object budget)" : "")
+                + (dropped > 0 ? " (" + dropped + " past the " + (_ezRails ? EZ_MAX_OBJ_RAILS : EZ_MAX_OBJ) + "-object budget)" : "")
                 + (_ezRails ? " · incl. lead-on rails" : railCount > 0 ? " · " + railCount + " lead-on rail(s) not drawn" : "");
             Log("exclusion zone: " + sel + " -> " + _ezInfo);
         }
@@ -234,7 +234,7 @@ namespace DalvaNo
         /// <summary>
         /// Exclusion offsets are held within -3..12.
         /// </summary>
-        static double ClampAuth(double v) { return Math.Min(12, Math.Max(-3, v)); }
+        static double ClampAuth(double v) { return Math.Min(ExcStrips.ExclDeltaMaxM, Math.Max(ExcStrips.ExclDeltaMinM, v)); }
         /// <summary>
         /// Round half up to two decimals, e.g. 1.234 -&gt; 1.23, 1.235 -&gt; 1.24 (subject to
         /// binary representation).
@@ -249,12 +249,12 @@ namespace DalvaNo
             if (it == null || (n = it["nodes"] as JArray) == null || n.Count < 2) return;
             // Values are written to the base hold, but a "__rev" twin with its own nodes supplies
             // the direction frame.
-            var aiModel = it; var ain = n; // the selected bar's own nodes give the edit frame
+            var frameHold = it; var frameNodes = n; // the selected bar's own nodes give the edit frame
             if (!sel.Equals((string)it["id"], StringComparison.Ordinal))
                 foreach (var x in dh) if ((string)x["id"] == sel)
-                    { var xb = x as JObject; if (xb != null && xb["nodes"] is JArray xn) { aiModel = xb; ain = xn; break; } }
+                    { var xb = x as JObject; if (xb != null && xb["nodes"] is JArray xn) { frameHold = xb; frameNodes = xn; break; } }
             // Edit frame = the bar's face axis; the arrows are turned into it.
-            double fFace = BarFaceForNode(aiModel, ain, 0);
+            double fFace = BarFaceForNode(frameHold, frameNodes, 0);
             if (double.IsNaN(fFace)) return;
             double fr = fFace * Math.PI / 180.0, fhx = Math.Cos(fr), fhy = Math.Sin(fr);
             // Rotate the arrow vector (across, along) into the face frame; fhx/fhy is the face
@@ -326,10 +326,10 @@ namespace DalvaNo
                 JToken ent = JValue.CreateNull();
                 if (e != null)
                 {
-                    double q = Cm(e[0]), r = Cm(e[1]), ll = Cm(e[2]), rr = Cm(e[3]);
+                    double a = Cm(e[0]), b = Cm(e[1]), ll = Cm(e[2]), rr = Cm(e[3]);
                     var o = new JObject();
                     // Zero values are omitted; an entry with none left becomes null.
-                    if (q != 0) o["a"] = q; if (r != 0) o["b"] = r; if (ll != 0) o["l"] = ll; if (rr != 0) o["r"] = rr;
+                    if (a != 0) o["a"] = a; if (b != 0) o["b"] = b; if (ll != 0) o["l"] = ll; if (rr != 0) o["r"] = rr;
                     if (o.Count > 0) ent = o;
                 }
                 exa.Add(ent);
@@ -362,9 +362,9 @@ namespace DalvaNo
             {
                 double len = 0;
                 for (int i = 0; i + 1 < _tracePts.Count; i++) len += Haversine(_tracePts[i][0], _tracePts[i][1], _tracePts[i + 1][0], _tracePts[i + 1][1]);
-                // Segments shorter than EZ_LEAD_STEP_M are discarded; the log text assumes that
-                // value is 10 m.
-                if (len >= EZ_LEAD_STEP_M)
+                // Segments shorter than 10 m are discarded; the log text below states the same
+                // limit.
+                if (len >= 10.0)
                 {
                     Log("trace: segment cut (" + _tracePts.Count + " pts, " + len.ToString("F0") + " m) - queued for upload");
                     // >3000-pt segments split
@@ -386,7 +386,7 @@ namespace DalvaNo
         {
             // Clearing _unpinAt keeps a pending timed unpin from firing again.
             _unpinAt = 0;
-            try { _sc?.TransmitClientEvent(SimConnect.SIMCONNECT_OBJECT_ID_USER, EVT.FreezeLatLon, 0, (GRP)SimConnect.SIMCONNECT_GROUP_PRIORITY_HIGHEST, (SIMCONNECT_EVENT_FLAG)SPILL_FTG); } catch { /* ignore */ }
+            try { _sc?.TransmitClientEvent(SimConnect.SIMCONNECT_OBJECT_ID_USER, EVT.FreezeLatLon, 0, (GRP)SimConnect.SIMCONNECT_GROUP_PRIORITY_HIGHEST, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY); } catch { /* ignore */ }
         }
         void DoCursorGoto(double lat, double lon)
         {
@@ -420,7 +420,7 @@ namespace DalvaNo
             if (!gHave) return; // no position -> cannot pin; refuse rather than move blind
             // With no face the user stands 15 m north and faces south.
             double hdg = double.IsNaN(face) ? 0 : face;
-            var o = GeoOffset(lat, lon, hdg, 15.0, 0); // 15 m out along the face
+            var o = GeoOffset(lat, lon, hdg, FOCUS_DIST_M, 0); // 15 m out along the face
             double freezeHdg = (hdg + 180.0) % 360.0; // looking back at the point
             try
             {
@@ -430,7 +430,7 @@ namespace DalvaNo
                     Pitch = 0, Bank = 0, Heading = freezeHdg, OnGround = 1, Airspeed = 0
                 };
                 _sc.SetDataOnSimObject(DEF.InitPos, SimConnect.SIMCONNECT_OBJECT_ID_USER, 0, init);
-                _sc.TransmitClientEvent(SimConnect.SIMCONNECT_OBJECT_ID_USER, EVT.FreezeLatLon, 1, (GRP)SimConnect.SIMCONNECT_GROUP_PRIORITY_HIGHEST, (SIMCONNECT_EVENT_FLAG)SPILL_FTG);
+                _sc.TransmitClientEvent(SimConnect.SIMCONNECT_OBJECT_ID_USER, EVT.FreezeLatLon, 1, (GRP)SimConnect.SIMCONNECT_GROUP_PRIORITY_HIGHEST, SIMCONNECT_EVENT_FLAG.GROUPID_IS_PRIORITY);
                 // TickCount arithmetic wraps; comparisons elsewhere use differences.
                 _unpinAt = Environment.TickCount + FOCUS_PIN_MS;
                 ArmFocusPasses(Environment.TickCount);
@@ -448,7 +448,7 @@ namespace DalvaNo
         void ArmAfterGoto(double fromLat, double fromLon, double lat, double lon, int now)
         {
             // only a jump of more than 100 m re-probes
-            if (Haversine(fromLat, fromLon, lat, lon) > 100)
+            if (Haversine(fromLat, fromLon, lat, lon) > GOTO_REPROBE_MIN_M)
                 ArmFocusPasses(now);
         }
         void FocusReprobeTick(int? now = null)
@@ -499,14 +499,14 @@ namespace DalvaNo
                 if (pl.ObjId == 0 || pl.Link == "paircol" || pl.Link == "trcind") continue;
                 // With the gate closed only lead-out leads are probed.
                 if (!(guardGate || pl.IsLead && pl.IsLeadOut)) continue;
-                if (!full && pl.Settled >= 2) continue;
+                if (!full && pl.Settled >= SETTLED_ENOUGH) continue;
                 if (myHave)
                 {
                     double sd = Haversine(myLat, myLon, pl.Lat, pl.Lon);
                     if (nearM > 0 && sd > nearM) continue;
                     // Distance in cm sits above the row index so sorting orders by distance, ties
                     // by index.
-                    pl.SweepKey = ((ulong)(sd * 100 < 4294967295d ? sd * 100 : 4294967295d) << REPROBE_CHUNK) | (uint)i; // distance in cm (clamped) above the row index
+                    pl.SweepKey = ((ulong)(sd * 100 < 4294967295d ? sd * 100 : 4294967295d) << 32) | (uint)i; // distance in cm (clamped) above the row index
                 }
                 _reprobeQueue.Add(pl);
             }

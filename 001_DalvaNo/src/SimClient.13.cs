@@ -52,7 +52,7 @@ namespace DalvaNo
                 if (!_reprobeAllSent) { _reprobeAllSent = true; _reprobeAllSentAt = tick; }
                 // Retire with a tail grace, so answers still in flight across a sweep boundary
                 // get used instead of being discarded.
-                if (_reprobeOutstanding > 0 && (uint)(tick - _reprobeAllSentAt) < 2000u)
+                if (_reprobeOutstanding > 0 && (uint)(tick - _reprobeAllSentAt) < REPROBE_DRAIN_MS)
                     return;
                 // Silence belt: with a running sim and evidence of traffic (answers this sweep,
                 // or exceptions since the sweep started), each unanswered marker gets a strike;
@@ -64,7 +64,7 @@ namespace DalvaNo
                     // Anything still in _reprobeReq was never answered this sweep; answered
                     // requests are expected to have been removed from it.
                     foreach (var pl in _reprobeReq.Values)
-                        if (pl.ObjId != 0 && ++pl.ProbeMiss >= 3) { dropped++; QueueRemove(pl); }
+                        if (pl.ObjId != 0 && ++pl.ProbeMiss >= PROBE_MISS_DEAD) { dropped++; QueueRemove(pl); }
                     if (dropped > 0)
                         Log("silence belt: " + dropped + " object(s) ignored 3 probe sweeps - presumed dead, rebuilding");
                 }
@@ -348,7 +348,7 @@ namespace DalvaNo
                 if (_ownSigs.Count == 0 || _ownSigs[_ownSigs.Count - 1] != nowSig) _ownSigs.Add(nowSig);
                 // Index 0 is kept when trimming, so the head entry seeded from the last server
                 // sighting stays while the oldest of our own writes falls out first.
-                if (_ownSigs.Count > SPILL_FTG) _ownSigs.RemoveAt(1);
+                if (_ownSigs.Count > 16) _ownSigs.RemoveAt(1);
                 // The bounded echo wait starts at arm time.
                 _selfArmAt = Environment.TickCount;
             }

@@ -38,7 +38,7 @@ namespace DalvaNo
                     // An edit armed 10000 ms ago or more whose echo is not the server's signature is
                     // given up: only the bars we armed are handed back to the server's copy. A late
                     // echo of the last armed edit is still confirmed below.
-                    if (_ownSigs.Count > 0 && (uint)(Environment.TickCount - _selfArmAt) >= 10000u
+                    if (_ownSigs.Count > 0 && (uint)(Environment.TickCount - _selfArmAt) >= SELF_ARM_MS
                         && curSig != _ownSigs[_ownSigs.Count - 1])
                     {
                         // NO ECHO inside the window: the server's current holds win
@@ -130,8 +130,8 @@ namespace DalvaNo
             if (st != null) foreach (var p in st.Properties()) status[p.Name] = (bool)p.Value;
 
             var ihp = new Dictionary<string, bool>();
-            var i = d["ihp"] as JObject;
-            if (i != null) foreach (var p in i.Properties()) ihp[p.Name] = (bool)p.Value;
+            var ihpObj = d["ihp"] as JObject;
+            if (ihpObj != null) foreach (var p in ihpObj.Properties()) ihp[p.Name] = (bool)p.Value;
 
             var inop = new HashSet<string>();
             var io = d["inop"] as JArray;
@@ -211,16 +211,16 @@ namespace DalvaNo
             var lpl = d["leadPlan"] as JArray;
             if (lpl != null) foreach (var t2 in lpl)
             {
-                string lpl_id = null;
+                string planId = null;
                 try {
-                    lpl_id = (string)t2["id"]; if (string.IsNullOrEmpty(lpl_id)) continue;
+                    planId = (string)t2["id"]; if (string.IsNullOrEmpty(planId)) continue;
                     bool isStatic = (((string)t2["mode"]) ?? "sw") == "st";
                     // Static mode stores staticN (0 if absent); switched mode, the default, stores
                     // -1.
-                    leadPlan[lpl_id] = isStatic ? (t2["staticN"] != null ? (int)t2["staticN"] : 0) : -1;
-                    if (t2["maxN"] != null && t2["maxN"].Type != JTokenType.Null) leadMaxN[lpl_id] = (int)t2["maxN"];
-                    if (t2["excl"] != null && t2["excl"].Type == JTokenType.Boolean && (bool)t2["excl"]) leadExcl.Add(lpl_id);
-                } catch { if (!string.IsNullOrEmpty(lpl_id)) leadPlan[lpl_id] = -1; }
+                    leadPlan[planId] = isStatic ? (t2["staticN"] != null ? (int)t2["staticN"] : 0) : -1;
+                    if (t2["maxN"] != null && t2["maxN"].Type != JTokenType.Null) leadMaxN[planId] = (int)t2["maxN"];
+                    if (t2["excl"] != null && t2["excl"].Type == JTokenType.Boolean && (bool)t2["excl"]) leadExcl.Add(planId);
+                } catch { if (!string.IsNullOrEmpty(planId)) leadPlan[planId] = -1; }
             }
             var lpo = d["leadPlanOff"] as JArray;
             if (lpo != null) foreach (var t2 in lpo)
@@ -319,20 +319,19 @@ namespace DalvaNo
             {
                 // A confirmed own edit whose geometry and leads are unchanged needs no relink.
                 bool echoGeoOnly = (echo || quiet) && geoStr == _lastGeoStr && leadStr == _lastLeadStr;
-                // This flag is true when thl, rel or relAnchors changed, and any such change
-                // forces a full relink even though it is named leadOnly.
-                bool leadOnly = geoStr != _lastGeoStr;
+                // This flag is true when thl, rel or relAnchors changed; any such change
+                // forces a full relink.
+                bool geoChanged = geoStr != _lastGeoStr;
                 _lastHoldsStr = holdsStr; _lastGeoStr = geoStr; _lastLeadStr = leadStr;
 
                 // Per-bar diff: a bar is 'changed' if its record differs from what we
                 // last pushed; removed bars count as changed.
                 var curBarSig = new Dictionary<string, string>();
-                var barsA = holds as JArray;
-                if (barsA != null) foreach (var bt in barsA) { var last = (string)bt["id"]; if (!string.IsNullOrEmpty(last)) curBarSig[last] = bt.ToString(Formatting.None); }
+                if (holds != null) foreach (var bt in holds) { var barId = (string)bt["id"]; if (!string.IsNullOrEmpty(barId)) curBarSig[barId] = bt.ToString(Formatting.None); }
                 var curLLSig = new Dictionary<string, string>();
-                foreach (var la in new[] { "leadOn", "leadOut" })
+                foreach (var leadKey in new[] { "leadOn", "leadOut" })
                 {
-                    var lla = d[la] as JArray; if (lla == null) continue;
+                    var lla = d[leadKey] as JArray; if (lla == null) continue;
                     foreach (var ls in lla)
                     {
                         var lsid = (string)ls["id"]; if (string.IsNullOrEmpty(lsid)) continue;
@@ -365,7 +364,7 @@ namespace DalvaNo
                     LogDbg("echo: own committed geometry - no relink");
                     return;
                 }
-                if (leadOnly)
+                if (geoChanged)
                 {
                     _needRelink = true;
                     return;

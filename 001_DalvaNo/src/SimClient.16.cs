@@ -196,9 +196,9 @@ namespace DalvaNo
             RECODES = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             LOG_TAG = new[] { "DBG", "INF" };
             LogPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalvaNo-MSFS.log");
-            FtgNetHttp = Http1(30);
+            FtgNetHttp = HttpWithTimeout(30);
             // A parked long-poll waits up to NEAR_WAIT_S on the server, plus a margin.
-            HttpWait = Http1(NEAR_WAIT_S + 12);
+            HttpWait = HttpWithTimeout(NEAR_WAIT_S + 12);
             NEAR_STATIC_KEYS = new[] { "holds", "thl", "rel", "leadOn", "leadOut", "relAnchors", "offset" };
             BySweepKey = (a, b) => a.SweepKey.CompareTo(b.SweepKey);
         }
@@ -217,7 +217,7 @@ namespace DalvaNo
             Task.Run(PollLoop);
         }
 
-        static HttpClient Http1(int seconds)
+        static HttpClient HttpWithTimeout(int seconds)
         {
             return new HttpClient { Timeout = TimeSpan.FromSeconds(seconds) };
         }

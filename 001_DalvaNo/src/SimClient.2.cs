@@ -53,9 +53,9 @@ public partial class SimClient
             lock (_posLock) { lat = _lat; lon = _lon; havePos = _havePos; }
             // Leaving more than 15 km from the airport reference clears airport and scenery state
             // so the next ICAO is resolved afresh.
-            if (havePos && DistKm(lat, lon, _aptRefLat, _aptRefLon) > 15)
+            if (havePos && DistKm(lat, lon, _aptRefLat, _aptRefLon) > APT_RESET_KM)
             {
-                Log("left " + Airport + " (aircraft > " + (int)15 + " km away) -> re-detecting airport");
+                Log("left " + Airport + " (aircraft > " + (int)APT_RESET_KM + " km away) -> re-detecting airport");
                 Airport = ""; SceneryTitle = ""; SceneryCreator = ""; _manifestCreator = ""; SceneryInfo = ""; SceneryResolved = false;
                 _facIcaoDone = ""; _aptRefValid = false;
                 lock (_srvLock) _icao = "";
@@ -77,7 +77,7 @@ public partial class SimClient
             DetectScenery(_facIcaoDone);
         }
         // nudge commit: after the slider has been idle 400 ms (or a 1.2 s max-wait)
-        if (_nudgePend && ((unchecked((uint)(Environment.TickCount - _nudgeAt)) >= 400) || (unchecked((uint)(Environment.TickCount - _nudgeFirstAt)) >= 1200)))
+        if (_nudgePend && ((unchecked((uint)(Environment.TickCount - _nudgeAt)) >= NUDGE_QUIET_MS) || (unchecked((uint)(Environment.TickCount - _nudgeFirstAt)) >= NUDGE_MAX_MS)))
             CommitNudge();
         if (_reaimPend)
         {
@@ -188,7 +188,7 @@ public partial class SimClient
             RemoveAll();
         }
         if (_excSeen.Count > 0)
-            foreach (string af in _excSeen.Where(kv => unchecked(Environment.TickCount - kv.Value.Item1) >= PUSH_BUDGET_MS).Select(kv => kv.Key).ToList())
+            foreach (string af in _excSeen.Where(kv => unchecked(Environment.TickCount - kv.Value.Item1) >= 5000).Select(kv => kv.Key).ToList())
                 FlushExc(af);
         bool airborne;
         // Airborne means at or above AGL_LIMIT_M; Disconnect sets AGL to 1e9 but also clears
@@ -254,7 +254,7 @@ public partial class SimClient
         // At most one open runs at a time; the flag is cleared only after the handle is handed off
         // or disposed.
         if (Interlocked.CompareExchange(ref _scOpening, 1, 0) != 0) return;
-        var open = _openHook ?? (() => new SimConnect("DalvaNo", _hwnd, 1026, null, 0));   // hook: tests run without a real sim
+        var open = _openHook ?? (() => new SimConnect("DalvaNo", _hwnd, WM_SIMCONNECT, null, 0));   // hook: tests run without a real sim
         Task.Run(() =>
         {
             SimConnect o = null;
@@ -290,7 +290,7 @@ public partial class SimClient
             _sc.OnRecvException += OnRecvException;
             _sc.OnRecvEvent += (s, d) =>
             {   // "Sim" event: 1 = user in flight, 0 = main menu / unloading
-                if (d.uEventID != 101) return;
+                if (d.uEventID != (uint)SEVT.SimState) return;
                 if (d.dwData == 0)
                 {
                     // A camera signal, once seen, outranks the "Sim" event, so event 0 only ends

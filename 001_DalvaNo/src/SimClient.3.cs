@@ -12,10 +12,10 @@ namespace DalvaNo
     public partial class SimClient
     {
         // ── SimConnect receive ──────────────────────────────────────────────
-        // 4.3 -- the sim's track lines: the jump break, the 0.5 m dedup
+        // The sim's track lines: the jump break, the 0.5 m dedup
         private void OnSimData(SimConnect s, SIMCONNECT_RECV_SIMOBJECT_DATA data)
         {
-            if (data.dwRequestID == 3)
+            if (data.dwRequestID == (uint)REQ.Trace)
             {
                 AcData t = (AcData)data.dwData[0];
                 lock (_traceLock)
@@ -57,7 +57,7 @@ namespace DalvaNo
             }
 
             // positional replies on the cadence poll; the camera state decides whether a flight is running
-            if (data.dwRequestID == 1)
+            if (data.dwRequestID == (uint)REQ.Ac)
             {
                 AcData d = (AcData)data.dwData[0];
                 lock (_posLock)
@@ -81,7 +81,7 @@ namespace DalvaNo
                 // Camera states 2 through 10 count as a running flight; 0 and 1, and anything
                 // above 10, do not.
                 SetFlightRunning(camR >= 2 && camR <= 10, "camera " + camR);
-                // 3.5: day/night is live now - the day + automatic-night variants swap on it
+                // Day/night is live now - the day + automatic-night variants swap on it
                 int todR = (int)Math.Round(d.tod);
                 // Clamped into 1..3: anything below 1 (including 0 before the sim reports) counts
                 // as dusk/dawn, anything above 3 as night. Example: 0 becomes 2, 4 becomes 3.
@@ -89,8 +89,8 @@ namespace DalvaNo
                 if (todR != _tod) { _tod = todR; LogDbg("time-of-day -> " + (_tod == 1 ? "day" : _tod == 3 ? "night" : "dusk/dawn")); }
                 return;
             }
-            // 3.5: scenery light state (automatic-night packages)
-            if (data.dwRequestID == 4)
+            // Scenery light state (automatic-night packages)
+            if (data.dwRequestID == (uint)REQ.LightTest)
             {
                 LightData lt = (LightData)data.dwData[0];
                 DarkSample(lt.autoBright);
@@ -98,7 +98,7 @@ namespace DalvaNo
                 ComputeAutoLevel();
                 return;
             }
-            // 4.3 placement re-probe reply: rewrite ONLY if it actually moved
+            // Placement re-probe reply: rewrite ONLY if it actually moved
             if (_reprobeReq.TryGetValue(data.dwRequestID, out Placement rp))
             {
                 _reprobeReq.Remove(data.dwRequestID);
@@ -122,7 +122,7 @@ namespace DalvaNo
                 if (!drift)
                 {
                     // Settled counts up to 2 and stops there.
-                    _reprobeSkipped++; if (rp.Settled < 2) rp.Settled++;
+                    _reprobeSkipped++; if (rp.Settled < SETTLED_ENOUGH) rp.Settled++;
                     return;
                 }
                 _reprobeWrote++; rp.Settled = 0; // a placement being corrected isn't settled
@@ -160,7 +160,7 @@ namespace DalvaNo
         {
             // Only event 102 is handled here; other add/remove events arriving on this handler are
             // ignored.
-            if (data.uEventID != 102) return; // AI aircraft removals share this event
+            if (data.uEventID != (uint)SEVT.ObjRemoved) return; // AI aircraft removals share this event
             uint objId = data.dwData;
             // An id that is not in the live map is not tracked here and is left alone.
             if (!_liveIds.TryGetValue(objId, out Placement pl)) return; // not mine - trust the object count
@@ -216,7 +216,7 @@ namespace DalvaNo
                 {
                     pl.ObjId = data.dwObjectID;
                     pl.Pending = false;
-                    pl.ProbeMiss = 0; // 2.16: a recreated object starts unobserved
+                    pl.ProbeMiss = 0; // A recreated object starts unobserved
                     _liveIds[data.dwObjectID] = pl;
                     // Freezing and the first terrain probe are done only when the sim is known not
                     // to be 2024; a null value also skips them.
@@ -257,9 +257,9 @@ namespace DalvaNo
                 _bySend.Remove(data.dwSendID);
                 if (_byReq.TryGetValue(rid, out pl)) _byReq.Remove(rid);
             }
-            // 1.6: a failed CREATE from the rig (CREATE_OBJECT_FAILED=22) is counted per
+            // A failed CREATE from the rig (CREATE_OBJECT_FAILED=22) is counted per
             // title; a title that keeps failing is parked
-            if (pl != null && data.dwException == 22)
+            if (pl != null && data.dwException == (uint)SIMCONNECT_EXCEPTION.CREATE_OBJECT_FAILED)
             {
                 pl.Pending = false;
                 _createFails.TryGetValue(pl.Ttl, out int nFail);
@@ -267,7 +267,7 @@ namespace DalvaNo
                 LogExc($"{exName} creating \"{pl.Ttl}\"");
                 // From the third failure on, the park time is refreshed on every further failure;
                 // the error is logged only when the title is first parked.
-                if (nFail >= 3)
+                if (nFail >= DEAD_TITLE_FAILS)
                 {
                     if (!_deadTitles.ContainsKey(pl.Ttl))
                         LogErr($"\"{pl.Ttl}\" failed {nFail}x - pausing it (one probe retry per minute)."
@@ -292,14 +292,14 @@ namespace DalvaNo
                    pl == null ? $" - first sendID {data.dwSendID}, index {(data.dwIndex == uint.MaxValue ? "-" : data.dwIndex.ToString())}" : null);
         }
 
-        // 2.12: first of a burst in a window is logged immediately (a normal ensure cycle
+        // First of a burst in a window is logged immediately (a normal ensure cycle
         // produces none of these), the rest are counted and summarized at the budget
         private void LogExc(string key, string firstDetail = null)
         {
-            // Within the budget window repeats of the same key are only counted. The subtraction
+            // Within 5 s repeats of the same key are only counted. The subtraction
             // is int, so after a TickCount wrap the difference can go negative and the entry keeps
             // counting until the next check.
-            if (_excSeen.TryGetValue(key, out var st) && Environment.TickCount - st.Item1 < PUSH_BUDGET_MS)
+            if (_excSeen.TryGetValue(key, out var st) && Environment.TickCount - st.Item1 < 5000)
             {
                 _excSeen[key] = (st.Item1, st.Item2 + 1);
                 return;
@@ -336,7 +336,7 @@ namespace DalvaNo
             // Clamping to 1 keeps Asin in range; without it two nearly antipodal or rounding-heavy
             // fixes give NaN, and NaN compares false against both the 60 m jump and the 0.5 m
             // dedup, so the point would be silently dropped.
-            return R * 2 * Math.Asin(Math.Min(1.0, Math.Sqrt(h))); // 4.3: clamp - fp rounding can push sqrt(h) past 1 and NaN the jump check
+            return R * 2 * Math.Asin(Math.Min(1.0, Math.Sqrt(h))); // Clamp - fp rounding can push sqrt(h) past 1 and NaN the jump check
         }
 
         // Initial great-circle bearing from 1 to 2, 0..360
@@ -446,16 +446,16 @@ namespace DalvaNo
         private void RequestFacility(string icao)
         {
             _facIcaoDone = icao;
-            // 2.4 placement gate: latch the aircraft's current position as the airport reference
+            // Placement gate: latch the aircraft's current position as the airport reference
             lock (_posLock) { _aptRefLat = _lat; _aptRefLon = _lon; _aptRefValid = _havePos; }
             _aptLockAt = Environment.TickCount;
-            // the windowed re-probe (2.21.4/2.24) is airport-scoped: a new airport
+            // the windowed re-probe is airport-scoped: a new airport
             // clears its per-session state - reference, queue, cursor, in-flight.
             _reprobeRefValid = false;
             _reprobeQueue.Clear(); _reprobeCursor = 0; _reprobeReq.Clear(); _reprobeOutstanding = 0; _reprobeAllSent = false; _reprobeStrag.Clear(); _reprobeAnswered = 0;
             _scyTries = 0; _scyRetryAt = Environment.TickCount;
             _facLegacyTried = ""; // a new airport earns a fresh legacy-path shot
-            // 1.4: the field is swapped out - every marking and procedural runway dies with it
+            // The field is swapped out - every marking and procedural runway dies with it
             RemoveAll();
             _placements.Clear();
             _runways.Clear();
@@ -486,7 +486,7 @@ namespace DalvaNo
                 _scyBusy = true;
                 try
                 {
-                    // 1.12: the manifest walk takes ~1.3s for a 5,900-dir 2024 Community - too
+                    // The manifest walk takes ~1.3s for a 5,900-dir 2024 Community - too
                     // long for the sim thread it used to run on
                     if (_sceneryIndex == null || _sceneryIndex.Count == 0)
                     {
@@ -494,9 +494,9 @@ namespace DalvaNo
                         LogDbg($"scenery index: {_sceneryIndex.Count} airports covered by active custom packages"
                             + (IsMsfs2024 == true ? " (2024 slice)" : IsMsfs2024 == false ? " (2020 slice)" : ""));
                     }
-                    // 2.28: an index that ever WAS populated says the walk worked
+                    // An index that ever WAS populated says the walk worked
                     if (_sceneryIndex.Count > 0) _sceneryEverLoaded = true;
-                    // 2.28 CANDIDATES: every active package mapping this ICAO, in detection order
+                    // CANDIDATES: every active package mapping this ICAO, in detection order
                     // (first = the winner). The owner picks the one they fly; adopted via AdoptCandidateTitle
                     // A package found only by a .bgl file name (rank 0) counts when its scenery declares this airport.
                     double refLat, refLon;
@@ -525,7 +525,7 @@ namespace DalvaNo
                     // With no custom package, the publisher map is keyed by "@" plus the ICAO.
                     _pubKey = !string.IsNullOrEmpty(SceneryTitle) ? SceneryTitle : "@" + icao;
                     SceneryCreator = _pubMap.TryGetValue(_pubKey, out var pubName) ? pubName : "";
-                    // 2.18: the pick list is every publisher with a sceneries row for this ICAO
+                    // The pick list is every publisher with a sceneries row for this ICAO
                     // on the right sim
                     try
                     {
@@ -537,10 +537,10 @@ namespace DalvaNo
                                 + Uri.EscapeDataString(icao) + "&platform=msfs").GetAwaiter().GetResult()); break; }
                             catch (Exception pe)
                             {
-                                // 2.21.2: one failed fetch must not strand the dropdown on Base map for
+                                // One failed fetch must not strand the dropdown on Base map for
                                 // the whole session
                                 if (pTry >= 3) { LogErr($"publishers fetch failed for {icao} after {pTry} tries: {pe.Message} - dropdown stays on Base map until re-detect"); throw; }
-                                System.Threading.Thread.Sleep(REPROBE_DRAIN_MS);
+                                System.Threading.Thread.Sleep(2000);
                             }
                         var arr = pj["publishers"] as JArray;
                         // Non-string or empty entries are dropped; a missing array gives an empty
@@ -552,7 +552,7 @@ namespace DalvaNo
                         {
                             string pubMatch = string.IsNullOrEmpty(_manifestCreator) ? null
                                 : KnownPublishers.FirstOrDefault(p => SamePub(p, _manifestCreator));
-                            // 2.28: any CANDIDATE's creator matching is as good as the winner's
+                            // Any CANDIDATE's creator matching is as good as the winner's
                             if (pubMatch == null)
                                 foreach (string[] c in SceneryCandidates)
                                 {

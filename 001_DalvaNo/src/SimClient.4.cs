@@ -16,7 +16,7 @@ namespace DalvaNo
         internal static Dictionary<string, List<string[]>> BuildSceneryIndex(bool only2024 = false, bool only2020 = false)
         {
             var entries = LoadContentEntries(only2024, only2020);
-            var major = new Dictionary<string, List<string[]>>(StringComparer.OrdinalIgnoreCase);
+            var index = new Dictionary<string, List<string[]>>(StringComparer.OrdinalIgnoreCase);
             foreach (var pkg in AllPackageFolders(only2024, only2020))
             {
                 try
@@ -33,20 +33,20 @@ namespace DalvaNo
                     if (inCfg && !active) continue; // explicitly toggled off in Content.xml
                     string title = (string)m["title"], creator = (string)m["creator"];
                     bool named = !string.IsNullOrWhiteSpace(title) && !string.IsNullOrWhiteSpace(creator);
-                    string major_ = !string.IsNullOrWhiteSpace(title) ? title : folder;
+                    string entryTitle = !string.IsNullOrWhiteSpace(title) ? title : folder;
                     // Only Community packages get the slower .bgl scan; Official and Marketplace
                     // packages are indexed by title and folder alone.
                     bool deep = pkg.IndexOf(System.IO.Path.DirectorySeparatorChar + "Community", StringComparison.OrdinalIgnoreCase) >= 0;
                     foreach (var (icao, mark) in IcaosForPackage(pkg, deep, title))
                         foreach (string k in AliasIcao(icao) != icao ? new[] { icao, AliasIcao(icao) } : new[] { icao })
                         {
-                            if (!major.TryGetValue(k, out var list)) major[k] = list = new List<string[]>();
-                            list.Add(new[] { major_, creator ?? "?", (string)m["package_version"] ?? "?", folder, priority.ToString(), mark.ToString(), named ? "1" : "0", pkg });
+                            if (!index.TryGetValue(k, out var list)) index[k] = list = new List<string[]>();
+                            list.Add(new[] { entryTitle, creator ?? "?", (string)m["package_version"] ?? "?", folder, priority.ToString(), mark.ToString(), named ? "1" : "0", pkg });
                         }
                 }
                 catch { /* a broken package folder shouldn't kill the index build */ }
             }
-            foreach (var l in major.Values)
+            foreach (var l in index.Values)
                 l.Sort((a, b) =>
                 {
                     // Fields 4 to 6 were written with int.ToString and "1"/"0", so these parses
@@ -62,7 +62,7 @@ namespace DalvaNo
                     // wins, e.g. 5 before 0.
                     return pa == pb ? string.Compare(b[3], a[3], StringComparison.OrdinalIgnoreCase) : pb.CompareTo(pa);
                 });
-            return major;
+            return index;
         }
 
         /// <summary>
@@ -122,29 +122,29 @@ namespace DalvaNo
         }
 
         /// <summary>Airport ids a package can provide: the manifest title (rank 2), the folder name (rank 1), then .bgl stems for Community packages only (rank 0).</summary>
-        private static IEnumerable<(string id, int markLen)> IcaosForPackage(string pkg, bool deepBgl, string title)
+        private static IEnumerable<(string id, int rank)> IcaosForPackage(string pkg, bool deepBgl, string title)
         {
-            var rank0 = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // manifest title
-            var rank1 = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // folder name
-            var rank2 = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // .bgl stems (Community only)
+            var titleIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // manifest title
+            var folderIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // folder name
+            var bglIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // .bgl stems (Community only)
             // Only exactly four letters or digits qualify, so a title such as "EGLL" yields an id
             // while "EGLL Heathrow" yields none.
             void add(HashSet<string> s, string w) { if (w != null && w.Length == 4 && w.All(char.IsLetterOrDigit)) s.Add(w.ToUpperInvariant()); }
-            add(rank0, title);
-            add(rank1, System.IO.Path.GetFileName(pkg));
+            add(titleIds, title);
+            add(folderIds, System.IO.Path.GetFileName(pkg));
             if (deepBgl) try
                 {
                     string sc = System.IO.Path.Combine(pkg, "scenery");
                     if (System.IO.Directory.Exists(sc))
                         foreach (string f in System.IO.Directory.GetFiles(sc, "*.bgl", System.IO.SearchOption.AllDirectories))
-                            add(rank2, System.IO.Path.GetFileNameWithoutExtension(f));
+                            add(bglIds, System.IO.Path.GetFileNameWithoutExtension(f));
                 }
                 catch { }
-            foreach (var x in rank0) yield return (x, 2);
+            foreach (var x in titleIds) yield return (x, 2);
             // Each id is yielded once at its highest rank: an id matching both the title and the
             // folder comes back only with mark 2.
-            foreach (var x in rank1) if (!rank0.Contains(x)) yield return (x, 1);
-            foreach (var x in rank2) if (!rank0.Contains(x) && !rank1.Contains(x)) yield return (x, 0);
+            foreach (var x in folderIds) if (!titleIds.Contains(x)) yield return (x, 1);
+            foreach (var x in bglIds) if (!titleIds.Contains(x) && !folderIds.Contains(x)) yield return (x, 0);
         }
 
         /// <summary>
@@ -265,15 +265,15 @@ namespace DalvaNo
                         if (System.IO.Directory.Exists(users))
                             foreach (var wp in System.IO.Directory.GetDirectories(users))
                             {
-                                string s24 = System.IO.Path.Combine(wp, "AppData", "Local", "Packages", "Microsoft.FlightSimulator_8wekyb3d8bbwe", "LocalCache");
-                                string l24 = System.IO.Path.Combine(wp, "AppData", "Local", "Packages", "Microsoft.Limitless_8wekyb3d8bbwe", "LocalCache");
-                                add(ReadUserCfgInstalledPath(System.IO.Path.Combine(s24, "UserCfg.opt")), true, false);
-                                add(ReadUserCfgInstalledPath(System.IO.Path.Combine(l24, "UserCfg.opt")), false, true);
+                                string store2020 = System.IO.Path.Combine(wp, "AppData", "Local", "Packages", "Microsoft.FlightSimulator_8wekyb3d8bbwe", "LocalCache");
+                                string store2024 = System.IO.Path.Combine(wp, "AppData", "Local", "Packages", "Microsoft.Limitless_8wekyb3d8bbwe", "LocalCache");
+                                add(ReadUserCfgInstalledPath(System.IO.Path.Combine(store2020, "UserCfg.opt")), true, false);
+                                add(ReadUserCfgInstalledPath(System.IO.Path.Combine(store2024, "UserCfg.opt")), false, true);
                                 // A Community folder marks the Packages folder above it as a root,
                                 // because package enumeration looks for Community*, Official* and
                                 // StreamedPackages* beneath the root.
-                                if (System.IO.Directory.Exists(System.IO.Path.Combine(s24, "Packages", "Community"))) guesses.Add((System.IO.Path.Combine(s24, "Packages"), true, false));
-                                if (System.IO.Directory.Exists(System.IO.Path.Combine(l24, "Packages", "Community"))) guesses.Add((System.IO.Path.Combine(l24, "Packages"), false, true));
+                                if (System.IO.Directory.Exists(System.IO.Path.Combine(store2020, "Packages", "Community"))) guesses.Add((System.IO.Path.Combine(store2020, "Packages"), true, false));
+                                if (System.IO.Directory.Exists(System.IO.Path.Combine(store2024, "Packages", "Community"))) guesses.Add((System.IO.Path.Combine(store2024, "Packages"), false, true));
                             }
                         string xg = System.IO.Path.Combine(d, "XboxGames");
                         if (System.IO.Directory.Exists(xg))
@@ -281,7 +281,7 @@ namespace DalvaNo
                             {
                                 string cont = System.IO.Path.Combine(g, "Content");
                                 if (System.IO.Directory.Exists(System.IO.Path.Combine(cont, "Community")))
-                                    { bool s24 = System.IO.Path.GetFileName(g).Contains("2024"); guesses.Add((cont, !s24, s24)); }
+                                    { bool is2024Game = System.IO.Path.GetFileName(g).Contains("2024"); guesses.Add((cont, !is2024Game, is2024Game)); }
                             }
                     }
                     catch { }

@@ -21,30 +21,30 @@ namespace DalvaNo
         /// memory for the upload and also written to the temp folder.</summary>
         private void DumpTaxiNet()
         {
-            string S(string v) => (v ?? "").Trim();
+            string Trimmed(string v) => (v ?? "").Trim();
             string desig(int d) => d == 1 ? "L" : d == 2 ? "R" : d == 3 ? "C" : "";
             JArray LatLon(double lat, double lon) => new JArray(Math.Round(lat, 7), Math.Round(lon, 7));
-            JArray et((double lat, double lon) p) => LatLon(p.lat, p.lon);
+            JArray LatLonOf((double lat, double lon) p) => LatLon(p.lat, p.lon);
             // Newtonsoft writes NaN and infinity as bare tokens, which is not JSON, so a
             // non-finite value goes out as null.
-            JToken ew(double v, int digits) => double.IsNaN(v) || double.IsInfinity(v) ? JValue.CreateNull() : new JValue(Math.Round(v, digits));
+            JToken RoundOrNull(double v, int digits) => double.IsNaN(v) || double.IsInfinity(v) ? JValue.CreateNull() : new JValue(Math.Round(v, digits));
             // A slot the sim never filled is still the default struct and goes out as null.
-            JToken fa(FacPavement p) => p.Equals(default(FacPavement)) ? null
-                : new JObject { ["length"] = ew(p.length, 1), ["width"] = ew(p.width, 1), ["enable"] = p.enable };
-            JToken fb(FacApproachLights a) => a.Equals(default(FacApproachLights)) ? null
+            JToken PavementJson(FacPavement p) => p.Equals(default(FacPavement)) ? null
+                : new JObject { ["length"] = RoundOrNull(p.length, 1), ["width"] = RoundOrNull(p.width, 1), ["enable"] = p.enable };
+            JToken ApproachLightsJson(FacApproachLights a) => a.Equals(default(FacApproachLights)) ? null
                 : new JObject { ["system"] = a.system, ["strobes"] = a.strobeCount, ["end"] = a.hasEndLights,
                     ["reil"] = a.hasReilLights, ["tdz"] = a.hasTouchdownLights, ["onGround"] = a.onGround, ["enable"] = a.enable,
-                    ["offset"] = ew(a.offset, 1), ["spacing"] = ew(a.spacing, 1), ["slope"] = ew(a.slope, 2) };
-            JToken fc(FacVasi v) => v.Equals(default(FacVasi)) ? null
-                : new JObject { ["type"] = v.type, ["biasX"] = ew(v.biasX, 1), ["biasZ"] = ew(v.biasZ, 1),
-                    ["spacing"] = ew(v.spacing, 1), ["angle"] = ew(v.angle, 2) };
+                    ["offset"] = RoundOrNull(a.offset, 1), ["spacing"] = RoundOrNull(a.spacing, 1), ["slope"] = RoundOrNull(a.slope, 2) };
+            JToken VasiJson(FacVasi v) => v.Equals(default(FacVasi)) ? null
+                : new JObject { ["type"] = v.type, ["biasX"] = RoundOrNull(v.biasX, 1), ["biasZ"] = RoundOrNull(v.biasZ, 1),
+                    ["spacing"] = RoundOrNull(v.spacing, 1), ["angle"] = RoundOrNull(v.angle, 2) };
             try
             {
                 // Nothing is written until the facility data for a finished airport with at least
                 // one path is in; otherwise the last snapshot stays as it is.
                 if (!_facApValid || _txPaths.Count == 0 || string.IsNullOrEmpty(_facIcaoDone)) return;
                 double lat0 = _facAp.lat, lon0 = _facAp.lon, h0 = _facAp.alt;
-                JArray BiasPos(float bx, float bz) => et(EnuToGeo(lat0, lon0, h0, bx, bz));
+                JArray BiasPos(float bx, float bz) => LatLonOf(EnuToGeo(lat0, lon0, h0, bx, bz));
 
                 // points / linked parkings
                 var pts = new JArray();
@@ -75,7 +75,7 @@ namespace DalvaNo
                         ["type"] = p.type, ["start"] = p.start, ["end"] = p.end, ["width"] = Math.Round(p.width, 1),
                         ["lighted"] = p.centerLineLighted, ["center"] = p.centerLine, ["ledge"] = p.leftEdge, ["redge"] = p.rightEdge,
                         ["name"] = (p.nameIndex >= 0 && p.nameIndex < _txNames.Count) ? (_txNames[p.nameIndex].name ?? "").Trim() : "",
-                        ["lhw"] = ew(p.leftHalfWidth, 1), ["rhw"] = ew(p.rightHalfWidth, 1), ["weight"] = p.weight,
+                        ["lhw"] = RoundOrNull(p.leftHalfWidth, 1), ["rhw"] = RoundOrNull(p.rightHalfWidth, 1), ["weight"] = p.weight,
                         ["rwy"] = new JArray(p.runwayNumber, p.runwayDesignator),
                         ["ledgeLit"] = p.leftEdgeLighted, ["redgeLit"] = p.rightEdgeLighted });
 
@@ -91,18 +91,18 @@ namespace DalvaNo
                         var o = new JObject();
                         // Pav holds three entries per end (threshold, blastpad, overrun) and Vasi
                         // two, so end e reads Pav[3e..3e+2] and Vasi[2e..2e+1].
-                        o["threshold"] = fa(mr.Pav[e * 3]); o["blastpad"] = fa(mr.Pav[e * 3 + 1]); o["overrun"] = fa(mr.Pav[e * 3 + 2]);
-                        o["lights"] = fb(mr.App[e]);
-                        o["vasi"] = new JArray(fc(mr.Vasi[e * 2]), fc(mr.Vasi[e * 2 + 1]));
+                        o["threshold"] = PavementJson(mr.Pav[e * 3]); o["blastpad"] = PavementJson(mr.Pav[e * 3 + 1]); o["overrun"] = PavementJson(mr.Pav[e * 3 + 2]);
+                        o["lights"] = ApproachLightsJson(mr.App[e]);
+                        o["vasi"] = new JArray(VasiJson(mr.Vasi[e * 2]), VasiJson(mr.Vasi[e * 2 + 1]));
                         return o;
                     }
                     var (a, b) = RunwayEnds(rw);
-                    var ro = new JObject { ["a"] = et(a), ["b"] = et(b), ["width"] = Math.Round(rw.width, 1),
+                    var ro = new JObject { ["a"] = LatLonOf(a), ["b"] = LatLonOf(b), ["width"] = Math.Round(rw.width, 1),
                         ["name"] = string.Format("{0:00}{1}/{2:00}{3}", rw.primaryNumber, desig(rw.primaryDesignator), rw.secondaryNumber, desig(rw.secondaryDesignator)),
-                        ["surface"] = rw.surface, ["slope"] = ew(rw.slope, 2), ["trueSlope"] = ew(rw.trueSlope, 2), ["patternAlt"] = ew(rw.patternAlt, 1),
+                        ["surface"] = rw.surface, ["slope"] = RoundOrNull(rw.slope, 2), ["trueSlope"] = RoundOrNull(rw.trueSlope, 2), ["patternAlt"] = RoundOrNull(rw.patternAlt, 1),
                         ["ils"] = new JArray(
-                            new JObject { ["icao"] = S(rw.primaryIlsIcao), ["region"] = S(rw.primaryIlsRegion), ["type"] = rw.primaryIlsType },
-                            new JObject { ["icao"] = S(rw.secondaryIlsIcao), ["region"] = S(rw.secondaryIlsRegion), ["type"] = rw.secondaryIlsType }),
+                            new JObject { ["icao"] = Trimmed(rw.primaryIlsIcao), ["region"] = Trimmed(rw.primaryIlsRegion), ["type"] = rw.primaryIlsType },
+                            new JObject { ["icao"] = Trimmed(rw.secondaryIlsIcao), ["region"] = Trimmed(rw.secondaryIlsRegion), ["type"] = rw.secondaryIlsType }),
                         ["ends"] = new JArray(End(0), End(1))
                     };
                     // Flags are packed per runway: 2 and 3 are the closed state of each end, 4 and
@@ -114,27 +114,27 @@ namespace DalvaNo
                 }
 
                 var starts = new JArray();
-                foreach (var s in _facStarts) starts.Add(new JObject { ["pos"] = LatLon(s.lat, s.lon), ["alt"] = ew(s.alt, 1),
-                    ["heading"] = ew(s.heading, 1), ["number"] = s.number, ["designator"] = s.designator, ["type"] = s.type });
+                foreach (var s in _facStarts) starts.Add(new JObject { ["pos"] = LatLon(s.lat, s.lon), ["alt"] = RoundOrNull(s.alt, 1),
+                    ["heading"] = RoundOrNull(s.heading, 1), ["number"] = s.number, ["designator"] = s.designator, ["type"] = s.type });
 
                 var freqs = new JArray();
-                foreach (var f in _facFreqs) freqs.Add(new JObject { ["type"] = f.type, ["hz"] = f.frequency, ["name"] = S(f.name) });
+                foreach (var f in _facFreqs) freqs.Add(new JObject { ["type"] = f.type, ["hz"] = f.frequency, ["name"] = Trimmed(f.name) });
 
                 var helis = new JArray();
-                foreach (var h in _facHelipads) helis.Add(new JObject { ["pos"] = LatLon(h.lat, h.lon), ["alt"] = ew(h.alt, 1),
-                    ["heading"] = ew(h.heading, 1), ["length"] = ew(h.length, 1), ["width"] = ew(h.width, 1), ["surface"] = h.surface, ["type"] = h.type });
+                foreach (var h in _facHelipads) helis.Add(new JObject { ["pos"] = LatLon(h.lat, h.lon), ["alt"] = RoundOrNull(h.alt, 1),
+                    ["heading"] = RoundOrNull(h.heading, 1), ["length"] = RoundOrNull(h.length, 1), ["width"] = RoundOrNull(h.width, 1), ["surface"] = h.surface, ["type"] = h.type });
 
                 var jets = new JArray();
                 foreach (var w in _facJetways) jets.Add(new JObject { ["gate"] = w.parkingGate, ["suffix"] = w.parkingSuffix, ["spot"] = w.parkingSpot });
 
                 var vdgs = new JArray();
-                foreach (var v in _facVdgs) vdgs.Add(new JObject { ["pos"] = LatLon(v.lat, v.lon), ["alt"] = ew(v.alt, 1),
+                foreach (var v in _facVdgs) vdgs.Add(new JObject { ["pos"] = LatLon(v.lat, v.lon), ["alt"] = RoundOrNull(v.alt, 1),
                     ["number"] = v.parkingNumber, ["gate"] = v.parkingGate, ["suffix"] = v.parkingSuffix, ["parking"] = v.parkingIndex });
 
                 var doc = new JObject { ["v"] = 3, ["icao"] = _facIcaoDone, ["ref"] = new JArray(lat0, lon0),
                     ["alt"] = Math.Round(h0, 1), ["sim"] = IsMsfs2024 == true ? 2024 : IsMsfs2024 == false ? 2020 : 0,
-                    ["airport"] = new JObject { ["icao"] = S(_facAp.icao), ["region"] = S(_facAp.region), ["name"] = S(_facAp.name),
-                        ["magvar"] = ew(_facAp.magvar, 2), ["tower"] = new JArray(Math.Round(_facAp.towerLat, 7), Math.Round(_facAp.towerLon, 7), Math.Round(_facAp.towerAlt, 1)) },
+                    ["airport"] = new JObject { ["icao"] = Trimmed(_facAp.icao), ["region"] = Trimmed(_facAp.region), ["name"] = Trimmed(_facAp.name),
+                        ["magvar"] = RoundOrNull(_facAp.magvar, 2), ["tower"] = new JArray(Math.Round(_facAp.towerLat, 7), Math.Round(_facAp.towerLon, 7), Math.Round(_facAp.towerAlt, 1)) },
                     ["points"] = pts, ["parkings"] = pks, ["paths"] = paths, ["names"] = nms, ["runways"] = rwys,
                     ["starts"] = starts, ["frequencies"] = freqs, ["helipads"] = helis, ["jetways"] = jets, ["vdgs"] = vdgs };
                 // Compact one-line JSON
@@ -153,7 +153,7 @@ namespace DalvaNo
         }
 
         /// <summary>Drives the airport layout upload: once the snapshot belongs to the same airport it is sent, with a
-        /// backoff between tries; after a successful send the server is probed every DEAD_RETRY_MS whether it still has it.</summary>
+        /// backoff between tries; after a successful send the server is probed every 60 s whether it still has it.</summary>
         private void PumpFacility(FacSend fs)
         {
             if (fs == null || fs.Busy || fs.GaveUp || fs.Code.Length == 0) return;
@@ -162,7 +162,7 @@ namespace DalvaNo
             {
                 // Probe-only until the server reports the layout missing
                 if (unchecked(now - fs.ProbeAt) < 0) return;
-                fs.ProbeAt = now + DEAD_RETRY_MS;
+                fs.ProbeAt = now + 60000;
                 fs.Busy = true;
                 ProbeFacility(fs);
                 return;
@@ -193,17 +193,17 @@ namespace DalvaNo
             catch (Exception e) { LogErr("editor: sending the SimConnect layout failed - " + e.Message); }
             if (status >= 200 && status < 300)
             {
-                fs.ProbeAt = Environment.TickCount + DEAD_RETRY_MS;
+                fs.ProbeAt = Environment.TickCount + 60000;
                 fs.Sent = true;
                 Log("editor: sent the SimConnect layout of " + snap.Icao + " (" + (snap.Json.Length / 1024).ToString() + " KB)");
             }
             else if (status == 0 /* transport - no response this attempt */ || status == 429 || status >= 500)
             {
-                // Backoff doubles from PUSH_BUDGET_MS per try and is capped at
-                // TRACE_PAIR_GRACE_MS: with Tries 1, 2, 3 the wait is 1x, 2x, 4x PUSH_BUDGET_MS.
+                // Backoff doubles from 5 s per try and is capped at
+                // 30 s: with Tries 1, 2, 3 the wait is 5, 10, 20 s.
                 // Tries is at least 1 here because PumpFacility increments it before sending, so
                 // the shift is never negative.
-                if (fs.Tries < 6) { fs.NextAt = Environment.TickCount + Math.Min(TRACE_PAIR_GRACE_MS, PUSH_BUDGET_MS << (fs.Tries - 1)); Log("editor: the SimConnect layout did not go (" + status + "), trying again"); }
+                if (fs.Tries < 6) { fs.NextAt = Environment.TickCount + Math.Min(30000, 5000 << (fs.Tries - 1)); Log("editor: the SimConnect layout did not go (" + status + "), trying again"); }
                 else { fs.GaveUp = true; Log("editor: gave up on the SimConnect layout after " + fs.Tries + " tries (" + status + ")"); }
             }
             else { fs.GaveUp = true; Log("editor: the server refused the SimConnect layout (" + status + ")"); }
@@ -221,7 +221,7 @@ namespace DalvaNo
                 var j = JObject.Parse(await Http.GetStringAsync(HOST + "/api/msfs/facility-state?code=" + fs.Code));
                 // A missing or non-boolean "available" is not false, so only an explicit false
                 // triggers a re-send; a parse or network failure leaves Sent as it is and the
-                // probe is simply repeated after DEAD_RETRY_MS.
+                // probe is simply repeated after 60 s.
                 if ((bool?)j["available"] == false)
                 {
                     // Tries is reset so the re-send gets the full retry budget again, and NextAt =
@@ -422,7 +422,7 @@ namespace DalvaNo
             // An explicit count of 2 or more wins; otherwise about one light every 3 m plus one
             // for the ends, with bars under 1.5 m getting a single center light. For 12 m:
             // round(12 / 3) + 1 = 5 lights.
-            int n = lightCount >= 2 ? lightCount : len < 1.5 ? 1 : Math.Max(2, (int)Math.Round(len / 3) + 1);
+            int n = lightCount >= 2 ? lightCount : len < 1.5 ? 1 : Math.Max(2, (int)Math.Round(len / LIGHT_SPACE_M) + 1);
             if (n > LIGHT_MAX) n = LIGHT_MAX;
             var pts = new List<(double lat, double lon, double hdg)>(n);
             for (int i = 0; i < n; i++)
@@ -443,7 +443,7 @@ namespace DalvaNo
             double total = 0;
             for (int i = 1; i < nodes.Count; i++)
                 total += Haversine(nodes[i - 1].Item1, nodes[i - 1].Item2, nodes[i].Item1, nodes[i].Item2);
-            int n = lightCount >= 2 ? lightCount : total < 1.5 ? 1 : Math.Max(2, (int)Math.Round(total / 3) + 1);
+            int n = lightCount >= 2 ? lightCount : total < 1.5 ? 1 : Math.Max(2, (int)Math.Round(total / LIGHT_SPACE_M) + 1);
             if (n > LIGHT_MAX) n = LIGHT_MAX;
             // Per-segment faces are only used when there is exactly one per segment; any other
             // count falls back to the single heading.

@@ -19,11 +19,11 @@ namespace DalvaNo
             bool ihpOnly = b.Type == "ihp";
             if (b.Type != "ihp" && b.Type != "bar+ihp") return null;
             // Server IHP positions count only when there are exactly three.
-            var ihp = (b.IhpLights != null && b.IhpLights.Count == 3) ? b.IhpLights : null;
+            var ihp = (b.IhpLights != null && b.IhpLights.Count == IhpLayout.COUNT) ? b.IhpLights : null;
             var stn = ihpOnly
-                ? IhpLayout.Positions(b.Nodes, 3, 1.5, b.IhpCentre)
+                ? IhpLayout.Positions(b.Nodes, IhpLayout.COUNT, IhpLayout.SPACING_M, b.IhpCentre)
                 : IhpLayout.Stations(b.Nodes, b.LightCount >= 3 ? (int?)b.LightCount : null, b.IhpCentre);
-            var pts = new List<(double, double, double, bool)>(Math.Max(stn.Count, 3));
+            var pts = new List<(double, double, double, bool)>(Math.Max(stn.Count, IhpLayout.COUNT));
             // With no stations, only the three server IHP lights are used, or null if those are
             // absent.
             if (stn.Count == 0)
@@ -46,8 +46,8 @@ namespace DalvaNo
                 if (sp.Ihp) { if (ihp != null) { plat = ihp[k].Item1; plon = ihp[k].Item2; } k++; }
                 // This gives the reverse of the segment face, normalised into 0..360; for example,
                 // a face of 200 becomes 20.
-                double light = faces != null ? ((faces[sp.Seg] + 180.0) % 360.0 + 360.0) % 360.0 : hdg;
-                pts.Add((plat, plon, light, sp.Ihp));
+                double lightHdg = faces != null ? ((faces[sp.Seg] + 180.0) % 360.0 + 360.0) % 360.0 : hdg;
+                pts.Add((plat, plon, lightHdg, sp.Ihp));
             }
             return pts;
         }
@@ -138,7 +138,7 @@ namespace DalvaNo
         private void BuildThl(List<SrvThl> thls)
         {
             // This always equals 16 lights per side, at 100 ft spacing from THL_START_FT.
-            int lightsPerSide = (int)Math.Round(15.0) + 1;
+            int lightsPerSide = (int)Math.Round(THL_LEN_FT / THL_SPACE_FT) + 1;
             int aligned = 0;
             foreach (var t in thls)
             {
@@ -171,9 +171,9 @@ namespace DalvaNo
                     for (int k = 0; k < lightsPerSide; k++)
                     {
                         var p = GeoOffset(tt.Lat, tt.Lon, tt.Hdg,
-                                          (THL_START_FT + k * 100.0) * FT, side * 6.0 * FT);
-                        _placements.Add(new Placement { Id = tt.Id, Link = "thl", IsThl = true, AlongFt = k * FTG_DAY_DEF, Lat = p.Item1, Lon = p.Item2, Hdg = tt.Hdg });
-                        _placements.Add(new Placement { Id = tt.Id, Link = "thl", IsThl = true, IsGlow = true, AlongFt = k * FTG_DAY_DEF, Lat = p.Item1, Lon = p.Item2, Hdg = tt.Hdg });
+                                          (THL_START_FT + k * THL_SPACE_FT) * FT, side * THL_OFF_FT * FT);
+                        _placements.Add(new Placement { Id = tt.Id, Link = "thl", IsThl = true, AlongFt = k * (int)THL_SPACE_FT, Lat = p.Item1, Lon = p.Item2, Hdg = tt.Hdg });
+                        _placements.Add(new Placement { Id = tt.Id, Link = "thl", IsThl = true, IsGlow = true, AlongFt = k * (int)THL_SPACE_FT, Lat = p.Item1, Lon = p.Item2, Hdg = tt.Hdg });
                     }
             }
             if (thls.Count > 0)
@@ -203,25 +203,25 @@ namespace DalvaNo
         private void BuildRel(List<SrvRel> rels)
         {
             int lights = 0;
-            foreach (var sset in rels)
+            foreach (var rel in rels)
             {
                 Action<double, double, double> addLight = (la, lo, hd) =>
                 {
                     // Each light is moved REL_OUT_M sideways, to the right when Right is set and
                     // to the left otherwise. It faces opposite its heading.
-                    var p = GeoOffset(la, lo, (hd + (sset.Right ? 270.0 : 90.0)) % 360.0, REL_OUT_M, 0);
-                    double light = (hd + 180.0) % 360.0;
-                    _placements.Add(new Placement { Id = sset.Id, Rwy = sset.Rwy, Link = "rel", IsRel = true, Lat = p.Item1, Lon = p.Item2, Hdg = light });
-                    _placements.Add(new Placement { Id = sset.Id, Rwy = sset.Rwy, Link = "rel", IsRel = true, IsGlow = true, Lat = p.Item1, Lon = p.Item2, Hdg = light });
+                    var p = GeoOffset(la, lo, (hd + (rel.Right ? 270.0 : 90.0)) % 360.0, REL_OUT_M, 0);
+                    double lightHdg = (hd + 180.0) % 360.0;
+                    _placements.Add(new Placement { Id = rel.Id, Rwy = rel.Rwy, Link = "rel", IsRel = true, Lat = p.Item1, Lon = p.Item2, Hdg = lightHdg });
+                    _placements.Add(new Placement { Id = rel.Id, Rwy = rel.Rwy, Link = "rel", IsRel = true, IsGlow = true, Lat = p.Item1, Lon = p.Item2, Hdg = lightHdg });
                     lights++;
                 };
                 var raw = new List<(double la, double lo, double hd)>();
-                for (int i = 0; i < sset.Lights.Count; i++)
+                for (int i = 0; i < rel.Lights.Count; i++)
                 {
                     // The light at RwyIdx is skipped. A light whose fourth item is false takes the
                     // row's Face heading.
-                    if (i == sset.RwyIdx) continue;
-                    var l = sset.Lights[i]; raw.Add((l.Item1, l.Item2, l.Item4 ? l.Item3 : sset.Face));
+                    if (i == rel.RwyIdx) continue;
+                    var l = rel.Lights[i]; raw.Add((l.Item1, l.Item2, l.Item4 ? l.Item3 : rel.Face));
                 }
                 if (raw.Count < 1) continue;
                 FacRunway host = default(FacRunway);
@@ -255,7 +255,7 @@ namespace DalvaNo
                     pts.Add(q);
                 }
                 if (pts.Count < 1) continue;
-                bool rtFar = false;
+                bool hasEndLight = false;
                 double cela = 0, celo = 0, celh = 0;
                 if (haveHost)
                 {
@@ -268,9 +268,9 @@ namespace DalvaNo
                         brg = Math.Atan2((last.lo - prev.lo) * kx, (last.la - prev.la) * M_PER_DEG_LAT) * 180.0 / Math.PI;
                     }
                     else
-                        brg = (sset.Face + 180.0) % 360.0;
-                    var first = pts[pts.Count - 1];
-                    var ax = RwyAxis(first.la, first.lo, host);
+                        brg = (rel.Face + 180.0) % 360.0;
+                    var tip = pts[pts.Count - 1];
+                    var ax = RwyAxis(tip.la, tip.lo, host);
                     double th = brg * Math.PI / 180.0;
                     double dh = host.heading * Math.PI / 180.0;
                     // This is the sine of the angle between the inbound bearing and the runway
@@ -288,15 +288,15 @@ namespace DalvaNo
                         if (s > REL_OUT_M && s <= 120.0 && Math.Abs(alongEnd) <= host.length / 2.0 + host.width / 2.0)
                         {
                             // Beyond the derived outbound tip: flush-with-the-end light
-                            var c = GeoOffset(first.la, first.lo, brg, s - REL_OUT_M, 0);
+                            var c = GeoOffset(tip.la, tip.lo, brg, s - REL_OUT_M, 0);
                             cela = c.Item1; celo = c.Item2; celh = (brg + 180.0) % 360.0;
-                            rtFar = true;
+                            hasEndLight = true;
                         }
                     }
                 }
                 foreach (var q in pts)
                     addLight(q.la, q.lo, q.hd);
-                if (rtFar)
+                if (hasEndLight)
                     addLight(cela, celo, celh);
             }
             if (rels.Count > 0)
@@ -358,17 +358,17 @@ namespace DalvaNo
             if (ringM > 0)
                 lock (_posLock) { rLat = _lat; rLon = _lon; rHave = _havePos; }
             string actTitle = ActiveTitle, thlTitle = ThlTitle;
-            string glowTitle = LitTitle("Glow", 1, EffBright), ihpTitle = LitTitle("Ihp", 1, EffBright);
-            string thlGlow = LitTitle("Glow", 2, EffBright);
-            string relGlow = LitTitle("RelGlow", 4, EffBright);
+            string glowTitle = LitTitle("Glow", SPILL_BAR, EffBright), ihpTitle = LitTitle("Ihp", SPILL_BAR, EffBright);
+            string thlGlow = LitTitle("Glow", SPILL_THL, EffBright);
+            string relGlow = LitTitle("RelGlow", SPILL_REL, EffBright);
             string gnTitle  = LitTitle("Green", SPILL_FTG, EffFtgBright);
             string gnTitleU = LitTitle("GreenU", SPILL_FTG, EffFtgBright);
-            string gIndTitle = LitTitle("Green", 8, EffFtgBright);
-            string aIndTitle = LitTitle("Amber", 8, EffFtgBright);
-            string gIndU = LitTitle("GreenU", 8, EffFtgBright);
-            string aIndU = LitTitle("AmberU", 8, EffFtgBright);
-            string gIndB = LitTitle("GreenB", 8, EffFtgBright);
-            string aIndB = LitTitle("AmberB", 8, EffFtgBright);
+            string gIndTitle = LitTitle("Green", SPILL_LEAD, EffFtgBright);
+            string aIndTitle = LitTitle("Amber", SPILL_LEAD, EffFtgBright);
+            string gIndU = LitTitle("GreenU", SPILL_LEAD, EffFtgBright);
+            string aIndU = LitTitle("AmberU", SPILL_LEAD, EffFtgBright);
+            string gIndB = LitTitle("GreenB", SPILL_LEAD, EffFtgBright);
+            string aIndB = LitTitle("AmberB", SPILL_LEAD, EffFtgBright);
             string gSpill = LitTitle("GreenB", SPILL_FTG, EffFtgBright);
             bool bidiDead = BidiDead;
             // Whether a lead light shows. The server's lead plan holds -1 for a switched line,
@@ -405,7 +405,7 @@ namespace DalvaNo
                 return !bidiDead && p.IsUni && p.Twin != null && leadVis(p) && leadVis(p.Twin)
                     && gateEwShow(p) && GateOpenFor(p);
             }
-            int createdThis = 0, removedThis = 0, fogCreated = 0, fogRemoved = 0, fogCap = (ContribMode || TestAll) ? 96 : (SpawnRate == "fast" ? 96 : (SpawnRate == "smooth" ? 12 : REPROBE_CHUNK));
+            int createdThis = 0, removedThis = 0, fogCreated = 0, fogRemoved = 0, fogCap = (ContribMode || TestAll) ? 96 : (SpawnRate == "fast" ? 96 : (SpawnRate == "smooth" ? 12 : 32));
             // Pass 0 handles everything except lead and ftg lights, in placement order. Pass 1
             // handles only lead and ftg lights, in the distance order from GreenOrder.
             for (int shapePass = 0; shapePass < 2; shapePass++)
@@ -415,20 +415,20 @@ namespace DalvaNo
                 {
                     Placement q = _placements[shapePass == 0 ? pi : _greenOrder[pi]];
                     if ((q.IsLead || q.IsFtg) != (shapePass == 1)) continue;
-                    // If a create request gets no object id within PUSH_BUDGET_MS, its request
+                    // If a create request gets no object id within 5 s, its request
                     // linkage is dropped and Pending is cleared. The placement can then be pushed
                     // again on a later tick.
-                    if (q.Pending && q.ObjId == 0 && Environment.TickCount - q.PendingSince > PUSH_BUDGET_MS)
+                    if (q.Pending && q.ObjId == 0 && Environment.TickCount - q.PendingSince > 5000)
                     { q.Pending = false; _byReq.Remove(q.LastRid); } // send stuck: drop linkage, re-push later
-                    bool statusOn = gateOn && st.TryGetValue(q.Id, out bool vv) && vv;
+                    bool statusOn = gateOn && st.TryGetValue(q.Id, out bool srvOn) && srvOn;
                     bool shouldShow, ihpAmber = false;
                     if (q.IsThl)
                     {
-                        bool subH = ThlManual || TestAll || statusOn;
+                        bool thlOn = ThlManual || TestAll || statusOn;
                         int len;
                         // Without a server length for the runway, 1500 ft is used.
-                        len = (ThlManual || TestAll) ? ThlManualLen : (thlLen.TryGetValue(q.Id, out int dl) ? dl : 1500);
-                        shouldShow = subH && q.AlongFt <= len;
+                        len = (ThlManual || TestAll) ? ThlManualLen : (thlLen.TryGetValue(q.Id, out int srvLen) ? srvLen : (int)THL_LEN_FT);
+                        shouldShow = thlOn && q.AlongFt <= len;
                     }
                     else if (q.IsRel)
                     {
@@ -442,7 +442,7 @@ namespace DalvaNo
                     {
                         bool contrib = TestAll || _manual.Contains(q.Id);
                         bool showFac = statusOn || (contrib && !q.IhpOnly);
-                        bool ihpLive = ihp.TryGetValue(q.Id, out bool vh) && vh;
+                        bool ihpLive = ihp.TryGetValue(q.Id, out bool ihpOn) && ihpOn;
                         ihpAmber = IhpAmber(q.IsIhp, showFac, contrib, q.IhpOnly, gateOn, ihpLive, ihpOff != null && ihpOff.Contains(q.Id));
                         shouldShow = showFac || ihpAmber;
                     }
@@ -502,7 +502,7 @@ namespace DalvaNo
                                 // unsigned cast keeps the age check right across a TickCount wrap,
                                 // and the timestamp is reset here so the next retry waits another
                                 // full minute.
-                                if (unchecked((uint)(Environment.TickCount - deadBoot)) < 60000u)
+                                if (unchecked((uint)(Environment.TickCount - deadBoot)) < DEAD_RETRY_MS)
                                     continue; // boot-rejected this exact title: retry at best 1/min (never 2/s)
                                 _deadTitles[wantedTitle] = Environment.TickCount;
                             }

@@ -23,23 +23,23 @@ namespace DalvaNo
         private void ApplyFtgPutback()
         {
             // Snapshot the shared state; never hold both locks together.
-            double aLat, aLon; List<double[]> segs; bool pubOwnPub, seeing; double gsMs; bool inAir;
+            double aLat, aLon; List<double[]> segs; bool pubOwnPub, havePos; double gsMs; bool inAir;
             string pubKey;
             // The two locks are taken one after the other, never nested.
             lock (_srvLock) { segs = _ftgPbSegs; pubOwnPub = _ftgNetOwnPub; pubKey = _ftgNetKey ?? ""; }
-            lock (_posLock) { aLat = _lat; aLon = _lon; gsMs = _gsMs; seeing = _havePos; inAir = _havePos && _aglM >= AGL_LIMIT_M; }
+            lock (_posLock) { aLat = _lat; aLon = _lon; gsMs = _gsMs; havePos = _havePos; inAir = _havePos && _aglM >= AGL_LIMIT_M; }
             bool ftgAct = _ftgActiveNow && _ftgActIcao == Airport;
             string apt = Airport ?? "";
             // The key must be the current airport followed directly by '|', so a key for "EGL"
             // does not match airport "EGLL" and a key from another airport turns the put-back off.
             bool keyOk = apt.Length > 0 && pubKey.Length > apt.Length && pubKey[apt.Length] == '|'
                          && pubKey.StartsWith(apt, StringComparison.OrdinalIgnoreCase);
-            bool allow = seeing && !inAir && pubOwnPub && keyOk && segs != null && segs.Count > 0
+            bool allow = havePos && !inAir && pubOwnPub && keyOk && segs != null && segs.Count > 0
                          && !ftgAct && FtgRemovalsActive && GroundGateOpen && !PutbackDark;
             bool bidiOk = !BidiDead;
             // The applied state covers the segment set, the airport, the key, the radius and the bus health.
-            int desiredKey = !allow ? 0 : ((((527 + segs.Count) * SPILL_ALL + apt.GetHashCode()) * SPILL_ALL
-                             + pubKey.GetHashCode()) * SPILL_ALL + PutbackRadiusM) * 2 + (bidiOk ? 1 : 0);
+            int desiredKey = !allow ? 0 : ((((527 + segs.Count) * 31 + apt.GetHashCode()) * 31
+                             + pubKey.GetHashCode()) * 31 + PutbackRadiusM) * 2 + (bidiOk ? 1 : 0);
             // Only a slow aircraft is re-checked for movement; a rebuild happens once it has
             // travelled more than 150 m from where the set was last laid.
             bool moving = allow && gsMs < GATE_GS_MS && Haversine(aLat, aLon, _pbAtLat, _pbAtLon) > 150.0;
@@ -59,10 +59,9 @@ namespace DalvaNo
             }
             // A radius of 3000 or more means unlimited, so no rim test is passed to the walk.
             double rad = PutbackRadiusM >= 3000 ? double.MaxValue : PutbackRadiusM;
-            List<double[]> use = segs;
             // Chain consecutive segments into connected runs, then order the runs by distance.
             var grouped = new List<List<double[]>>();
-            foreach (double[] sg in use)
+            foreach (double[] sg in segs)
             {
                 var lastGrp = grouped.Count > 0 ? grouped[grouped.Count - 1] : null;
                 var lastSg = lastGrp != null ? lastGrp[lastGrp.Count - 1] : null;
@@ -87,12 +86,12 @@ namespace DalvaNo
             for (int j = first; j < _placements.Count; j++)
                 if (!restKeys.Add(PbKey(_placements[j]))) _placements.RemoveAt(j--);
             // Greens already placed at the same spot are retained; only the rest is removed.
-            int nAdd = _placements.Count - first, drift = 0;
+            int nAdd = _placements.Count - first, reused = 0;
             // A new placement matching one already laid is discarded in favour of the existing
             // object, so that object is neither removed nor spawned again; anything still in kept
             // afterwards is stale.
             for (int j = _placements.Count - 1; j >= first; j--)
-                if (kept.Remove(PbKey(_placements[j]))) { _placements.RemoveAt(j); drift++; }
+                if (kept.Remove(PbKey(_placements[j]))) { _placements.RemoveAt(j); reused++; }
             foreach (Placement pl in kept.Values) QueueRemove(pl);
             if (kept.Count > 0)
             {
@@ -103,7 +102,7 @@ namespace DalvaNo
             // LayGreensWalk.
             LogDbg(string.Format("ftgpb: put-back -> {0}/{1} edges within ", keepN, segs.Count)
                 + (rad == double.MaxValue ? "unlimited" : ((int)rad).ToString() + " m") + string.Format(
-                ", {0} steady greens in {1} objects ({2} kept, {3} new, {4} gone)", capHit, nAdd, drift, nAdd - drift, kept.Count)
+                ", {0} steady greens in {1} objects ({2} kept, {3} new, {4} gone)", capHit, nAdd, reused, nAdd - reused, kept.Count)
                 + (capHit >= 3000 ? " (CAPPED)" : ""));
         }
 
@@ -198,18 +197,18 @@ namespace DalvaNo
                 FtgNightBright = o["ftgNightBright"] != null ? Clamp((int)o["ftgNightBright"]) : NightBright;
                 // One-time reset of the FTG brightness to its defaults.
                 if (o["ftgFlareOnce"] != null && (bool)o["ftgFlareOnce"]) FtgFlareOnce = true;
-                else { FtgDayBright = FTG_DAY_DEF; FtgDuskBright = FTG_DUSK_DEF; FtgNightBright = 10; FtgFlareOnce = true; _ftgFlareReset = true; }
+                else { FtgDayBright = FTG_DAY_DEF; FtgDuskBright = FTG_DUSK_DEF; FtgNightBright = FTG_NIGHT_DEF; FtgFlareOnce = true; _ftgFlareReset = true; }
                 if (o["autoBright"] != null) AutoBrightOn = (bool)o["autoBright"];
                 if (o["minBright"] != null) MinBright = Clamp((int)o["minBright"]);
                 if (o["maxBright"] != null) MaxBright = Clamp((int)o["maxBright"]);
                 FtgMinBright = o["ftgMinBright"] != null ? Clamp((int)o["ftgMinBright"]) : MinBright;
                 FtgMaxBright = o["ftgMaxBright"] != null ? Clamp((int)o["ftgMaxBright"]) : MaxBright;
                 // The one-time reset also lowers the FTG minimum brightness.
-                if (_ftgFlareReset) FtgMinBright = 10;
+                if (_ftgFlareReset) FtgMinBright = FTG_AUTO_MIN_DEF;
                 if (o["suppressScenery"] != null) SuppressScenery = (bool)o["suppressScenery"];
                 // Only the low three bits are kept, one per fixture kind.
-                if (o["hideFixtures"] != null) HideFixtures = (int)o["hideFixtures"] & 7;
-                else if (o["lightOnly"] != null && (bool)o["lightOnly"]) HideFixtures = 7;  // old toggle: all three hidden
+                if (o["hideFixtures"] != null) HideFixtures = (int)o["hideFixtures"] & HIDE_ALL;
+                else if (o["lightOnly"] != null && (bool)o["lightOnly"]) HideFixtures = HIDE_ALL;  // old toggle: all three hidden
                 if (o["idRender"] != null) IdRender = (bool)o["idRender"];
                 if (o["ftgAutoAccept"] != null) FtgAutoAccept = (bool)o["ftgAutoAccept"];
                 if (o["hideFtgCard"] != null) HideFtgCard = (bool)o["hideFtgCard"];
@@ -270,7 +269,7 @@ namespace DalvaNo
             var thlItems = new List<SrvThl>();
             var names = new Dictionary<string, string>();   // bar id -> display name
             var barRwy = new Dictionary<string, string>();  // bar id -> runway
-            var hpSunk = new Dictionary<string, string>();  // bar id -> kind
+            var barKind = new Dictionary<string, string>();  // bar id -> kind
             // Lead-out rows are named after their parent bar, or its runway for HP bars.
             string leadDisp(string bid)
             {
@@ -296,12 +295,12 @@ namespace DalvaNo
                     {
                         if (!string.IsNullOrEmpty(b.Name)) names[b.Id] = b.Name;
                         if (!string.IsNullOrEmpty(b.Rwy)) barRwy[b.Id] = b.Rwy;
-                        hpSunk[b.Id] = b.Type == "ihp" ? "IHP" : b.Type == "bar+ihp" ? "STOP+IHP" : "STOP";
+                        barKind[b.Id] = b.Type == "ihp" ? "IHP" : b.Type == "bar+ihp" ? "STOP+IHP" : "STOP";
                     }
             }
             var agg = new Dictionary<string, BarState>();
             var aggT = new Dictionary<string, BarState>();  // THL bars keyed by THL-* id
-            var aggT2 = new Dictionary<string, BarState>();  // REL rows
+            var aggR = new Dictionary<string, BarState>();  // REL rows
             var aggL = new Dictionary<string, BarState>();  // lead-out rows
             // The first THL entry for an id wins; later duplicates are skipped.
             foreach (SrvThl t in thlItems)
@@ -317,24 +316,24 @@ namespace DalvaNo
                 if (pl.IsNode || pl.IsFtg) continue;
                 if (pl.IsLeadOut) continue;
                 bool lit; dict.TryGetValue(pl.Id, out lit);
-                var src = pl.IsThl ? aggT : pl.IsRel ? aggT2 : pl.IsLead ? aggL : agg;
+                var src = pl.IsThl ? aggT : pl.IsRel ? aggR : pl.IsLead ? aggL : agg;
                 BarState bs;
                 if (!src.TryGetValue(pl.Id, out bs))
                 {
                     string seg = (pl.Id ?? "").Replace("THL-", "").Replace("THL ", "");
-                    string disp2 = pl.IsRel ? (pl.Id ?? "").Replace("REL-RA-", "").Replace("REL-", "") : pl.IsThl ? "THL " + seg
+                    string disp = pl.IsRel ? (pl.Id ?? "").Replace("REL-RA-", "").Replace("REL-", "") : pl.IsThl ? "THL " + seg
                         : pl.IsLead ? leadDisp(pl.Rwy) : (names.TryGetValue(pl.Id ?? "", out string nm) ? nm
                         : (Regex.IsMatch(pl.Id ?? "", @"^HP\d") && !string.IsNullOrEmpty(pl.Rwy) ? "RWY " + pl.Rwy : pl.Id));
                     // Lead-outs show the runway of their parent bar; anything without a runway is APRON.
-                    string brw2 = pl.IsThl ? seg : pl.IsLead ? (barRwy.TryGetValue(pl.Rwy ?? "", out string rr) ? rr : "APRON") : (string.IsNullOrEmpty(pl.Rwy) ? "APRON" : pl.Rwy);
+                    string brw = pl.IsThl ? seg : pl.IsLead ? (barRwy.TryGetValue(pl.Rwy ?? "", out string rr) ? rr : "APRON") : (string.IsNullOrEmpty(pl.Rwy) ? "APRON" : pl.Rwy);
                     bool isBar = !pl.IsThl && !pl.IsRel && !pl.IsLead;  // bars = STOP bars + HPs only
                     string bk;
-                    bs = new BarState { Id = pl.IsThl ? "THL " + seg : pl.Id, Disp = disp2, Link = pl.Link, Rwy = brw2,
+                    bs = new BarState { Id = pl.IsThl ? "THL " + seg : pl.Id, Disp = disp, Link = pl.Link, Rwy = brw,
                         ServerLit = lit, IsThl = pl.IsThl, IsRel = pl.IsRel, IsLead = pl.IsLead,
-                        FocusId = pl.IsLead ? pl.Rwy : (pl.IsThl ? (string)null : (string)pl.Id),
+                        FocusId = pl.IsLead ? pl.Rwy : (pl.IsThl ? null : pl.Id),
                         ManualOn = !pl.IsThl && !pl.IsRel && _manual.Contains(pl.Id),
                         AmberLit = isBar && ihpdict.TryGetValue(pl.Id, out bool alt) && alt,
-                        Kind = isBar && hpSunk.TryGetValue(pl.Id, out bk) ? bk : null,
+                        Kind = isBar && barKind.TryGetValue(pl.Id, out bk) ? bk : null,
                         Inop = inopset.Contains(pl.Id) };
                     src[pl.Id] = bs;
                 }
@@ -348,25 +347,25 @@ namespace DalvaNo
                     string seg = iid.Substring(4);
                     aggT[iid] = new BarState { Id = "THL " + seg, Disp = "THL " + seg, Link = "thl", Rwy = seg, IsThl = true, Inop = true };
                 }
-                else if (iid.StartsWith("REL-") && !aggT2.ContainsKey(iid))
+                else if (iid.StartsWith("REL-") && !aggR.ContainsKey(iid))
                 {
                     string rid = iid.Replace("REL-RA-", "").Replace("REL-", "");
-                    aggT2[iid] = new BarState { Id = iid, Disp = rid, Link = "rel", Rwy = "", IsRel = true, Inop = true };
+                    aggR[iid] = new BarState { Id = iid, Disp = rid, Link = "rel", Rwy = "", IsRel = true, Inop = true };
                 }
             var all = new List<BarState>(agg.Values);
             all.AddRange(aggL.Values);
-            all.AddRange(aggT2.Values);
+            all.AddRange(aggR.Values);
             all.AddRange(aggT.Values);
             // Disambiguate duplicate names per kind with " #2", " #3", ...
-            var bdisp = new Dictionary<string, int>();
+            var dispCount = new Dictionary<string, int>();
             foreach (BarState bs in all)
             {
                 if (string.IsNullOrEmpty(bs.Disp)) bs.Disp = bs.Id;
                 // Names are counted per kind, so a bar and a THL may share a name without a
                 // suffix. Example: three bars named "A1" become "A1", "A1 #2", "A1 #3".
-                string bw = (bs.IsThl ? "t|" : bs.IsRel ? "r|" : bs.IsLead ? "l|" : "b|") + bs.Disp;
-                int n; bdisp.TryGetValue(bw, out n);
-                bdisp[bw] = n + 1;
+                string dispKey = (bs.IsThl ? "t|" : bs.IsRel ? "r|" : bs.IsLead ? "l|" : "b|") + bs.Disp;
+                int n; dispCount.TryGetValue(dispKey, out n);
+                dispCount[dispKey] = n + 1;
                 if (n > 0) bs.Disp = bs.Disp + " #" + (n + 1);
             }
             all.Sort((a, b) => string.Compare(a.Disp, b.Disp, StringComparison.OrdinalIgnoreCase));
@@ -457,8 +456,8 @@ namespace DalvaNo
             // arithmetic.
             int since = Environment.TickCount - _lastOkMs;
             // The budget is the time left before SRV_DARK_MS is reached, capped at 20 s and never
-            // less than REPROBE_DRAIN_MS.
-            return Math.Max(REPROBE_DRAIN_MS, Math.Min(20000, SRV_DARK_MS - since));
+            // less than 2 s.
+            return Math.Max(2000, Math.Min(20000, SRV_DARK_MS - since));
         }
         private void NearSplitReset()
         {

@@ -167,12 +167,12 @@ namespace DalvaNo
                         lock (_posLock) { aloft = _havePos && _aglM >= AGL_LIMIT_M; }
                         // No park wait under a live FTG session, request, cursor or draft,
                         // or aloft; otherwise a ground park of up to 8s.
-                        bool xpFlightActive = _ftgActiveNow || !string.IsNullOrEmpty(_ftgReqIcao)
+                        bool ftgLive = _ftgActiveNow || !string.IsNullOrEmpty(_ftgReqIcao)
                                            || !string.IsNullOrEmpty(_ftgReqWaitIcao) || _cursorMode || _ftgDraftSeq > 0;
                         // The park wait is 0 whenever any FTG activity is live, so those ticks
                         // never block on a long-poll scenery request.
-                        int pubWaitS = (xpFlightActive || aloft || ContribMode)
-                            ? 0 : ServerHealthTiming.ParkSeconds(8, DarkBudgetMs());
+                        int pubWaitS = (ftgLive || aloft || ContribMode)
+                            ? 0 : ServerHealthTiming.ParkSeconds(NEAR_WAIT_S, DarkBudgetMs());
                         // Exact scenery first, then the sim's stock overlay -- both
                         // conditional (a cached 304 means nothing changed).
                         if (!string.IsNullOrEmpty(scCreator) && !string.IsNullOrEmpty(scTitle))
@@ -377,12 +377,12 @@ namespace DalvaNo
                                 // vACC rule: while the session is active, the sim shows our
                                 // own route only, whatever the toggle says.
                                 if (!act) ownOnly = false;
-                                var ownOnlyHash = ownOnly ? ficao : "";
-                                if (ownOnlyHash != _ftgOwnOnlyAt)
+                                var ownOnlyIcao = ownOnly ? ficao : "";
+                                if (ownOnlyIcao != _ftgOwnOnlyAt)
                                 {
-                                    if (ownOnlyHash.Length > 0) Log($"FTG @ {ownOnlyHash}: own route only (vACC rule)");
+                                    if (ownOnlyIcao.Length > 0) Log($"FTG @ {ownOnlyIcao}: own route only (vACC rule)");
                                     else if (_ftgOwnOnlyAt == ficao) Log($"FTG @ {ficao}: vACC rule lifted, the toggle decides");
-                                    _ftgOwnOnlyAt = ownOnlyHash;
+                                    _ftgOwnOnlyAt = ownOnlyIcao;
                                 }
                                 var newPaths = new List<double[][]>(); var newPathCs = new List<string>(); var newPathTokens = new List<string>();
                                 var pathHash = new StringBuilder();
@@ -645,10 +645,10 @@ namespace DalvaNo
                 lock (_posLock) { dark = _havePos && _aglM >= AGL_LIMIT_M; }
                 // Cadence: 500ms in builder mode, 3s aloft, 600ms while any status
                 // flag is set, otherwise 1.5s.
-                bool smoke; lock (_srvLock) { smoke = _status.Values.Any(v => v); }
+                bool anyStatus; lock (_srvLock) { anyStatus = _status.Values.Any(v => v); }
                 // The delay comes after the health check on every path, so even a tick that failed
                 // waits before the next one.
-                await Task.Delay(ContribMode ? 500 : dark ? 3000 : smoke ? 600 : 1500);
+                await Task.Delay(ContribMode ? 500 : dark ? 3000 : anyStatus ? 600 : 1500);
             }
         }
     }

@@ -279,7 +279,7 @@ namespace DalvaNo
         static readonly string[] LOG_TAG;
         static readonly string LogPath;
 
-        static readonly HttpClient Http = Http1(8);
+        static readonly HttpClient Http = HttpWithTimeout(8);
         static readonly HttpClient FtgNetHttp;
         static readonly HttpClient HttpWait;
         const int NEAR_WAIT_S = 8;

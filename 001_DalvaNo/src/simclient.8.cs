@@ -33,11 +33,11 @@ namespace DalvaNo
 
         public void FtgRespond(string icao, bool accept)
         {
-            string token = (_vatCallsign ?? "").Trim().ToUpperInvariant();
+            string mycs = (_vatCallsign ?? "").Trim().ToUpperInvariant();
             // Without a callsign the server cannot attribute the answer, so nothing is sent and
             // nothing is logged.
-            if (string.IsNullOrEmpty(icao) || token.Length == 0) return;
-            var body = new JObject { ["callsign"] = token, ["accept"] = accept }.ToString();
+            if (string.IsNullOrEmpty(icao) || mycs.Length == 0) return;
+            var body = new JObject { ["callsign"] = mycs, ["accept"] = accept }.ToString();
             // Taken before the send so this call becomes the current answer for the icao. Any
             // earlier in-flight retry for the same icao then stops at its next check.
             int gen = FtgAnswerNext(icao);
@@ -52,7 +52,7 @@ namespace DalvaNo
         internal async System.Threading.Tasks.Task<bool> FtgRespondSend(string url, string body, string icao,
             bool accept, int[] waitsMs = null, Func<bool> current = null)
         {
-            int[] waits = waitsMs ?? new[] { REPROBE_DRAIN_MS, 4000, 6000 };
+            int[] waits = waitsMs ?? new[] { 2000, 4000, 6000 };
             for (int attempt = 0; ; attempt++)
             {
                 // Checked before every send, including the first. A newer FtgRespond for the same
@@ -83,7 +83,7 @@ namespace DalvaNo
                     return false;
                 }
                 // With the default schedule this is one send plus three retries. The waits are
-                // REPROBE_DRAIN_MS, then 4 s, then 6 s, and the failure is logged only after the
+                // 2 s, then 4 s, then 6 s, and the failure is logged only after the
                 // last one.
                 if (attempt >= waits.Length) { Log("FTG: the answer did not reach the server @ " + icao); return false; }
                 await System.Threading.Tasks.Task.Delay(waits[attempt]);
@@ -199,7 +199,7 @@ namespace DalvaNo
             // Long-poll parking is off while FTG is active or the aircraft is aloft, so those
             // updates are fetched without a server-side wait.
             int parkS = _ftgActiveNow || aloft ? 0
-                : ServerHealthTiming.ParkSeconds(8, DarkBudgetMs());
+                : ServerHealthTiming.ParkSeconds(NEAR_WAIT_S, DarkBudgetMs());
             return HttpWait.GetStringAsync(baseUrl + "&live=1&mapRev=" + _nearMapRev
                 + (parkS > 0 ? "&liveRev=" + _nearLiveRev + "&wait=" + parkS : ""));
         }
@@ -254,14 +254,14 @@ namespace DalvaNo
             // A missing "hidden" or "leadOffIds" array gives an empty filter set, so nothing is
             // removed.
             var dead = new HashSet<string>((live["hidden"] as JArray ?? new JArray()).Select(x => (string)x));
-            var deadOn = new HashSet<string>((live["leadOffIds"] as JArray ?? new JArray()).Select(x => (string)x));
+            var leadOff = new HashSet<string>((live["leadOffIds"] as JArray ?? new JArray()).Select(x => (string)x));
             foreach (var p in live)
                 if (p.Key != "hidden" && p.Key != "leadOffIds") merged[p.Key] = p.Value.DeepClone();
             merged["holds"] = _nearStatic["holds"] != null ? _nearStatic["holds"].DeepClone() : new JArray();
             merged["thl"] = FilterById(_nearStatic["thl"], dead);
             merged["rel"] = FilterById(_nearStatic["rel"], dead);
             merged["leadOn"] = _nearStatic["leadOn"] != null ? _nearStatic["leadOn"].DeepClone() : new JArray();
-            merged["leadOut"] = FilterById(_nearStatic["leadOut"], deadOn);
+            merged["leadOut"] = FilterById(_nearStatic["leadOut"], leadOff);
             // relAnchors and offset are added only when cached, unlike the list keys, which always
             // appear as arrays.
             if (_nearStatic["relAnchors"] != null) merged["relAnchors"] = _nearStatic["relAnchors"].DeepClone();
