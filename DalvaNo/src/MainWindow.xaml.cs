@@ -32,7 +32,7 @@ namespace DalvaNo
         [DllImport("user32.dll")] private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
 
         private readonly IntPtr _hwnd;
-        private readonly SimClient _c;
+        private readonly SimClient _client;
         private readonly SettingsWindow _settings;
         private readonly DispatcherTimer _timer;
         private readonly ObservableCollection<BarVM> _bars = new ObservableCollection<BarVM>();
@@ -47,12 +47,12 @@ namespace DalvaNo
             // SimConnect posts WM_SIMCONNECT to a window handle, so the handle is created (without
             // showing the window) before the client that opens SimConnect with it.
             _hwnd = new WindowInteropHelper(this).EnsureHandle();
-            _c = new SimClient(_hwnd);
+            _client = new SimClient(_hwnd);
             HwndSource.FromHwnd(_hwnd).AddHook(WndProc);
             // The FTG events are raised on the poll loop's thread.
-            _c.FtgPrompt += (icao, from) => Dispatcher.BeginInvoke(new Action(() => ShowPrompt(icao, from)));
-            _c.FtgPromptGone += icao => Dispatcher.BeginInvoke(new Action(() => { if (icao == _promptIcao) PromptCard.Visibility = Visibility.Collapsed; }));
-            _c.FtgSession += (icao, on) => Dispatcher.BeginInvoke(new Action(() => { _ftgIcao = on ? icao : null; ShowRoute(); }));
+            _client.FtgPrompt += (icao, from) => Dispatcher.BeginInvoke(new Action(() => ShowPrompt(icao, from)));
+            _client.FtgPromptGone += icao => Dispatcher.BeginInvoke(new Action(() => { if (icao == _promptIcao) PromptCard.Visibility = Visibility.Collapsed; }));
+            _client.FtgSession += (icao, on) => Dispatcher.BeginInvoke(new Action(() => { _ftgIcao = on ? icao : null; ShowRoute(); }));
             BarList.ItemsSource = _bars;
             _settings = new SettingsWindow();
             WireSettings(_settings);
@@ -62,48 +62,48 @@ namespace DalvaNo
             _timer.Tick += Tick;
             _timer.Start();
             // App never shows the window; it shows itself.
-            if (_c.StartMinimized) WindowState = WindowState.Minimized;
+            if (_client.StartMinimized) WindowState = WindowState.Minimized;
             Show();
         }
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            if (msg == SimClient.WM_SIMCONNECT) { _c.ReceiveMessage(); handled = true; }
+            if (msg == SimClient.WM_SIMCONNECT) { _client.ReceiveMessage(); handled = true; }
             else if (msg == WM_HOTKEY) { OnHotkey(wParam.ToInt32()); handled = true; }
             return IntPtr.Zero;
         }
 
         private void Tick(object s, EventArgs e)
         {
-            _c.Pump();
+            _client.Pump();
             // The view follows twice a second; the vPilot file every 2 s (it beats every 15 s).
             if (++_tick % 5 != 0) return;
-            StatusText.Text = (_c.Connected ? "Connected to MSFS" : _c.SimProcessState == 0 ? "MSFS is not running" : "Connecting to MSFS...")
-                + (_c.Airport.Length > 0 ? " · " + _c.Airport : "") + " · " + _c.BarsLit + "/" + _c.BarCount + " bars lit"
-                + (_c.PackageDead ? "\nThe stop-bar package isn't loaded in this sim: restart MSFS after installing" : "");
+            StatusText.Text = (_client.Connected ? "Connected to MSFS" : _client.SimProcessState == 0 ? "MSFS is not running" : "Connecting to MSFS...")
+                + (_client.Airport.Length > 0 ? " · " + _client.Airport : "") + " · " + _client.BarsLit + "/" + _client.BarCount + " bars lit"
+                + (_client.PackageDead ? "\nThe stop-bar package isn't loaded in this sim: restart MSFS after installing" : "");
             SyncBars();
             SyncLog();
             SyncPublishers();
-            TestAllToggle.IsChecked = _c.TestAll;
-            ContribToggle.IsChecked = _c.ContribMode;
+            TestAllToggle.IsChecked = _client.TestAll;
+            ContribToggle.IsChecked = _client.ContribMode;
             // The contribution controls act only in contribution mode; the editor can switch REL authoring too.
-            NextNodeBtn.IsEnabled = RelAuthorToggle.IsEnabled = RailsToggle.IsEnabled = _c.ContribMode;
-            RelAuthorToggle.IsChecked = _c.RelAuthoring;
-            RailsToggle.IsChecked = _c.ShowExclusionRails;
-            EndTaxiBtn.IsEnabled = _c.TaxiSession;
-            SetKeys(_c.ContribMode || _c.TaxiSession);
-            _settings.HideOthersFtgSub.Text = _c.FtgOwnOnlyAt.Length > 0 ? "Own route only at " + _c.FtgOwnOnlyAt + " (vACC rule)" : "";
+            NextNodeBtn.IsEnabled = RelAuthorToggle.IsEnabled = RailsToggle.IsEnabled = _client.ContribMode;
+            RelAuthorToggle.IsChecked = _client.RelAuthoring;
+            RailsToggle.IsChecked = _client.ShowExclusionRails;
+            EndTaxiBtn.IsEnabled = _client.TaxiSession;
+            SetKeys(_client.ContribMode || _client.TaxiSession);
+            _settings.HideOthersFtgSub.Text = _client.FtgOwnOnlyAt.Length > 0 ? "Own route only at " + _client.FtgOwnOnlyAt + " (vACC rule)" : "";
             if (_tick % 20 == 0)
             {
                 string cs;
                 bool? on = SimClient.ReadVatsimStatus(VPilotPath, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), out cs);
-                if (on != null) _c.SetVatsim(on.Value, cs);
+                if (on != null) _client.SetVatsim(on.Value, cs);
             }
         }
 
         private void SyncBars()
         {
-            List<BarState> snap = _c.SnapshotBars();
+            List<BarState> snap = _client.SnapshotBars();
             // Rows are updated in place while the ids stay the same; otherwise the list is rebuilt.
             bool same = snap.Count == _bars.Count;
             for (int i = 0; same && i < snap.Count; i++) same = snap[i].Id == _bars[i].Id;
@@ -126,7 +126,7 @@ namespace DalvaNo
         {
             bool whole;
             int n;
-            string text = _c.GetLogSince(ref _logVer, out whole, out n);
+            string text = _client.GetLogSince(ref _logVer, out whole, out n);
             if (whole) LogBox.Text = text;
             else if (n > 0) LogBox.AppendText("\n" + text);
             if (n > 0) LogBox.ScrollToEnd();
@@ -137,10 +137,10 @@ namespace DalvaNo
         private void SyncPublishers()
         {
             if (PublisherCombo.IsDropDownOpen) return;
-            string cur = string.IsNullOrEmpty(_c.SceneryCreator) ? BaseMap : _c.SceneryCreator;
-            if (_c.KnownPublishers != _pubs || !PublisherCombo.Items.Contains(cur))
+            string cur = string.IsNullOrEmpty(_client.SceneryCreator) ? BaseMap : _client.SceneryCreator;
+            if (_client.KnownPublishers != _pubs || !PublisherCombo.Items.Contains(cur))
             {
-                _pubs = _c.KnownPublishers;
+                _pubs = _client.KnownPublishers;
                 List<string> items = new List<string> { BaseMap };
                 items.AddRange(_pubs);
                 if (!items.Contains(cur)) items.Add(cur);
@@ -153,7 +153,7 @@ namespace DalvaNo
         {
             // SetPublisher stores "Base map" as no publisher and relinks, so only a change is passed.
             string p = PublisherCombo.SelectedItem as string;
-            if (p != null && p != (string.IsNullOrEmpty(_c.SceneryCreator) ? BaseMap : _c.SceneryCreator)) _c.SetPublisher(p);
+            if (p != null && p != (string.IsNullOrEmpty(_client.SceneryCreator) ? BaseMap : _client.SceneryCreator)) _client.SetPublisher(p);
         }
 
         private void Bar_Click(object s, MouseButtonEventArgs e)
@@ -161,8 +161,8 @@ namespace DalvaNo
             BarVM b = (BarVM)((FrameworkElement)s).DataContext;
             // In contribution mode a click selects the bar for editing; otherwise it switches the bar
             // by hand (THL rows have no manual switch).
-            if (_c.ContribMode) { if (b.FocusId != null) _c.SelectBarFromGui(b.FocusId); }
-            else if (!b.IsThl) _c.ToggleBar(b.Id);
+            if (_client.ContribMode) { if (b.FocusId != null) _client.SelectBarFromGui(b.FocusId); }
+            else if (!b.IsThl) _client.ToggleBar(b.Id);
         }
 
         private void ShowPrompt(string icao, string from)
@@ -175,32 +175,32 @@ namespace DalvaNo
         private void Answer(bool accept)
         {
             PromptCard.Visibility = Visibility.Collapsed;
-            _c.FtgRespond(_promptIcao, accept);
+            _client.FtgRespond(_promptIcao, accept);
         }
 
         private void ShowRoute()
         {
             RouteText.Text = "Follow-the-greens active at " + _ftgIcao;
-            RouteCard.Visibility = _ftgIcao != null && !_c.HideFtgCard ? Visibility.Visible : Visibility.Collapsed;
+            RouteCard.Visibility = _ftgIcao != null && !_client.HideFtgCard ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void Accept_Click(object s, RoutedEventArgs e) { Answer(true); }
         private void Decline_Click(object s, RoutedEventArgs e) { Answer(false); }
-        private void TestAll_Click(object s, RoutedEventArgs e) { _c.SetTestAll(TestAllToggle.IsChecked == true); }
-        private void AllOff_Click(object s, RoutedEventArgs e) { _c.AllOff(); TestAllToggle.IsChecked = false; }
+        private void TestAll_Click(object s, RoutedEventArgs e) { _client.SetTestAll(TestAllToggle.IsChecked == true); }
+        private void AllOff_Click(object s, RoutedEventArgs e) { _client.AllOff(); TestAllToggle.IsChecked = false; }
         private void Settings_Click(object s, RoutedEventArgs e) { _settings.Open(this); }
-        private void TaxiMap_Click(object s, RoutedEventArgs e) { Browse(_c.TaxiEditorUrl(null)); }
-        private void EndTaxi_Click(object s, RoutedEventArgs e) { _c.EndTaxiSession(); EndTaxiBtn.IsEnabled = false; }
-        private void NextNode_Click(object s, RoutedEventArgs e) { _c.CycleSelNode(); }
-        private void RelAuthor_Click(object s, RoutedEventArgs e) { _c.SetAuthorMode(RelAuthorToggle.IsChecked == true); }
-        private void Rails_Click(object s, RoutedEventArgs e) { _c.SetExclusionRails(RailsToggle.IsChecked == true); }
+        private void TaxiMap_Click(object s, RoutedEventArgs e) { Browse(_client.TaxiEditorUrl(null)); }
+        private void EndTaxi_Click(object s, RoutedEventArgs e) { _client.EndTaxiSession(); EndTaxiBtn.IsEnabled = false; }
+        private void NextNode_Click(object s, RoutedEventArgs e) { _client.CycleSelNode(); }
+        private void RelAuthor_Click(object s, RoutedEventArgs e) { _client.SetAuthorMode(RelAuthorToggle.IsChecked == true); }
+        private void Rails_Click(object s, RoutedEventArgs e) { _client.SetExclusionRails(RailsToggle.IsChecked == true); }
 
         private void Contrib_Click(object s, RoutedEventArgs e)
         {
             // The detected publisher's map when there is one, else the simulator's own (stock) map.
-            if (ContribToggle.IsChecked == true) Browse(_c.EnterContribMode() ?? _c.EnterStockContribMode());
-            else _c.ExitContribMode();
-            ContribToggle.IsChecked = _c.ContribMode;
+            if (ContribToggle.IsChecked == true) Browse(_client.EnterContribMode() ?? _client.EnterStockContribMode());
+            else _client.ExitContribMode();
+            ContribToggle.IsChecked = _client.ContribMode;
         }
 
         /// <summary>
@@ -219,9 +219,9 @@ namespace DalvaNo
             if (on == _keysOn) return;
             _keysOn = on;
             if (!on) { for (int id = 1; id < 24; id++) UnregisterHotKey(_hwnd, id); return; }
-            if (!RegisterHotKey(_hwnd, 1, MOD_CONTROL | MOD_SHIFT, 'T')) _c.TraceKeyUnavailable();
+            if (!RegisterHotKey(_hwnd, 1, MOD_CONTROL | MOD_SHIFT, 'T')) _client.TraceKeyUnavailable();
             // A single | so both arrows are tried.
-            if (!RegisterHotKey(_hwnd, 2, MOD_CONTROL | MOD_ALT, VK_LEFT) | !RegisterHotKey(_hwnd, 3, MOD_CONTROL | MOD_ALT, VK_LEFT + 2)) _c.CentreKeysUnavailable();
+            if (!RegisterHotKey(_hwnd, 2, MOD_CONTROL | MOD_ALT, VK_LEFT) | !RegisterHotKey(_hwnd, 3, MOD_CONTROL | MOD_ALT, VK_LEFT + 2)) _client.CentreKeysUnavailable();
             RegisterHotKey(_hwnd, 4, MOD_CONTROL | MOD_SHIFT, 'E');
             // 10-13 and 20-23 (+Alt) = Left, Up, Right, Down.
             for (uint i = 0; i < 4; i++)
@@ -233,15 +233,15 @@ namespace DalvaNo
 
         private void OnHotkey(int id)
         {
-            if (id == 1) { _c.ToggleTrace(); return; }
-            if (id == 2 || id == 3) { _c.NudgeCentre(id == 2 ? -1 : 1); return; }
-            if (id == 4) { _c.ToggleExclEdit(); return; }
+            if (id == 1) { _client.ToggleTrace(); return; }
+            if (id == 2 || id == 3) { _client.NudgeCentre(id == 2 ? -1 : 1); return; }
+            if (id == 4) { _client.ToggleExclEdit(); return; }
             // Up/Down move along the bar's face, Right/Left across it; +Alt shrinks an exclusion edge.
             int k = id % 10;
             double along = (k == 1 ? 1 : k == 3 ? -1 : 0) * SimClient.NUDGE_STEP_M;
             double across = (k == 2 ? 1 : k == 0 ? -1 : 0) * SimClient.NUDGE_STEP_M;
-            if (_c.ExclEditMode) _c.NudgeExclEdge(along, across, id < 20);
-            else if (id < 20) _c.NudgeSel(along, across);
+            if (_client.ExclEditMode) _client.NudgeExclEdge(along, across, id < 20);
+            else if (id < 20) _client.NudgeSel(along, across);
         }
 
         /// <summary>
@@ -252,7 +252,7 @@ namespace DalvaNo
         {
             Key k = e.Key == Key.System ? e.SystemKey : e.Key;
             if (Keyboard.Modifiers != (ModifierKeys.Control | ModifierKeys.Alt) || (k != Key.Left && k != Key.Right)) return;
-            _c.NudgeCentre(k == Key.Left ? -1 : 1);
+            _client.NudgeCentre(k == Key.Left ? -1 : 1);
             e.Handled = true;
         }
 
@@ -266,31 +266,31 @@ namespace DalvaNo
             s.ExeXmlToggle.IsChecked = ExeXml.Enabled();
             if (ExeXml.DetectedCount() == 0) { s.ExeXmlToggle.IsEnabled = false; s.ExeXmlHint.Text = "No MSFS config folder found"; }
             s.ExeXmlToggle.Click += (o, e) => { ExeXml.Set(s.ExeXmlToggle.IsChecked == true); s.ExeXmlToggle.IsChecked = ExeXml.Enabled(); };
-            Flag(s.StartMinToggle, _c.StartMinimized, _c.SetStartMinimized);
-            Flag(s.SuppressSceneryToggle, _c.SuppressScenery, _c.SetSuppressScenery);
-            Flag(s.DetailedLogToggle, _c.LogLevelSetting == 0, b => _c.SetLogLevel(b ? 0 : 1));
-            Bits(s.LightSpillToggle, s.LightSpillPopup, SimClient.SPILL_DEFAULT, () => _c.LightSpillMask, _c.SetLightSpillMask,
+            Flag(s.StartMinToggle, _client.StartMinimized, _client.SetStartMinimized);
+            Flag(s.SuppressSceneryToggle, _client.SuppressScenery, _client.SetSuppressScenery);
+            Flag(s.DetailedLogToggle, _client.LogLevelSetting == 0, b => _client.SetLogLevel(b ? 0 : 1));
+            Bits(s.LightSpillToggle, s.LightSpillPopup, SimClient.SPILL_DEFAULT, () => _client.LightSpillMask, _client.SetLightSpillMask,
                 new[] { s.SpillBarChk, s.SpillThlChk, s.SpillRelChk, s.SpillLeadChk, s.SpillFtgChk },
                 new[] { SimClient.SPILL_BAR, SimClient.SPILL_THL, SimClient.SPILL_REL, SimClient.SPILL_LEAD, SimClient.SPILL_FTG });
-            Bits(s.HideFixturesToggle, s.HideFixturesPopup, SimClient.HIDE_ALL, () => _c.HideFixtures, _c.SetHideFixtures,
+            Bits(s.HideFixturesToggle, s.HideFixturesPopup, SimClient.HIDE_ALL, () => _client.HideFixtures, _client.SetHideFixtures,
                 new[] { s.HideBarChk, s.HideThlChk, s.HideRelChk },
                 new[] { SimClient.HIDE_BAR, SimClient.HIDE_THL, SimClient.HIDE_REL });
             s.SpawnRateCombo.ItemsSource = new[] { "normal", "fast", "smooth" };
-            s.SpawnRateCombo.SelectedItem = _c.SpawnRate;
-            s.SpawnRateCombo.SelectionChanged += (o, e) => _c.SetSpawnRate((string)s.SpawnRateCombo.SelectedItem);
+            s.SpawnRateCombo.SelectedItem = _client.SpawnRate;
+            s.SpawnRateCombo.SelectionChanged += (o, e) => _client.SetSpawnRate((string)s.SpawnRateCombo.SelectedItem);
             // The slider runs 20-200 and the radius 150-3000 m with 3000 = unlimited at the slider's
             // end, so one slider step is 15 m.
             Action pbTxt = () => s.PbRadTxt.Text = s.PbRadSlider.Value >= 200 ? "unlimited" : (int)s.PbRadSlider.Value * 15 + " m";
-            s.PbRadSlider.Value = _c.PutbackRadiusM / 15.0;
+            s.PbRadSlider.Value = _client.PutbackRadiusM / 15.0;
             pbTxt();
-            s.PbRadSlider.ValueChanged += (o, e) => { _c.SetPutbackRadius((int)s.PbRadSlider.Value * 15); pbTxt(); };
-            Flag(s.FtgAutoAcceptToggle, _c.FtgAutoAccept, _c.SetFtgAutoAccept);
-            Flag(s.HideFtgCardToggle, _c.HideFtgCard, b => { _c.SetHideFtgCard(b); ShowRoute(); });
-            Flag(s.HideOthersFtgToggle, _c.HideOthersFtg, _c.SetHideOthersFtg);
+            s.PbRadSlider.ValueChanged += (o, e) => { _client.SetPutbackRadius((int)s.PbRadSlider.Value * 15); pbTxt(); };
+            Flag(s.FtgAutoAcceptToggle, _client.FtgAutoAccept, _client.SetFtgAutoAccept);
+            Flag(s.HideFtgCardToggle, _client.HideFtgCard, b => { _client.SetHideFtgCard(b); ShowRoute(); });
+            Flag(s.HideOthersFtgToggle, _client.HideOthersFtg, _client.SetHideOthersFtg);
             Action offTxt = () => s.OffYTxt.Text = s.OffYSlider.Value.ToString("+0.00;-0.00;0.00") + " m";
-            s.OffYSlider.Value = _c.OffY;
+            s.OffYSlider.Value = _client.OffY;
             offTxt();
-            s.OffYSlider.ValueChanged += (o, e) => { _c.SetOffY(s.OffYSlider.Value); offTxt(); };
+            s.OffYSlider.ValueChanged += (o, e) => { _client.SetOffY(s.OffYSlider.Value); offTxt(); };
             s.OffYResetBtn.Click += (o, e) => s.OffYSlider.Value = 0;
             // No updater code exists, so UpdateCard stays collapsed.
         }
@@ -340,7 +340,7 @@ namespace DalvaNo
         {
             AppExiting = true;
             _timer.Stop();
-            _c.Stop();
+            _client.Stop();
         }
 
         // The hidden SettingsWindow still counts as an open window, so the app is shut down here.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.FlightSimulator.SimConnect;
@@ -46,8 +47,8 @@ namespace DalvaNo
                 // The editor's wanted list is matched case-insensitively against the cursor code.
                 // An empty code never matches.
                 if (cursorWanted is JArray)
-                    SetCursorPairing(!string.IsNullOrEmpty(_cursorCode) && System.Linq.Enumerable.Any(
-                        (JArray)cursorWanted, x => ((string)x ?? "").ToUpperInvariant() == _cursorCode));
+                    SetCursorPairing(!string.IsNullOrEmpty(_cursorCode) && ((JArray)cursorWanted).Any(
+                        x => ((string)x ?? "").ToUpperInvariant() == _cursorCode));
                 ExpireTraceGraceLocked(Environment.TickCount);
                 if (!TraceEligible && (_traceOn || _traceArm)) StopTraceLocked("recording unavailable");
                 if (!TraceUploadEligible) return;

@@ -103,8 +103,7 @@ namespace DalvaNo
         }
         private void ParseNearest(string body)
         {
-            var jo = JObject.Parse(body);
-            ApplyServerJson(jo);
+            ApplyServerJson(JObject.Parse(body));
         }
         private List<SrvBar> ParseHolds(JArray holds)
         {
@@ -189,11 +188,11 @@ namespace DalvaNo
         {
             if (holds == null) return "";
             var sb = new StringBuilder();
-            var holdsK = System.Linq.Enumerable.Where(
-                System.Linq.Enumerable.Where(holds.OfType<JObject>(), h => !((string)h["id"] ?? "").EndsWith("__rev", StringComparison.Ordinal)),
-                h => !(h["exclOnly"] != null && h["exclOnly"].Type == JTokenType.Boolean && (bool)h["exclOnly"]))
+            var kept = holds.OfType<JObject>()
+                .Where(h => !((string)h["id"] ?? "").EndsWith("__rev", StringComparison.Ordinal))
+                .Where(h => !(h["exclOnly"] != null && h["exclOnly"].Type == JTokenType.Boolean && (bool)h["exclOnly"]))
                 .OrderBy(h => (string)h["id"] ?? "", StringComparer.Ordinal);
-            foreach (var h in holdsK)
+            foreach (var h in kept)
             {
                 foreach (var p in h.Properties().OrderBy(x => x.Name, StringComparer.Ordinal))
                 {

@@ -163,14 +163,14 @@ namespace DalvaNo
             void ReadLead(string key, bool outbound)
             {
                 var la = d[key] as JArray; if (la == null) return;
-                foreach (var t2 in la)
+                foreach (var item in la)
                 {
-                    var id = (string)t2["id"]; if (string.IsNullOrEmpty(id)) continue;
+                    var id = (string)item["id"]; if (string.IsNullOrEmpty(id)) continue;
                     // A lead needs at least two points; the count is checked again after parsing
                     // because malformed points are skipped silently.
-                    var ls2 = t2["lights"] as JArray; if (ls2 == null || ls2.Count < 2) continue;
+                    var lightArr = item["lights"] as JArray; if (lightArr == null || lightArr.Count < 2) continue;
                     var pts = new List<(double, double, double, bool)>();
-                    foreach (var p in ls2)
+                    foreach (var p in lightArr)
                     {
                         try
                         {
@@ -185,11 +185,11 @@ namespace DalvaNo
                         catch { }
                     }
                     double face = 0; bool uni = false;
-                    try { if (t2["face"] != null && t2["face"].Type != JTokenType.Null) face = (double)t2["face"]; } catch { }
-                    try { uni = t2["uni"] != null && t2["uni"].Type == JTokenType.Boolean && (bool)t2["uni"]; } catch { }
+                    try { if (item["face"] != null && item["face"].Type != JTokenType.Null) face = (double)item["face"]; } catch { }
+                    try { uni = item["uni"] != null && item["uni"].Type == JTokenType.Boolean && (bool)item["uni"]; } catch { }
                     // "lt" defaults to "g"; only the exact value "ga" sets AmberAlt.
-                    if (pts.Count >= 2) leads.Add(new SrvLead { Id = id, Bar = (string)t2["bar"] ?? "", Lights = pts, Out = outbound,
-                        AmberAlt = (((string)t2["lt"]) ?? "g") == "ga", Face = face, Uni = uni });
+                    if (pts.Count >= 2) leads.Add(new SrvLead { Id = id, Bar = (string)item["bar"] ?? "", Lights = pts, Out = outbound,
+                        AmberAlt = (((string)item["lt"]) ?? "g") == "ga", Face = face, Uni = uni });
                 }
             }
             ReadLead("leadOn", false);
@@ -209,38 +209,38 @@ namespace DalvaNo
             // empty one.
             bool haveLeadPlanKey = d["leadPlan"] != null && !(d["leadPlan"].Type == JTokenType.Null);
             var lpl = d["leadPlan"] as JArray;
-            if (lpl != null) foreach (var t2 in lpl)
+            if (lpl != null) foreach (var item in lpl)
             {
                 string planId = null;
                 try {
-                    planId = (string)t2["id"]; if (string.IsNullOrEmpty(planId)) continue;
-                    bool isStatic = (((string)t2["mode"]) ?? "sw") == "st";
+                    planId = (string)item["id"]; if (string.IsNullOrEmpty(planId)) continue;
+                    bool isStatic = (((string)item["mode"]) ?? "sw") == "st";
                     // Static mode stores staticN (0 if absent); switched mode, the default, stores
                     // -1.
-                    leadPlan[planId] = isStatic ? (t2["staticN"] != null ? (int)t2["staticN"] : 0) : -1;
-                    if (t2["maxN"] != null && t2["maxN"].Type != JTokenType.Null) leadMaxN[planId] = (int)t2["maxN"];
-                    if (t2["excl"] != null && t2["excl"].Type == JTokenType.Boolean && (bool)t2["excl"]) leadExcl.Add(planId);
+                    leadPlan[planId] = isStatic ? (item["staticN"] != null ? (int)item["staticN"] : 0) : -1;
+                    if (item["maxN"] != null && item["maxN"].Type != JTokenType.Null) leadMaxN[planId] = (int)item["maxN"];
+                    if (item["excl"] != null && item["excl"].Type == JTokenType.Boolean && (bool)item["excl"]) leadExcl.Add(planId);
                 } catch { if (!string.IsNullOrEmpty(planId)) leadPlan[planId] = -1; }
             }
             var lpo = d["leadPlanOff"] as JArray;
-            if (lpo != null) foreach (var t2 in lpo)
+            if (lpo != null) foreach (var item in lpo)
             {
                 try {
-                    var oid = (string)t2["id"]; if (string.IsNullOrEmpty(oid)) continue;
-                    bool isStatic = (((string)t2["mode"]) ?? "sw") == "st";
-                    leadPlanOff[oid] = isStatic ? (t2["staticN"] != null ? (int)t2["staticN"] : 0) : -1;
+                    var oid = (string)item["id"]; if (string.IsNullOrEmpty(oid)) continue;
+                    bool isStatic = (((string)item["mode"]) ?? "sw") == "st";
+                    leadPlanOff[oid] = isStatic ? (item["staticN"] != null ? (int)item["staticN"] : 0) : -1;
                 } catch { }
             }
 
             var rel = new List<SrvRel>();
             var rl = d["rel"] as JArray;
-            if (rl != null) foreach (var t2 in rl)
+            if (rl != null) foreach (var item in rl)
             {
-                var id = (string)t2["id"]; if (string.IsNullOrEmpty(id)) continue;
-                var ls2 = t2["lights"] as JArray; if (ls2 == null || ls2.Count < 2) continue;
-                double face = (t2["face"] != null && t2["face"].Type != JTokenType.Null) ? (double)t2["face"] : 0;
+                var id = (string)item["id"]; if (string.IsNullOrEmpty(id)) continue;
+                var lightArr = item["lights"] as JArray; if (lightArr == null || lightArr.Count < 2) continue;
+                double face = (item["face"] != null && item["face"].Type != JTokenType.Null) ? (double)item["face"] : 0;
                 var pts = new List<(double, double, double, bool)>();
-                foreach (var p in ls2)
+                foreach (var p in lightArr)
                 {
                     try
                     {
@@ -254,18 +254,18 @@ namespace DalvaNo
                 }
                 if (pts.Count < 2) continue;
                 // Only a JSON integer is accepted; anything else gives -1.
-                int rwyIdx = (t2["rwyIdx"] != null && t2["rwyIdx"].Type == JTokenType.Integer) ? (int)t2["rwyIdx"] : -1;
-                rel.Add(new SrvRel { Id = id, Rwy = (string)t2["rwy"] ?? "",
-                                     Right = (((string)t2["side"]) ?? "") == "right", Face = face, RwyIdx = rwyIdx, Lights = pts });
+                int rwyIdx = (item["rwyIdx"] != null && item["rwyIdx"].Type == JTokenType.Integer) ? (int)item["rwyIdx"] : -1;
+                rel.Add(new SrvRel { Id = id, Rwy = (string)item["rwy"] ?? "",
+                                     Right = (((string)item["side"]) ?? "") == "right", Face = face, RwyIdx = rwyIdx, Lights = pts });
             }
 
 
             var relAnchors = new List<SrvAnchor>();
             var ra = d["relAnchors"] as JArray;
-            if (ra != null) foreach (var t2 in ra)
+            if (ra != null) foreach (var item in ra)
             {
-                var id = (string)t2["id"]; if (string.IsNullOrEmpty(id)) continue;
-                var ns = t2["nodes"] as JArray;
+                var id = (string)item["id"]; if (string.IsNullOrEmpty(id)) continue;
+                var ns = item["nodes"] as JArray;
                 if (ns == null || ns.Count < 2) continue;
                 var pts = new List<(double, double)>();
                 foreach (var n in ns)
@@ -278,8 +278,8 @@ namespace DalvaNo
             // unmanaged set empty.
             bool haveUnmanagedKey = d["unmanaged"] is JArray;
             if (haveUnmanagedKey)
-                foreach (var t2 in (JArray)d["unmanaged"])
-                    if (t2.Type == JTokenType.String) unmanaged.Add((string)t2);
+                foreach (var item in (JArray)d["unmanaged"])
+                    if (item.Type == JTokenType.String) unmanaged.Add((string)item);
             var ihpOff = IhpOffline(bars, inop);
 
             lock (_srvLock)
